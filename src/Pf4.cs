@@ -1,0 +1,14 @@
+using System;
+using System.Runtime.InteropServices;
+namespace PdfEditor{
+internal static class Pf4{
+const string L="pdfium";
+/// <summary>
+/// Render mode 3 draws glyphs neither filled nor stroked, so text stays in the content while not
+/// being painted.
+/// </summary>
+public const int Invisible=3;
+[DllImport(L)] public static extern int FPDFTextObj_SetTextRenderMode(IntPtr o,int mode);
+[DllImport(L)] public static extern int FPDFTextObj_GetTextRenderMode(IntPtr o);
+}
+}
