@@ -598,7 +598,7 @@ namespace PdfEditor
         /// target, its index and its parent node, with null at top level. On failure it returns
         /// null, -1 and null.
         /// </summary>
-        private bool BmLocate(BmNode target, List<BmNode> list, out List<BmNode> owner, out int idx, out BmNode parent, BmNode par)
+        private bool BmLocate(BmNode target, List<BmNode> list, out List<BmNode> owner, out int idx, out BmNode parent, BmNode par = null)
         {
             for (int i = 0; i < list.Count; i++)
             {

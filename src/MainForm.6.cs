@@ -297,7 +297,6 @@ partial class MainForm {
     // Чем рисовать буквы, которых нет в шрифте документа. Берётся шрифт программы, в котором
     // они есть: из комплекта программы, установленный или совпадающий по размерам. Если такого
     // нет — спрашиваем, каким шрифтом дорисовать или оставить буквы как есть.
-    sealed class GlyphPlan { public FontFace Sub; public string Note; public bool Keep; }
 
     /// <summary>
     /// Returns null if the user cancels the dialog. It returns Keep with no Sub if the user chose

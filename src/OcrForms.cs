@@ -130,7 +130,7 @@ namespace PdfEditor
 
         // Возвращает null, если документ изменился (Gen) в процессе.
         // Страницы, ячейки и распознанный текст остаются на диске
-        public static WinOcr.Result Recognize(PdfDoc doc, List<int> pages, string tmp, Dictionary<int, List<OcrWord>> words, Func<bool> cancel, Action<int, string> step)
+        public static WinOcr.Result Recognize(PdfDoc doc, List<int> pages, string tmp, Dictionary<int, List<OcrWord>> words, Func<bool> cancel, Action<int, string> step = null)
         {
             // The generation is recorded first. If the document changes between pages, the run
             // stops with null.

@@ -120,6 +120,16 @@ namespace PdfEditor {
     // ВЛОЖЕНИЯ PDF И ИЗВЛЕЧЕНИЕ СТРАНИЦ
     class PdfAttach { public string Name; public int Index; public long Size; }
 
+    // «1-3, 5, 8-» → 0-based pages; an open range such as "8-" runs to the last page. Null if the text does not parse.
+    static class PageRanges {
+        public static List<int> Parse(string text, int count) {
+            string s = System.Text.RegularExpressions.Regex.Replace(text ?? "", @"(\d+)\s*[-–—]\s*(?=[,;]|$)", "${1}-" + count);
+            string err;
+            int[] pages = PageRange.Parse(s, count, out err);
+            return pages == null ? null : new List<int>(pages);
+        }
+    }
+
     static class PageRange {
         // «1, 3, 5–10» → массив 0-based индексов страниц
         public static int[] Parse(string s, int count, out string err) {

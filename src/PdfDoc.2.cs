@@ -441,7 +441,7 @@ namespace PdfEditor {
 		/// <summary>Картинка почти на весь лист (скан).</summary>
 		public bool IsScanPage(int i) {
 			foreach (float[] a in RawBoxes(i))
-				if ((int)a[0] == Pf.FPDF_PAGEOBJ_IMAGE && !float.IsNaN(a[1]) && (a[3] - a[1]) * (a[4] - a[2]) > 0.6 * Pages[i].Width * Pages[i].Height) return true;
+				if ((int)a[0] == Pf.PAGEOBJ_IMAGE && !float.IsNaN(a[1]) && (a[3] - a[1]) * (a[4] - a[2]) > 0.6 * Pages[i].Width * Pages[i].Height) return true;
 			return false;
 		}
 		/// <summary>Угол перекоса страницы в градусах по проекционному профилю тёмных точек; NaN, если страницу не отрисовать или точек мало.</summary>

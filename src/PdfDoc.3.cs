@@ -821,22 +821,6 @@ namespace PdfEditor
             foreach (PObj o in l) u = RectangleF.Union(u, o.Box);
             return u;
         }
-
-        public void Dispose()
-        {
-            lock (Pdfium.Sync)
-            {
-                // The form page is closed after the document here. Reorder with care, because
-                // PDFium expects pages to be closed before their document.
-                if (doc != IntPtr.Zero) Pdfium.FPDF_CloseDocument(doc);
-                doc = IntPtr.Zero;
-                FormClosePage();
-                if (form != IntPtr.Zero) Pdfium.FPDFDOC_ExitFormFillEnvironment(form);
-                form = IntPtr.Zero;
-                foreach (nint f in faceFonts.Values) if (f != IntPtr.Zero) Pf.FPDFFont_Close(f);
-                faceFonts.Clear();
-            }
-        }
     }
 
 }

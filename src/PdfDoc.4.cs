@@ -475,7 +475,7 @@ namespace PdfEditor
             // Fonts are loaded into the document once per path and then reused.
             if (fonts.TryGetValue(best, out f)) return f;
             byte[] data = File.ReadAllBytes(best);
-            f = Pf.FPDFText_LoadFont(doc, data, (uint)data.Length, FPDF_FONT_TRUETYPE, 1);
+            f = Pf.FPDFText_LoadFont(doc, data, (uint)data.Length, Pf.FPDF_FONT_TRUETYPE, 1);
             if (f == IntPtr.Zero) throw new Exception(Lng.T("шрифт «") + System.IO.Path.GetFileName(best) + Lng.T("» не подключился"));
             fonts[best] = f; return f;
         }
@@ -487,7 +487,7 @@ namespace PdfEditor
             {
                 IntPtr o = Pf.FPDFPage_GetObject(p, i);
                 // Render mode 3 is invisible text, the form used for the recognised-text layer.
-                if (o == IntPtr.Zero || Pf.FPDFPageObj_GetType(o) != FPDF_PAGEOBJ_TEXT || Pf4.FPDFTextObj_GetTextRenderMode(o) != 3) continue;
+                if (o == IntPtr.Zero || Pf.FPDFPageObj_GetType(o) != Pf.PAGEOBJ_TEXT || Pf4.FPDFTextObj_GetTextRenderMode(o) != 3) continue;
                 if (Pf.FPDFPage_RemoveObject(p, o) != 0) { Pf.FPDFPageObj_Destroy(o); n++; }
             }
             return n;
@@ -505,7 +505,7 @@ namespace PdfEditor
                     for (int k = 0; k < n; k++)
                     {
                         IntPtr o = Pf.FPDFPage_GetObject(page, k);
-                        if (Pf.FPDFPageObj_GetType(o) == FPDF_PAGEOBJ_TEXT && Pf4.FPDFTextObj_GetTextRenderMode(o) == 3) old.Add(k);
+                        if (Pf.FPDFPageObj_GetType(o) == Pf.PAGEOBJ_TEXT && Pf4.FPDFTextObj_GetTextRenderMode(o) == 3) old.Add(k);
                     }
                 }
                 finally { Pdfium.FPDF_ClosePage(page); }
@@ -560,9 +560,9 @@ namespace PdfEditor
         // скрытый распознанный текст собирается в строки — одна запись на строку, а не на слово
         static List<PObj> OcrLines(List<PObj> list)
         {
-            List<PObj> ids = list.FindAll(o => o.Hidden && o.Type == FPDF_PAGEOBJ_TEXT);
+            List<PObj> ids = list.FindAll(o => o.Hidden && o.Type == Pf.PAGEOBJ_TEXT);
             if (ids.Count == 0) return list;
-            List<PObj> result = list.FindAll(o => !(o.Hidden && o.Type == FPDF_PAGEOBJ_TEXT));
+            List<PObj> result = list.FindAll(o => !(o.Hidden && o.Type == Pf.PAGEOBJ_TEXT));
             ids.Sort((a, b) => (a.Box.Y + a.Box.Height / 2).CompareTo(b.Box.Y + b.Box.Height / 2));
             var rows = new List<List<PObj>>(); List<PObj> cur = null; float cy = 0, ch = 0;
             foreach (PObj o in ids)

@@ -338,14 +338,12 @@ namespace PdfEditor {
       }
     }
 
-const int FPDF_ANNOT_HIGHLIGHT = 9, FPDF_ANNOT_UNDERLINE = 10,
-          FPDF_ANNOT_STRIKEOUT = 11, FPDF_ANNOT_SQUIGGLY = 12;
 const int FPDFANNOT_COLORTYPE_Color = 0;
 
     // пометка текста: quadpoints по каждому прямоугольнику,
     // rect — их общая рамка
     public void AddHighlight(int i, List<RectangleF> rects, Color c) {
-      AddHighlight(i, rects, c, FPDF_ANNOT_HIGHLIGHT);
+      AddHighlight(i, rects, c, Pf.FPDF_ANNOT_HIGHLIGHT);
     }
     public void AddHighlight(int i, List<RectangleF> rects, Color c, int subtype) {
       // An empty or null list adds nothing and does not mark the document modified.
@@ -402,7 +400,7 @@ const int FPDFANNOT_COLORTYPE_Color = 0;
         if (a == IntPtr.Zero) continue;
         try {
           int st = Pf.FPDFAnnot_GetSubtype(a);
-          if ((st < FPDF_ANNOT_HIGHLIGHT || st > FPDF_ANNOT_SQUIGGLY) && st != 1) continue;  // 1 — текстовая заметка
+          if ((st < Pf.FPDF_ANNOT_HIGHLIGHT || st > Pf.FPDF_ANNOT_STRIKEOUT) && st != 1) continue;  // 1 — текстовая заметка
           int cnt = (int)(ulong)Pf.FPDFAnnot_CountAttachmentPoints(a);
           for (int n = 0; n < cnt; n++) {
             Pf.Quad q;
@@ -492,8 +490,6 @@ const int FPDFANNOT_COLORTYPE_Color = 0;
         ob.Color = Color.FromArgb((int)r, (int)g, (int)b);
     }
 
-    const int PAGEOBJ_TEXT = 1, PAGEOBJ_PATH = 2, PAGEOBJ_IMAGE = 3, PAGEOBJ_FORM = 5;
-
     public List<PObj> Objects(int i) {
       lock (Pdfium.Sync) {
         var m = Map(i);
@@ -509,15 +505,15 @@ const int FPDFANNOT_COLORTYPE_Color = 0;
             int t = Pf.FPDFPageObj_GetType(o);
             // Paths past the 4000th are skipped, but k keeps counting so Index stays the page
             // object index.
-            if (t == PAGEOBJ_PATH && ++pathCap > 4000) continue;
-            if (t != PAGEOBJ_TEXT && t != PAGEOBJ_PATH
-                && t != PAGEOBJ_IMAGE && t != PAGEOBJ_FORM) continue;
+            if (t == Pf.PAGEOBJ_PATH && ++pathCap > 4000) continue;
+            if (t != Pf.PAGEOBJ_TEXT && t != Pf.PAGEOBJ_PATH
+                && t != Pf.PAGEOBJ_IMAGE && t != Pf.PAGEOBJ_FORM) continue;
             float l, b2, r, t2;
             if (Pf.FPDFPageObj_GetBounds(o, out l, out b2, out r, out t2) == 0) continue;
             var ob = new PObj { Index = k, Type = t, Box = m.DispRect(l, b2, r, t2) };
-            if (t == PAGEOBJ_IMAGE) ob.Under = IsUnder(o);
+            if (t == Pf.PAGEOBJ_IMAGE) ob.Under = IsUnder(o);
             if (ob.Box.Width < 0.5f && ob.Box.Height < 0.5f) continue;  // точечные объекты не нужны
-            if (t == PAGEOBJ_TEXT) {
+            if (t == Pf.PAGEOBJ_TEXT) {
               if (tp == IntPtr.Zero) tp = Pf.FPDFText_LoadPage(p);
               FillObj(ob, o, tp);
               if (ob.Text.Trim().Length == 0) continue;

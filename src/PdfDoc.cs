@@ -686,6 +686,8 @@ namespace PdfEditor
             lock (Pdfium.Sync)
             {
                 FormExit();
+                foreach (IntPtr f in faceFonts.Values) if (f != IntPtr.Zero) Pf.FPDFFont_Close(f);
+                faceFonts.Clear();
                 if (doc != IntPtr.Zero) { Pdfium.FPDF_CloseDocument(doc); doc = IntPtr.Zero; }
                 if (mem != IntPtr.Zero) { Marshal.FreeHGlobal(mem); mem = IntPtr.Zero; }
             }

@@ -53,7 +53,7 @@ namespace PdfEditor
             {
                 // The subject is escaped so spaces survive in the mailto link. If the shell cannot
                 // open mailto, the address is copied instead.
-                Process.Start(new ProcessStartInfo("mailto:support@vendor.example?subject=" + Uri.EscapeDataString("Construct PDF " + MainForm.Version)) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo("mailto:support@vendor.example?subject=" + Uri.EscapeDataString("Construct PDF " + App.Version)) { UseShellExecute = true });
             }
             catch { CopyMail(owner); }
         }
@@ -149,9 +149,9 @@ namespace PdfEditor
                 Tls();
                 // portable=1 is added when Upd.Installed is false. With an 8000 ms timeout, any
                 // failure, including a missing "version", returns null instead of throwing.
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(VersionUrl + "?v=" + Uri.EscapeDataString(MainForm.Version) + "&lang=" + Lng.Code + (Upd.Installed ? "" : "&portable=1"));
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(VersionUrl + "?v=" + Uri.EscapeDataString(App.Version) + "&lang=" + Lng.Code + (Upd.Installed ? "" : "&portable=1"));
                 req.Timeout = 8000;
-                req.UserAgent = "Construct PDF/" + MainForm.Version;
+                req.UserAgent = "Construct PDF/" + App.Version;
                 string js;
                 using (WebResponse r = req.GetResponse())
                 using (StreamReader rd = new StreamReader(r.GetResponseStream(), Encoding.UTF8))
@@ -234,9 +234,9 @@ namespace PdfEditor
             try
             {
                 Tls();
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(VersionUrl + "?v=" + Uri.EscapeDataString(MainForm.Version) + "&lang=" + Lng.Code);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(VersionUrl + "?v=" + Uri.EscapeDataString(App.Version) + "&lang=" + Lng.Code);
                 req.Timeout = 8000;
-                req.UserAgent = "Construct PDF/" + MainForm.Version;
+                req.UserAgent = "Construct PDF/" + App.Version;
                 string js;
                 using (WebResponse r = req.GetResponse())
                 using (StreamReader rd = new StreamReader(r.GetResponseStream(), Encoding.UTF8))
@@ -274,7 +274,7 @@ namespace PdfEditor
                     while (p.Count < 3) p.Add("0");
                     return new Version(String.Join(".", p.GetRange(0, 3).ToArray()));
                 };
-                return norm(ver) > norm(MainForm.Version);
+                return norm(ver) > norm(App.Version);
             }
             catch { return false; }
         }
@@ -301,7 +301,7 @@ namespace PdfEditor
                 {
                     w("--" + bnd + "\r\nContent-Disposition: form-data; name=\"" + n + "\"\r\n\r\n" + v + "\r\n");
                 };
-                field("version", MainForm.Version);
+                field("version", App.Version);
                 field("lang", Lng.Code);
                 field("system", Log.SystemInfo());
                 field("mail", mail ?? "");
@@ -319,7 +319,7 @@ namespace PdfEditor
                 req.Method = "POST";
                 req.ContentType = "multipart/form-data; boundary=" + bnd;
                 req.Timeout = 30000;
-                req.UserAgent = "Construct PDF/" + MainForm.Version;
+                req.UserAgent = "Construct PDF/" + App.Version;
                 // The whole body is built in memory first, so ContentLength is known before the
                 // request stream opens.
                 byte[] all = body.ToArray();

@@ -28,6 +28,7 @@ namespace PdfEditor
         private Rectangle[] cells = new Rectangle[0]; // координаты в пространстве холста
         private readonly SortedSet<int> sel = new SortedSet<int>();
         private int current, anchor;
+        public int Current { get { return current; } }
         private int gen = -1, thumbW, total;
         private int dropSlot = -1;   // вставка: индекс страницы, ПЕРЕД которой встанет перетаскиваемое (n = в конец)
         private PdfDoc dragDoc;      // источник перетаскиваемых страниц

@@ -227,6 +227,7 @@ namespace PdfEditor
 
         public class Obj
         {
+            public const int TEXT = 1, IMG = 3, FORM = 5;
             public int Type; // 1 text, 2 path, 3 image, 4 shading, 5 form
             public int OpIndex;
             public int FirstOp;

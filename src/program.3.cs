@@ -181,6 +181,7 @@ namespace PdfEditor
         [DllImport("gdi32.dll")] public static extern IntPtr SelectObject(IntPtr hdc, IntPtr obj);
         [DllImport("gdi32.dll")] public static extern bool BitBlt(IntPtr dst, int x, int y, int w, int h, IntPtr src, int sx, int sy, uint rop);
         [DllImport("gdi32.dll")] public static extern int GetDeviceCaps(IntPtr hdc, int index);
+        public const int HORZRES = 8, VERTRES = 10, LOGPIXELSX = 88, LOGPIXELSY = 90;
     }
 
     /// <summary>PDFium layer: text, page objects, images, annotations and signatures.</summary>
@@ -191,6 +192,14 @@ namespace PdfEditor
         /// calls are grouped.
         /// </summary>
         const string L = "pdfium";
+
+        // Page object types (fpdf_edit.h).
+        public const int PAGEOBJ_TEXT = 1, PAGEOBJ_PATH = 2, PAGEOBJ_IMAGE = 3, PAGEOBJ_FORM = 5;
+        // Annotation subtypes (fpdf_annot.h).
+        public const int FPDF_ANNOT_TEXT = 1, FPDF_ANNOT_HIGHLIGHT = 9, FPDF_ANNOT_UNDERLINE = 10,
+            FPDF_ANNOT_SQUIGGLY = 11, FPDF_ANNOT_STRIKEOUT = 12;
+        public const int FPDFBitmap_BGRA = 4;
+        public const int FPDF_FONT_TRUETYPE = 2;
 
         // ----- Text ---------------------------------------------------------
 
@@ -300,6 +309,7 @@ namespace PdfEditor
         [DllImport(L)] public static extern int FPDFText_SetText(IntPtr o,
             [MarshalAs(UnmanagedType.LPWStr)] string text);
         [DllImport(L)] public static extern IntPtr FPDFText_LoadFont(IntPtr doc, byte[] data, uint size, int type, int cid);
+        [DllImport(L)] public static extern void FPDFFont_Close(IntPtr font);
         [DllImport(L)] public static extern IntPtr FPDFPageObj_CreateTextObj(IntPtr doc, IntPtr font, float size);
 
         [DllImport(L)] public static extern nuint FPDFFont_GetBaseFontName(IntPtr font, byte[] buf, nuint len);

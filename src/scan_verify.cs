@@ -8,37 +8,6 @@ using System.Runtime.InteropServices;
 
 namespace PdfEditor
 {
-    internal class StGlyph
-    {
-        public char Ch;
-        public float[] A;
-        public int W, H;
-        public float BaseOff;
-        public float Xh;
-        public bool Bold, Synth;
-    }
-
-    internal class StStyle
-    {
-        public string Family;
-        public bool Bold;
-        public float Px;
-        public float Blur;
-        public float Gain;
-        public float Bias;
-        public float Score;
-    }
-
-    internal class StLetter
-    {
-        public char Ch;
-        public float[] A;
-        public int W { get { return X1 - X0; } }
-        public int H { get { return Y1 - Y0; } }
-        public int X0, X1, Y0, Y1;
-        public float Bl;
-    }
-
     internal class ScanPage
     {
         public Dictionary<string, int> DocWords;

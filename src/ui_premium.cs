@@ -75,6 +75,20 @@ namespace PdfEditor
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         }
+        /// <summary>
+        /// The height at which the note under the title fits at this width, laid out as OnPaint
+        /// lays it: icon from 18, text from 84, button of 150 with 18 on either side.
+        /// </summary>
+        public static int NeedHeight(int width)
+        {
+            int tw = Math.Max(App.S(80), width - App.S(18 + 150 + 18) - App.S(84));
+            int th;
+            using (Font f = App.F(8.5f))
+                th = TextRenderer.MeasureText(Lng.T("Construct PDF бесплатна. Если она вам помогает — будем благодарны за поддержку."), f,
+                    new Size(tw, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
+            // The note starts 24 below the icon's top and keeps 8 at the bottom; the icon is centred.
+            return Math.Max(App.S(86), 2 * th + App.S(14));
+        }
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
