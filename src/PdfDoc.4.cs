@@ -42,9 +42,9 @@ namespace PdfEditor
                     // falls back to white.
                     int RR = ct > 0 ? (int)(sr / ct) : 255, GG = ct > 0 ? (int)(sg / ct) : 255, BB = ct > 0 ? (int)(sb / ct) : 255;
                     byte[] out_ = new byte[nd.Stride * h];
-                    // Preset to opaque white in every byte, including the stride padding; only
-                    // pixels with nonzero alpha are overwritten below.
-                    for (int i = 0; i < out_.Length; i += 4) out_[i] = out_[i + 1] = out_[i + 2] = out_[i + 3] = 255;
+                    // Preset to transparent white, including the stride padding; only pixels
+                    // with nonzero alpha are overwritten below.
+                    for (int i = 0; i < out_.Length; i += 4) { out_[i] = out_[i + 1] = out_[i + 2] = 255; out_[i + 3] = 0; }
                     for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
                     {
                         int o = y * cd.Stride + x * 4, q = y * nd.Stride + x * 4;
@@ -182,14 +182,14 @@ namespace PdfEditor
             seg8 = s;
             return s;
         }
-        List<PObj> DetectMarks8(int i)
+        // the page's objects plus the stamps and signatures found on its scan
+        List<PObj> WithDetected(int i, List<PObj> r)
         {
             ScanSeg s;
             // Any failure during analysis means "nothing detected" rather than an error for the
             // caller.
-            try { s = Seg8(i); } catch { return null; }
-            if (s == null) return null;
-            List<PObj> r = new List<PObj>();
+            try { s = Seg8(i); } catch { return r; }
+            if (s == null) return r;
             foreach (SegObj o in s.Objs)
             {
                 // The box is grown by one millimetre's worth of pixels on each side; the +1 turns
@@ -209,7 +209,7 @@ namespace PdfEditor
             return null;
         }
         // печать вынимается из скана: на листе её место закрашивается, сама она ложится отдельной картинкой
-        int Materialize8(int i, PObj o)
+        public int Materialize(int i, PObj o)
         {
             ScanSeg s = Seg8(i);
             SegObj so = SegFor(i, o);
@@ -286,7 +286,7 @@ namespace PdfEditor
             lf.Ink.Dispose();
             return idx;
         }
-        Bitmap DetectedImage8(int i, PObj o)
+        public Bitmap DetectedImage(int i, PObj o)
         {
             ScanSeg s = Seg8(i);
             SegObj so = SegFor(i, o);

@@ -177,10 +177,12 @@ namespace PdfEditor {
     public void AddPageNumbers(int[] pages, Func<int, string> text, int pos, float size, float margin) {
       lock (Pdfium.Sync) {
         string used;
-        var font = SysFont("Times New Roman", false, false, out used);   // не меняется между страницами
         foreach (int i in pages) {
           var sz = Pages[i];
           WithPage(i, (p, m) => {
+            // The font is taken per page: a page written by appending reloads the document, and a
+            // font handle from before that belongs to the closed one.
+            var font = SysFont("Times New Roman", false, false, out used);
             var obj = Pf.FPDFPageObj_CreateTextObj(doc, font, size);
             if (obj == IntPtr.Zero) throw new Exception(Lng.T("не удалось создать текст номера"));
             Pf.FPDFText_SetText(obj, text(i));
@@ -208,10 +210,10 @@ namespace PdfEditor {
       if (text == null || text.Trim().Length == 0) return;
       lock (Pdfium.Sync) {
         string used;
-        var font = SysFont("Times New Roman", false, false, out used);
         foreach (int i in pages) {
           var sz = Pages[i];
           WithPage(i, (p, m) => {
+            var font = SysFont("Times New Roman", false, false, out used);
             // Pale captions are never smaller than 28.
             float h = pale ? Math.Max(size, 28) : size;
             var obj = Pf.FPDFPageObj_CreateTextObj(doc, font, h);
@@ -469,7 +471,7 @@ const int FPDFANNOT_COLORTYPE_Color = 0;
       return s;
     }
 
-    static void FillObj(PObj ob, IntPtr o, IntPtr tp) {
+    internal static void FillObj(PObj ob, IntPtr o, IntPtr tp) {
       ob.Text = ObjText(o, tp);
       float pt;
       Pf.FPDFTextObj_GetFontSize(o, out pt);

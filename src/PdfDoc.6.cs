@@ -21,9 +21,10 @@ namespace PdfEditor
             // снимок только на внешнем уровне вложенности
             bool checkOn = guardDepth == 0;
             byte[] before = null;
+            int gh;
             // The reference render is 700 pixels wide and grayscale. A failed render disables the
             // check for this edit instead of aborting it.
-            if (checkOn) { try { before = Gray(i, 700); } catch { before = null; } }
+            if (checkOn) { try { before = GrayPage(i, 700, out gh); } catch { before = null; } }
             IntPtr p = PageH(i);
             T r;
             var snap = new Dictionary<IntPtr, float[]>();
@@ -104,12 +105,12 @@ namespace PdfEditor
             {
                 WithPageChecks++;
                 byte[] after = null;
-                try { after = Gray(i, 700); } catch { }
+                try { after = GrayPage(i, 700, out gh); } catch { }
                 // A length mismatch means the page height changed, so pixel rows no longer line up
                 // and the check is skipped.
                 if (after != null && after.Length == before.Length)
                 {
-                    // Gray is assumed to return row-major bytes 700 per row. For example, 700×990
+                    // GrayPage returns row-major bytes, 700 per row. For example, 700×990
                     // bytes gives H = 990.
                     int H = before.Length / 700;
                     // This maps page units to check pixels. A 595-wide page gives sc ≈ 1.176.
@@ -537,7 +538,7 @@ namespace PdfEditor
 
         // пиксели картинки, какими её показывает PDFium: прозрачную (не крупнее
         // 60 Мпикс) — рендером объекта в единичной матрице, иначе — битмап картинки
-        static Bitmap ImagePixels(IntPtr d, IntPtr p, IntPtr o, out bool transparent)
+        internal static Bitmap ImagePixels(IntPtr d, IntPtr p, IntPtr o, out bool transparent)
         {
             transparent = Pf.FPDFPageObj_HasTransparency(o) != 0;
             uint pw, ph;
@@ -570,7 +571,7 @@ namespace PdfEditor
 
         // картинка так, как она видна на экране: по матрице объекта; прямая
         // возвращается как есть
-        static Bitmap AsShown(Bitmap src, PageMap m, Pf.Mx mx, out bool upright)
+        internal static Bitmap AsShown(Bitmap src, PageMap m, Pf.Mx mx, out bool upright)
         {
             var a = m.ToDispVec(mx.A, mx.B);
             var b = m.ToDispVec(mx.C, mx.D);

@@ -636,7 +636,7 @@ namespace PdfEditor
                         {
                             // A zero or negative dpi from the page-image rung is reported as
                             // "rotated" when the page is rotated, and otherwise as "memory".
-                            why = PageRotation(q) != 0 ? "rotated" : "memory";
+                            why = Rotation(q) != 0 ? "rotated" : "memory";
                             continue;
                         }
                         rawDpi = rasterDpi;

@@ -32,8 +32,8 @@ namespace PdfEditor
             return res;
         }
 
-        /// <summary>The page's own /Rotate in degrees.</summary>
-        private int PageRotation(int i)
+        /// <summary>The page's own /Rotate in quarter turns (0..3), as PDFium reports it.</summary>
+        public int Rotation(int i)
         {
             lock (Pdfium.Sync)
             {

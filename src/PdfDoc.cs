@@ -304,12 +304,14 @@ namespace PdfEditor
             return false;
         }
 
-        void PrintForms(IntPtr hdc, IntPtr p, int x, int y, int w, int h, float pw, float ph)
+        void PrintForms(IntPtr hdc, IntPtr p, int x, int y, int w, int h, float pw, float ph, int rot = 0)
         {
             // Form fields are drawn at up to 200 dpi (72 × 2.78), with the longer side capped at
             // 2600 pixels, and then scaled onto the printer DC.
             float k = Math.Min(2.7777777f, 2600f / Math.Max(pw, ph));
             int fw = Math.Max(1, (int)(pw * k)), fh = Math.Max(1, (int)(ph * k));
+            // A page turned by a quarter is drawn into a bitmap of swapped sides.
+            if ((rot & 1) != 0) { int sw = fw; fw = fh; fh = sw; }
             using (Bitmap fb = new Bitmap(fw, fh, PixelFormat.Format32bppPArgb))
             {
                 BitmapData d = fb.LockBits(new Rectangle(0, 0, fw, fh), ImageLockMode.ReadWrite, PixelFormat.Format32bppPArgb);
@@ -320,7 +322,7 @@ namespace PdfEditor
                     // already printed.
                     Pdfium.FPDFBitmap_FillRect(b, 0, 0, fw, fh, 0);
                     Pdfium.FORM_OnAfterLoadPage(p, form);
-                    Pdfium.FPDF_FFLDraw(form, b, p, 0, 0, fw, fh, 0, 0x801);
+                    Pdfium.FPDF_FFLDraw(form, b, p, 0, 0, fw, fh, rot, 0x801);
                     Pdfium.FORM_OnBeforeClosePage(p, form);
                     Pdfium.FPDFBitmap_Destroy(b);
                 }

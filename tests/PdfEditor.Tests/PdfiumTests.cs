@@ -4,6 +4,9 @@ using System.Runtime.InteropServices;
 using PdfEditor;
 using Xunit;
 
+// The program keeps its settings, language and theme in static state: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class PdfiumTests
 {
     // Builds a PDF through the program's own pdfium bindings: new document, pages, saved to bytes.
