@@ -78,8 +78,9 @@ namespace PdfEditor
                 }
                 E = e;
                 // Loop ends only after at least 64 rounds (0..63) and once the last byte of E is
-                // no greater than round minus 32, so the round count varies with the input.
-                if (round >= 63 && (E[E.Length - 1] & 0xFF) <= round - 32) break;
+                // no greater than the number of rounds done (round + 1) minus 32, so the round
+                // count varies with the input.
+                if (round >= 63 && (E[E.Length - 1] & 0xFF) <= round + 1 - 32) break;
             }
             // The result is always the first 32 bytes of K, whichever hash produced it last.
             byte[] r = new byte[32]; Buffer.BlockCopy(k, 0, r, 0, 32);
