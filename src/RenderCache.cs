@@ -94,8 +94,9 @@ namespace PdfEditor
             if (map.ContainsKey(k)) { Drop(k); order.Remove(k); }
             map[k] = b;
             order.AddFirst(k);
-            // отдельная GDI-копия битмапа; не вышло — остаётся только Bitmap
-            try { hbm[k] = b.GetHbitmap(); } catch { }
+            // отдельная GDI-копия битмапа — только в Windows: под Mono GetHbitmap выходит, а DeleteObject
+            // в libgdiplus нет, и MarkStale/Drop падали бы; не вышло — остаётся только Bitmap
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) try { hbm[k] = b.GetHbitmap(); } catch { }
             // Eviction counts entries, not pages: two widths of the same page take two slots.
             while (order.Count > max)
             {
