@@ -449,9 +449,9 @@ namespace PdfEditor
         }
         private void ApplyZoomText(string t)
         {
-            if (t == "По ширине") { view.SetFit(PageView.FitMode.Width); return; }
-            if (t == "Страница целиком") { view.SetFit(PageView.FitMode.Page); return; }
-            if (t == "Две страницы") { view.SetSpread(); return; }
+            if (t == Lng.T("По ширине")) { view.SetFit(PageView.FitMode.Width); return; }
+            if (t == Lng.T("Страница целиком")) { view.SetFit(PageView.FitMode.Page); return; }
+            if (t == Lng.T("Две страницы")) { view.SetSpread(); return; }
             float v;
             // Accepts text like "150 %"; zero, negative and unparsable values are ignored.
             if (float.TryParse(t.Replace("%", "").Trim(), out v) && v > 0) { view.SetZoom(v / 100f, null); }

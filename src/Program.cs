@@ -57,6 +57,19 @@ namespace PdfEditor
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
+            // The installer's switches and the portable updater need no PDF engine and no settings
+            // of this start: they run here and exit.
+            if (SetupReg.Handles(args))
+            {
+                Environment.ExitCode = SetupReg.Run(args);
+                return;
+            }
+            if (args.Length > 0 && args[0] == "--apply-update")
+            {
+                UpdateApply.Run(args);
+                return;
+            }
+
             string dllp = Environment.Is64BitProcess
                 ? Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "pdfium.dll")
                 : Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "x86", "pdfium.dll");

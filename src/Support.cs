@@ -156,23 +156,29 @@ namespace PdfEditor
                 using (WebResponse r = req.GetResponse())
                 using (StreamReader rd = new StreamReader(r.GetResponseStream(), Encoding.UTF8))
                     js = rd.ReadToEnd();
-                UpdInfo info = new UpdInfo();
-                info.Ver = Json(js, "version");
-                if (String.IsNullOrEmpty(info.Ver)) return null;
-                // A missing url falls back to the site home page. Localized notes fall back to the
-                // generic field.
-                info.Url = Json(js, "url") ?? Site;
-                info.Notes = Json(js, Lng.En ? "notes_en" : "notes") ?? Json(js, "notes");
-                info.News = Json(js, Lng.En ? "whatsnew_en" : "whatsnew") ?? Json(js, "whatsnew");
-                // Checksums that are not 64 hex characters become null, and so do package links
-                // outside the site. Callers must treat null as "not available".
-                info.Sha = Hex(Json(js, "sha256"));
-                info.SetupUrl = Https(Json(js, "setup_url"));
-                info.ZipUrl = Https(Json(js, "zip_url"));
-                info.ZipSha = Hex(Json(js, "zip_sha256"));
-                return info;
+                return Info(js);
             }
             catch (Exception e) { Log.Write("проверка обновлений: " + e.Message); return null; }
+        }
+
+        /// <summary>Разбор version.json; null, если в нём нет версии.</summary>
+        internal static UpdInfo Info(string js)
+        {
+            UpdInfo info = new UpdInfo();
+            info.Ver = Json(js, "version");
+            if (String.IsNullOrEmpty(info.Ver)) return null;
+            // A missing url falls back to the site home page. Localized notes fall back to the
+            // generic field.
+            info.Url = Json(js, "url") ?? Site;
+            info.Notes = Json(js, Lng.En ? "notes_en" : "notes") ?? Json(js, "notes");
+            info.News = Json(js, Lng.En ? "whatsnew_en" : "whatsnew") ?? Json(js, "whatsnew");
+            // Checksums that are not 64 hex characters become null, and so do package links
+            // outside the site. Callers must treat null as "not available".
+            info.Sha = Hex(Json(js, "sha256"));
+            info.SetupUrl = Https(Json(js, "setup_url"));
+            info.ZipUrl = Https(Json(js, "zip_url"));
+            info.ZipSha = Hex(Json(js, "zip_sha256"));
+            return info;
         }
 
         /// <summary>Контрольная сумма из ответа сайта: ровно 64 шестнадцатеричных знака. Иначе null.</summary>

@@ -249,6 +249,9 @@ namespace PdfEditor
             // The range is cut off at the page count. Out-of-range requests select fewer pages or
             // none.
             for (int i = from; i < from + count && doc != null && i < doc.Count; i++) sel.Add(i);
+            // The first page of the block becomes current too: with one page selected, Selected
+            // reports the current page.
+            if (sel.Count > 0) current = from;
             anchor = from;
             Invalidate();
         }

@@ -1,0 +1,427 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using PdfEditor;
+using Xunit;
+
+// The main window's jobs, each through the member that its menu item, button or key calls, on
+// documents the tests make. Dialogs are answered as a user would answer them: each queued action
+// takes the next modal window that opens (progress windows are left to finish on their own).
+[Collection("settings")]
+public class MainFormTests : IDisposable
+{
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+    readonly string dir = Path.Combine(Path.GetTempPath(), "mainform-" + Guid.NewGuid().ToString("N"));
+    MainForm f;
+
+    public MainFormTests()
+    {
+        Directory.CreateDirectory(dir);
+        Pdfium.Init();
+        Win11.Init();
+        Theme.Apply("Песочная");
+    }
+
+    public void Dispose()
+    {
+        if (f != null) f.Dispose();
+        try { Directory.Delete(dir, true); } catch { }
+    }
+
+    MainForm Start(params string[] open)
+    {
+        f = new MainForm { OpenOnShow = open };
+        f.Show();
+        Pump();
+        return f;
+    }
+
+    static void Pump() { for (int i = 0; i < 30; i++) Application.DoEvents(); }
+
+    object Call(string name, params object[] args)
+    {
+        MethodInfo m = typeof(MainForm).GetMethods(Any).First(x => x.Name == name && x.GetParameters().Length == args.Length);
+        try { return m.Invoke(m.IsStatic ? null : f, args); }
+        catch (TargetInvocationException e) { throw e.InnerException; }
+    }
+
+    T Field<T>(string name) { return (T)typeof(MainForm).GetField(name, Any).GetValue(f); }
+    PdfDoc Doc { get { return (PdfDoc)typeof(MainForm).GetProperty("doc", Any).GetValue(f); } }
+    ThumbList Thumbs { get { return Field<ThumbList>("thumbs"); } }
+    PageView View { get { return Field<PageView>("view"); } }
+
+    bool Key(Keys k)
+    {
+        object[] a = { new Message(), k };
+        return (bool)typeof(MainForm).GetMethod("ProcessCmdKey", Any).Invoke(f, a);
+    }
+
+    static void Dialogs(params Action<Form>[] acts)
+    {
+        var q = new Queue<Action<Form>>(acts);
+        var seen = new HashSet<Form>();
+        EventHandler h = null;
+        h = (s, e) =>
+        {
+            Form d = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && x.Modal && !(x is BgForm) && !seen.Contains(x));
+            if (d == null) return;
+            seen.Add(d);
+            Action<Form> a = q.Dequeue();
+            if (q.Count == 0) Application.Idle -= h;
+            a(d);
+        };
+        Application.Idle += h;
+    }
+
+    static Action<Form> Answer(DialogResult r) { return d => d.DialogResult = r; }
+    static void Accept(Form d) { d.AcceptButton.PerformClick(); }
+    static IEnumerable<Control> All(Control c)
+    {
+        foreach (Control k in c.Controls) { yield return k; foreach (Control g in All(k)) yield return g; }
+    }
+
+    string Write(byte[] pdf, string name = "doc.pdf")
+    {
+        string p = Path.Combine(dir, name);
+        File.WriteAllBytes(p, pdf);
+        return p;
+    }
+
+    // One A4 page with Helvetica text at the given points (PDF coordinates).
+    static byte[] TextPdf(params (float x, float y, string s)[] texts)
+    {
+        var cs = new StringBuilder();
+        foreach (var t in texts) cs.AppendFormat(CultureInfo.InvariantCulture, "BT /F1 12 Tf {0} {1} Td ({2}) Tj ET\n", t.x, t.y, t.s);
+        string[] objs = { "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>",
+            "<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<</Font<</F1 4 0 R>>>>/Contents 5 0 R>>",
+            "<</Type/Font/Subtype/Type1/BaseFont/Helvetica/Encoding/WinAnsiEncoding>>",
+            "<</Length " + cs.Length + ">>stream\n" + cs + "endstream" };
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var at = new List<int>();
+        for (int i = 0; i < objs.Length; i++) { at.Add(pdf.Length); pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n"); }
+        int xref = pdf.Length;
+        pdf.Append("xref\n0 6\n0000000000 65535 f \n");
+        foreach (int a in at) pdf.Append(a.ToString("D10")).Append(" 00000 n \n");
+        pdf.Append("trailer<</Size 6/Root 1 0 R>>\nstartxref\n").Append(xref).Append("\n%%EOF");
+        return Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+
+    [Fact]
+    public void FileFromTheCommandLineOpensAfterThePasswordIsRetried()
+    {
+        string p = Write(PdfCrypt.Encrypt(PdfiumTests.NewPdf((595, 842)), "secret", null, true, true, true));
+        string second = null;
+        Dialogs(d => { All(d).OfType<TextBox>().First().Text = "wrong"; Accept(d); },
+                d => { second = d.Controls.OfType<Label>().First().Text; All(d).OfType<TextBox>().First().Text = "secret"; Accept(d); });
+        Start(p);
+        Assert.Contains(Lng.T("Пароль не подошёл. Попробуйте ещё раз.\n\n"), second);
+        Assert.Equal(p, Doc.Path);
+        Assert.Equal(1, Doc.Count);
+        Assert.True(Doc.Encrypted);
+
+        // Cancelling the password question opens nothing and reports nothing.
+        string other = Write(PdfCrypt.Encrypt(PdfiumTests.NewPdf((595, 842)), "x", null, true, true, true), "other.pdf");
+        Dialogs(Answer(DialogResult.Cancel));
+        f.OpenFile(other);
+        Assert.Equal(p, Doc.Path);
+    }
+
+    [Fact]
+    public void PageMenuRotatesDuplicatesReversesInsertsDeletesAndPastesPages()
+    {
+        Start(Write(PdfiumTests.NewPdf((200, 300), (400, 500), (600, 700))));
+        Thumbs.SelectRange(0, 1);
+        Call("Rotate", 1);
+        Assert.True(Doc.Landscape(0));
+        Thumbs.SelectRange(1, 1);
+        Call("DuplicatePages");
+        Assert.Equal(new SizeF(400, 500), Doc.Pages[2]);
+        Thumbs.SelectSet(new[] { 0, 3 });
+        Call("ReversePages");
+        Assert.Equal(new SizeF(600, 700), Doc.Pages[0]);
+        Assert.True(Doc.Landscape(3));
+        Call("InsertBlank", true, 1);
+        Assert.Equal(5, Doc.Count);
+        Assert.True(PdfDoc.IsA4(Doc.Pages[4]));
+        Thumbs.SelectRange(4, 1);
+        Call("DeletePages");
+        Assert.Equal(4, Doc.Count);
+        Thumbs.SelectRange(0, 1);
+        Call("CopyToClip");
+        Call("PasteClip");
+        Assert.Equal(5, Doc.Count);
+        Assert.Equal(new SizeF(600, 700), Doc.Pages[1]);
+    }
+
+    [Fact]
+    public void UndoAndRedoStepThroughTheEdits()
+    {
+        Start(Write(PdfiumTests.NewPdf((200, 300), (400, 500))));
+        Thumbs.SelectRange(1, 1);
+        Call("DeletePages");
+        Assert.Equal(1, Doc.Count);
+        Call("Undo");
+        Assert.Equal(2, Doc.Count);
+        Call("Redo");
+        Assert.Equal(1, Doc.Count);
+        Assert.True(Doc.Modified);
+    }
+
+    [Fact]
+    public void SplitWritesEveryTwoPagesToTheirOwnFile()
+    {
+        Start(Write(PdfiumTests.NewPdf((100, 100), (200, 200), (300, 300), (400, 400), (500, 500))));
+        // The split form, the save dialog (its suggested name is the document's own, so the overwrite
+        // question follows).
+        Dialogs(d => { ((SplitForm)d).N.Text = "2"; Accept(d); }, Accept, Answer(DialogResult.OK));
+        Call("SplitPdf");
+        int[] counts = new[] { "1–2", "3–4", "5" }.Select((r, i) => {
+            using (var part = new PdfDoc(Path.Combine(dir, "doc" + Lng.T(" — часть ") + (i + 1) + Lng.T(" (стр. ") + r + ").pdf"))) return part.Count;
+        }).ToArray();
+        Assert.Equal(new[] { 2, 2, 1 }, counts);
+    }
+
+    [Fact]
+    public void NumberingStampsThisFileAndRunsOnAcrossABatch()
+    {
+        Start(Write(PdfiumTests.NewPdf((595, 842), (595, 842))));
+        Dialogs(Accept);
+        Call("NumberPages");
+        Assert.Equal("1", Doc.GetText(0).Text.Trim());
+        Assert.Equal("2", Doc.GetText(1).Text.Trim());
+
+        // A batch: copies beside the sources, the number going on from file to file.
+        string a = Write(PdfiumTests.NewPdf((595, 842), (595, 842)), "a.pdf"), b = Write(PdfiumTests.NewPdf((595, 842)), "b.pdf");
+        string ca = (string)Call("NumberedPath", a);
+        Assert.Equal(Path.Combine(dir, "a" + Lng.T(" (номера)") + ".pdf"), ca);
+        File.Copy(a, ca);
+        Assert.Equal(Path.Combine(dir, "a" + Lng.T(" (номера ") + "2).pdf"), Call("NumberedPath", a));
+        string cb = (string)Call("NumberedPath", b);
+        File.Copy(b, cb);
+        int next = (int)Call("NumberCopy", ca, 1, 3, "N-", 4);
+        Assert.Equal(3, next);
+        Assert.Equal(4, (int)Call("NumberCopy", cb, next, 3, "N-", 4));
+        using (var d = new PdfDoc(ca)) Assert.Equal("N-0002", d.GetText(1).Text.Trim());
+        using (var d = new PdfDoc(cb)) Assert.Equal("N-0003", d.GetText(0).Text.Trim());
+        using (var d = new PdfDoc(a)) Assert.Equal("", d.GetText(0).Text.Trim());
+    }
+
+    [Fact]
+    public void UnlockSavesACopyWithoutTheRestrictions()
+    {
+        string p = Write(PdfCrypt.Encrypt(PdfiumTests.NewPdf((595, 842)), "", "owner", false, true, true));
+        Start(p);
+        Dialogs(Answer(DialogResult.OK), Accept);
+        Call("UnlockPdf");
+        string copy = Path.Combine(dir, "doc" + Lng.T(" (без защиты).pdf"));
+        Assert.Null(new MiniPdf(File.ReadAllBytes(copy)).Trailer["Encrypt"]);
+        using (var d = new PdfDoc(copy)) Assert.Equal(-1, d.FileRev);
+
+        // A file without any protection gets only the notice.
+        string plain = Write(PdfiumTests.NewPdf((595, 842)), "plain.pdf");
+        f.OpenFile(plain);
+        Dialogs(Answer(DialogResult.OK));
+        Call("UnlockPdf");
+        Assert.False(File.Exists(Path.Combine(dir, "plain" + Lng.T(" (без защиты).pdf"))));
+    }
+
+    [Fact]
+    public void ProtectWritesACopyThatOpensOnlyWithThePassword()
+    {
+        Start(Write(PdfiumTests.NewPdf((595, 842))));
+        Dialogs(d => {
+            List<TextBox> boxes = All(d).OfType<TextBox>().ToList();
+            boxes[0].Text = boxes[1].Text = "pw";
+            All(d).OfType<Button>().First(x => x.Text == Lng.T("Защитить…")).PerformClick();
+        }, Accept);
+        Call("ProtectWithPassword");
+        string copy = Path.Combine(dir, "doc" + Lng.T(" (защищён).pdf"));
+        Assert.Throws<PasswordException>(() => new PdfDoc(copy).Dispose());
+        using (var d = new PdfDoc(copy, "pw")) Assert.Equal(1, d.Count);
+    }
+
+    [Fact]
+    public void PropertiesAreWrittenToTheDocument()
+    {
+        Start(Write(PdfiumTests.NewPdf((595, 842))));
+        Dialogs(d => {
+            List<TextBox> boxes = All(d).OfType<TextBox>().ToList();
+            boxes[0].Text = "Report";
+            boxes[1].Text = "Ann";
+            Accept(d);
+        });
+        Call("EditProperties");
+        Assert.Equal("Report", Doc.Meta("Title"));
+        Assert.Equal("Ann", Doc.Meta("Author"));
+        Call("Undo");
+        Assert.Equal("", Doc.Meta("Title"));
+    }
+
+    [Fact]
+    public void NotesAreAddedChangedDeletedAndListedWithTheMarks()
+    {
+        Start(Write(TextPdf((72, 760, "Marked words"))));
+        Doc.AddHighlight(0, new List<RectangleF> { Doc.GetText(0).Box[0] }, Color.Yellow, 9);
+        Call("NoteStart");
+        Dialogs(d => { All(d).OfType<TextBox>().First().Text = "first"; All(d).OfType<Button>().First(x => x.DialogResult == DialogResult.OK).PerformClick(); });
+        Call("NewText", 0, new PointF(300, 300));
+        int k = Doc.NoteAt(0, new PointF(300, 300));
+        string author;
+        Assert.Equal("first", Doc.NoteText(0, k, out author));
+
+        Dialogs(d => { All(d).OfType<TextBox>().First().Text = "second"; All(d).OfType<Button>().First(x => x.DialogResult == DialogResult.OK).PerformClick(); });
+        Call("NoteClicked", 0, k);
+        Assert.Equal("second", Doc.NoteText(0, k, out author));
+
+        // The marks list holds the highlight and the note; deleting the first line removes the
+        // highlight.
+        int listed = 0;
+        Dialogs(d => {
+            ListBox lb = All(d).OfType<ListBox>().First();
+            listed = lb.Items.Count;
+            lb.SelectedIndex = 0;
+            All(d).OfType<Button>().First(x => x.Text == Lng.T("Удалить")).PerformClick();
+            d.Close();
+        });
+        Call("ShowMarks");
+        Assert.Equal(2, listed);
+        Assert.Single(Doc.ListMarks());
+
+        Dialogs(d => All(d).OfType<Button>().First(x => x.Text == Lng.T("Удалить заметку")).PerformClick());
+        Call("NoteClicked", 0, Doc.NoteAt(0, new PointF(300, 300)));
+        Assert.Empty(Doc.ListMarks());
+    }
+
+    [Fact]
+    public void InlineEditReplacesTheText()
+    {
+        Start(Write(TextPdf((72, 760, "Hello"))));
+        PObj o = Doc.Objects(0).First(x => x.Type == 1);
+        Call("EditObjText", 0, o);
+        TextBox box = Field<TextBox>("inlineBox");
+        Assert.True(box.Visible);
+        Assert.Equal("Hello", box.Text);
+        // Letters the document's font already has, so no font question comes up.
+        box.Text = "Hole";
+        typeof(Control).GetMethod("OnKeyDown", Any).Invoke(box, new object[] { new KeyEventArgs(Keys.Enter) });
+        Assert.False(box.Visible);
+        Assert.Contains("Hole", Doc.GetText(0).Text);
+        Assert.DoesNotContain("Hello", Doc.GetText(0).Text);
+    }
+
+    [Fact]
+    public void RemoveBackgroundLetsWhatIsUnderThePictureShowThrough()
+    {
+        Start(Write(PdfiumTests.NewPdf((595, 842))));
+        var red = new Bitmap(10, 10);
+        using (Graphics g = Graphics.FromImage(red)) g.Clear(Color.Red);
+        Doc.PasteObj(0, new ObjClip { Type = 3, Bmp = red, Size = new SizeF(140, 140) }, new RectangleF(80, 80, 140, 140));
+        var stamp = new Bitmap(40, 40);
+        using (Graphics g = Graphics.FromImage(stamp)) { g.Clear(Color.White); g.FillRectangle(Brushes.Black, 10, 10, 20, 20); }
+        int idx = Doc.PasteObj(0, new ObjClip { Type = 3, Bmp = stamp, Size = new SizeF(100, 100) }, new RectangleF(100, 100, 100, 100));
+        View.Mode = PageView.Tool.Edit;
+        View.Select(0, idx);
+        Call("RemoveBg");
+        // One point a pixel: the white edge of the picture now shows the red under it, its middle
+        // stays black, and the picture keeps its place above the red one.
+        using (Bitmap page = Doc.Render(0, 595, Doc.Gen))
+        {
+            Color edge = page.GetPixel(104, 104), middle = page.GetPixel(150, 150);
+            Assert.True(edge.R > 200 && edge.G < 60, edge.ToString());
+            Assert.True(middle.R < 60 && middle.G < 60, middle.ToString());
+        }
+        Assert.Equal(2, Doc.Objects(0).Count(x => x.Type == 3));
+    }
+
+    [Fact]
+    public void NormaliseToA4FitsOtherSizesAndLeavesA4Alone()
+    {
+        Start(Write(PdfiumTests.NewPdf((300, 400), (595.28, 841.89))));
+        Dialogs(Accept);
+        Call("NormalizeA4");
+        Assert.True(PdfDoc.IsA4(Doc.Pages[0]));
+        Assert.True(Doc.Pages[0].Height > Doc.Pages[0].Width);
+        Assert.Equal(2, Doc.Count);
+
+        // All pages A4 now: only the notice, no edit.
+        int steps = Field<DocTab>("cur").Undo.Count;
+        Dialogs(Answer(DialogResult.OK));
+        Call("NormalizeA4");
+        Assert.Equal(steps, Field<DocTab>("cur").Undo.Count);
+    }
+
+    [Fact]
+    public void ExcelGetsTheTableCellByCellWithSumsAsNumbers()
+    {
+        Start(Write(TextPdf((72, 760, "Name"), (300, 760, "Sum"), (72, 740, "Apples"), (300, 740, "1 234,50"), (72, 700, "A line of prose"))));
+        Dialogs(Accept, Answer(DialogResult.No));
+        Call("SaveToExcel");
+        using (ZipArchive z = ZipFile.OpenRead(Path.Combine(dir, "doc.xlsx")))
+        {
+            XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+            XDocument sheet = XDocument.Load(z.GetEntry("xl/worksheets/sheet1.xml").Open());
+            var cells = sheet.Descendants(ns + "c").ToDictionary(c => (string)c.Attribute("r"), c => (string)c.Element(ns + "v") ?? c.Value);
+            Assert.Equal("Name", cells["A1"]);
+            Assert.Equal("Sum", cells["B1"]);
+            Assert.Equal("Apples", cells["A2"]);
+            Assert.Equal("1234.5", cells["B2"]);
+            Assert.Null(sheet.Descendants(ns + "c").First(c => (string)c.Attribute("r") == "B2").Attribute("t"));
+            Assert.Equal("A line of prose", cells["A3"]);
+            Assert.False(cells.ContainsKey("B3"));
+            XDocument book = XDocument.Load(z.GetEntry("xl/workbook.xml").Open());
+            Assert.Equal(Lng.T("Стр. ") + "1", (string)book.Descendants(ns + "sheet").Single().Attribute("name"));
+        }
+    }
+
+    [Fact]
+    public void ShortcutsReachTheirJobsAndAnUnnamedKeyGetsNothing()
+    {
+        string a = Write(PdfiumTests.NewPdf((200, 300), (400, 500)), "a.pdf"), b = Write(PdfiumTests.NewPdf((595, 842)), "b.pdf");
+        Start(a, b);
+        Assert.Equal(b, Doc.Path);
+        Assert.True(Key(Keys.Control | Keys.Tab));
+        Assert.Equal(a, Doc.Path);
+        Thumbs.SelectRange(0, 1);
+        Assert.True(Key(Keys.Control | Keys.R));
+        Assert.True(Doc.Landscape(0));
+        Key(Keys.Control | Keys.Z);
+        Assert.False(Doc.Landscape(0));
+        Key(Keys.Control | Keys.Shift | Keys.Z);
+        Assert.True(Doc.Landscape(0));
+        Thumbs.SelectRange(1, 1);
+        Assert.True(Key(Keys.Delete));
+        Assert.Equal(1, Doc.Count);
+        // F5 (presentation) is listed in the shortcut table, but nothing does it.
+        Assert.False(Key(Keys.F5));
+    }
+
+    [Fact]
+    public void ClosingAsksAboutTheChangedTabAndKeepsThePlaceOfTheWindow()
+    {
+        Start(Write(PdfiumTests.NewPdf((200, 300))));
+        Thumbs.SelectRange(0, 1);
+        Call("Rotate", 1);
+        Dialogs(Answer(DialogResult.Cancel));
+        f.Close();
+        Pump();
+        Assert.False(f.IsDisposed);
+        f.Bounds = new Rectangle(40, 30, 900, 700);
+        Dialogs(Answer(DialogResult.No));
+        f.Close();
+        Pump();
+        Assert.True(f.IsDisposed);
+        Assert.Equal("900", Cfg.Get("ОкноШирина", ""));
+        Assert.Equal("700", Cfg.Get("ОкноВысота", ""));
+        Assert.Equal("0", Cfg.Get("ОкноРазвёрнуто", ""));
+        // The saved document is unchanged: "No" throws the rotation away.
+        using (var d = new PdfDoc(Path.Combine(dir, "doc.pdf"))) Assert.False(d.Landscape(0));
+    }
+}
