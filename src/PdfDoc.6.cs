@@ -110,34 +110,7 @@ namespace PdfEditor
                 // and the check is skipped.
                 if (after != null && after.Length == before.Length)
                 {
-                    // GrayPage returns row-major bytes, 700 per row. For example, 700×990
-                    // bytes gives H = 990.
-                    int H = before.Length / 700;
-                    // This maps page units to check pixels. A 595-wide page gives sc ≈ 1.176.
-                    double sc = 700f / Pages[i].Width;
-                    int diagLen = 0;
-                    foreach (RectangleF c in changedAt)
-                    {
-                        int x0 = Math.Max(0, (int)(c.Left * sc)), x2 = Math.Min(699, (int)(c.Right * sc) + 1);
-                        // The box is padded 1 pixel up and 2 pixels down, which allows for
-                        // ascenders and descenders rounding across rows.
-                        int y0 = Math.Max(0, (int)(c.Top * sc) - 1), y2 = Math.Min(H - 1, (int)(c.Bottom * sc) + 2);
-                        int tb0 = 0, ta = 0;
-                        for (int yy = y0; yy <= y2; yy++) for (int xx = x0; xx <= x2; xx++)
-                        {
-                            // Pixels below 128 count as ink. Only the ink count per rectangle is
-                            // compared, not where the ink sits.
-                            if (before[yy * 700 + xx] < 128) tb0++;
-                            if (after[yy * 700 + xx] < 128) ta++;
-                        }
-                        int d = Math.Abs(tb0 - ta);
-                        // A rectangle is flagged when the ink count differs by more than 8 pixels
-                        // and by more than 20% of the original ink. For example, tb0 = 100 and ta
-                        // = 70 gives d = 30 > 20, so it is flagged. tb0 = 0 and ta = 5 is not
-                        // flagged.
-                        if (d > 8 && d > 0.2 * Math.Max(1, tb0)) diagLen++;
-                    }
-                    if (diagLen > 0)
+                    if (InkChanged(before, after, changedAt, Pages[i].Width))
                     {
                         WithPageBlocked++;
                         // This is thrown after GenerateContent and Touch have already run.
@@ -150,6 +123,38 @@ namespace PdfEditor
             }
             return r;
             }
+        }
+
+        /// <summary>Whether the ink in any of the rectangles changed between two gray renders 700 pixels wide.</summary>
+        static bool InkChanged(byte[] before, byte[] after, List<RectangleF> rects, float pageW)
+        {
+            // GrayPage returns row-major bytes, 700 per row. For example, 700×990
+            // bytes gives H = 990.
+            int H = before.Length / 700;
+            // This maps page units to check pixels. A 595-wide page gives sc ≈ 1.176.
+            double sc = 700f / pageW;
+            foreach (RectangleF c in rects)
+            {
+                int x0 = Math.Max(0, (int)(c.Left * sc)), x2 = Math.Min(699, (int)(c.Right * sc) + 1);
+                // The box is padded 1 pixel up and 2 pixels down, which allows for
+                // ascenders and descenders rounding across rows.
+                int y0 = Math.Max(0, (int)(c.Top * sc) - 1), y2 = Math.Min(H - 1, (int)(c.Bottom * sc) + 2);
+                int tb0 = 0, ta = 0;
+                for (int yy = y0; yy <= y2; yy++) for (int xx = x0; xx <= x2; xx++)
+                {
+                    // Pixels below 128 count as ink. Only the ink count per rectangle is
+                    // compared, not where the ink sits.
+                    if (before[yy * 700 + xx] < 128) tb0++;
+                    if (after[yy * 700 + xx] < 128) ta++;
+                }
+                int d = Math.Abs(tb0 - ta);
+                // A rectangle is flagged when the ink count differs by more than 8 pixels
+                // and by more than 20% of the original ink. For example, tb0 = 100 and ta
+                // = 70 gives d = 30 > 20, so it is flagged. tb0 = 0 and ta = 5 is not
+                // flagged.
+                if (d > 8 && d > 0.2 * Math.Max(1, tb0)) return true;
+            }
+            return false;
         }
 
         static void Snapshot(IntPtr p, Dictionary<IntPtr, float[]> d)

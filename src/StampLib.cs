@@ -246,19 +246,6 @@ namespace PdfEditor
             get { string d = Path.Combine(App.DataDir, "Логотипы"); try { Directory.CreateDirectory(d); } catch { } return d; }
         }
 
-        private static GraphicsPath Round(RectangleF r, float rad)
-        {
-            GraphicsPath p = new GraphicsPath();
-            float d = Math.Min(2 * rad, Math.Min(r.Width, r.Height));
-            if (d <= 0) { p.AddRectangle(r); return p; }
-            p.AddArc(r.X, r.Y, d, d, 180, 90);
-            p.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-            p.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-            p.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-            p.CloseFigure();
-            return p;
-        }
-
         /// <summary>
         /// Draws the layout filled from d into a w×h picture (32 bpp; with a transparent layout the
         /// background has alpha 0). Millimetres scale by the smaller of w/WidthMm and h/HeightMm.
@@ -272,7 +259,7 @@ namespace PdfEditor
             float k = Math.Min(w / Math.Max(1f, L.WidthMm), h / Math.Max(1f, L.HeightMm));
             float bw = L.BorderMm * k, pad = bw + k;
             using (Graphics g = Graphics.FromImage(bmp))
-            using (GraphicsPath frame = Round(new RectangleF(bw / 2, bw / 2, w - bw, h - bw), L.RadiusMm * k))
+            using (GraphicsPath frame = Win11.Round(Rectangle.Round(new RectangleF(bw / 2, bw / 2, w - bw, h - bw)), (int)Math.Round(L.RadiusMm * k)))
             {
                 g.Clear(L.Transparent ? Color.Transparent : Color.White);
                 g.SmoothingMode = SmoothingMode.AntiAlias;

@@ -48,19 +48,7 @@ public class PageViewTests
             Pf.FPDFPage_InsertObject(page, o);
             Assert.Equal(1, Pf.FPDFPage_GenerateContent(page));
             Pdfium.FPDF_ClosePage(page);
-            var ms = new MemoryStream();
-            Pdfium.WriteBlockFn write = (self, p, size) =>
-            {
-                byte[] b = new byte[size];
-                Marshal.Copy(p, b, 0, (int)size);
-                ms.Write(b, 0, b.Length);
-                return 1;
-            };
-            var fw = new Pdfium.FileWrite { Version = 1, WriteBlock = write };
-            Assert.Equal(1, Pdfium.FPDF_SaveAsCopy(doc, ref fw, 0));
-            GC.KeepAlive(write);
-            Pdfium.FPDF_CloseDocument(doc);
-            return ms.ToArray();
+            return PdfiumTests.Save(doc);
         }
     }
 

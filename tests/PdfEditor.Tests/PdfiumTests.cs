@@ -18,20 +18,26 @@ public class PdfiumTests
             nint doc = Pdfium.FPDF_CreateNewDocument();
             for (int i = 0; i < pages.Length; i++)
                 Pdfium.FPDF_ClosePage(Pdfium.FPDFPage_New(doc, i, pages[i].w, pages[i].h));
-            var ms = new MemoryStream();
-            Pdfium.WriteBlockFn write = (self, data, size) =>
-            {
-                byte[] b = new byte[size];
-                Marshal.Copy(data, b, 0, (int)size);
-                ms.Write(b, 0, b.Length);
-                return 1;
-            };
-            var fw = new Pdfium.FileWrite { Version = 1, WriteBlock = write };
-            Assert.Equal(1, Pdfium.FPDF_SaveAsCopy(doc, ref fw, 0));
-            GC.KeepAlive(write);
-            Pdfium.FPDF_CloseDocument(doc);
-            return ms.ToArray();
+            return Save(doc);
         }
+    }
+
+    // Saves a pdfium document to bytes and closes it; call under Pdfium.Sync.
+    internal static byte[] Save(nint doc)
+    {
+        var ms = new MemoryStream();
+        Pdfium.WriteBlockFn write = (self, data, size) =>
+        {
+            byte[] b = new byte[size];
+            Marshal.Copy(data, b, 0, (int)size);
+            ms.Write(b, 0, b.Length);
+            return 1;
+        };
+        var fw = new Pdfium.FileWrite { Version = 1, WriteBlock = write };
+        Assert.Equal(1, Pdfium.FPDF_SaveAsCopy(doc, ref fw, 0));
+        GC.KeepAlive(write);
+        Pdfium.FPDF_CloseDocument(doc);
+        return ms.ToArray();
     }
 
     [Fact]

@@ -56,19 +56,7 @@ public class WordTests
                 Pf.FPDFPage_GenerateContent(page);
                 Pdfium.FPDF_ClosePage(page);
             }
-            var ms = new MemoryStream();
-            Pdfium.WriteBlockFn write = (self, data, size) =>
-            {
-                byte[] b = new byte[size];
-                Marshal.Copy(data, b, 0, (int)size);
-                ms.Write(b, 0, b.Length);
-                return 1;
-            };
-            var fw = new Pdfium.FileWrite { Version = 1, WriteBlock = write };
-            Assert.Equal(1, Pdfium.FPDF_SaveAsCopy(doc, ref fw, 0));
-            GC.KeepAlive(write);
-            Pdfium.FPDF_CloseDocument(doc);
-            return new PdfDoc("sample.pdf", ms.ToArray());
+            return new PdfDoc("sample.pdf", PdfiumTests.Save(doc));
         }
     }
 
