@@ -56,79 +56,9 @@ namespace PdfEditor
                 int i = pages[n];
                 SizeF size = doc.Pages[i];
                 bool scan = !doc.PageHasText(i);
-                var chars = new List<Ch>();
-                var rules = new List<RectangleF>();
+                var tables = new List<Tbl>();
                 var pics = new List<KeyValuePair<RectangleF, byte[]>>();
-                if (!scan) doc.ReadPageForWord(i, (p, tp, m, d) =>
-                {
-                    var objs = new Dictionary<IntPtr, PObj>();
-                    PObj cur = new PObj();
-                    bool hidden = false;
-                    for (int k = 0, cn = Pf.FPDFText_CountChars(tp); k < cn; k++)
-                    {
-                        // Начертание и кегль — от текстового объекта знака; у вставленных движком
-                        // пробелов объекта нет, они берут начертание прошлого знака
-                        IntPtr o = Pf25.FPDFText_GetTextObject(tp, k);
-                        if (o != IntPtr.Zero && !objs.TryGetValue(o, out cur))
-                        {
-                            cur = new PObj(); PdfDoc.FillObj(cur, o, tp); objs[o] = cur;
-                            hidden |= Pf30.FPDFTextObj_GetTextRenderMode(o) == 3;
-                        }
-                        uint u = Pf.FPDFText_GetUnicode(tp, k);
-                        Pf.RectF g;
-                        chars.Add(new Ch { C = u == 0 ? ' ' : u <= 0xFFFF ? (char)u : '\uFFFD', Size = cur.Size, Bold = cur.Bold, Italic = cur.Italic,
-                            Box = Pf.FPDFText_GetLooseCharBox(tp, k, out g) != 0 && g.Right > g.Left && g.Top > g.Bottom ? m.DispRect(g.Left, g.Bottom, g.Right, g.Top) : RectangleF.Empty });
-                    }
-                    for (int k = 0, on = Pf.FPDFPage_CountObjects(p); k < on; k++)
-                    {
-                        IntPtr o = Pf.FPDFPage_GetObject(p, k);
-                        int type = Pf.FPDFPageObj_GetType(o);
-                        Pf.Mx mx;
-                        Pf.FPDFPageObj_GetMatrix(o, out mx);
-                        if (type == Pf.PAGEOBJ_PATH && opt.Tables)
-                        {
-                            // Прямые отрезки контуров — кандидаты в линии таблиц; кривые не нужны
-                            PointF start = PointF.Empty, at = PointF.Empty;
-                            for (int s = 0, sn = Pf30.FPDFPath_CountSegments(o); s < sn; s++)
-                            {
-                                IntPtr seg = Pf31.FPDFPath_GetPathSegment(o, s);
-                                float x, y;
-                                Pf31.FPDFPathSegment_GetPoint(seg, out x, out y);
-                                PD q = m.ToDisp(mx.A * x + mx.C * y + mx.E, mx.B * x + mx.D * y + mx.F);
-                                PointF pt = new PointF((float)q.X, (float)q.Y);
-                                int st = Pf31.FPDFPathSegment_GetType(seg);
-                                if (st == 0) Rule(rules, at, pt);
-                                else if (st == 2) start = pt;
-                                if (Pf31.FPDFPathSegment_GetClose(seg) != 0) { Rule(rules, pt, start); pt = start; }
-                                at = pt;
-                            }
-                        }
-                        else if (type == Pf.PAGEOBJ_IMAGE && opt.Images)
-                        {
-                            float l, b, r, t;
-                            Pf.FPDFPageObj_GetBounds(o, out l, out b, out r, out t);
-                            RectangleF box = m.DispRect(l, b, r, t);
-                            // Картинка почти во весь лист под невидимым текстом — скан с распознанным
-                            // слоем: его текст уже взят
-                            if (hidden && box.Width * box.Height > size.Width * size.Height * 0.8f) continue;
-                            bool tr, up;
-                            try
-                            {
-                                using (Bitmap bmp = PdfDoc.AsShown(PdfDoc.ImagePixels(d, p, o, out tr), m, mx, out up))
-                                using (MemoryStream ms = new MemoryStream())
-                                {
-                                    bmp.Save(ms, ImageFormat.Png);
-                                    pics.Add(new KeyValuePair<RectangleF, byte[]>(box, ms.ToArray()));
-                                }
-                            }
-                            catch { }   // картинку, которую движок не отдаёт, пропускаем — остальное сохраняется
-                        }
-                    }
-                });
-                List<Tbl> tables = Tables(rules);
-                List<Ln> lines = Lines(Assign(chars, tables));
-                // Сетка без единого знака внутри — рамка или рисунок, не таблица
-                tables.RemoveAll(t => t.Cells.Cast<List<Ch>>().All(c => c.Count == 0));
+                List<Ln> lines = scan ? new List<Ln>() : Read(doc, i, opt, tables, pics);
                 // «Сама решит»: когда кусков после больших пробелов не меньше трёх и не меньше половины
                 // строк — это бланк, его блоки ставятся по местам
                 int tabs = lines.Count(l => l.Tab);
@@ -196,6 +126,103 @@ namespace PdfEditor
                 + "\" w:bottom=\"" + Tw(Math.Min(36, sheet.Height - text.Bottom)) + "\" w:left=\"" + Tw(text.Left) + "\" w:header=\"0\" w:footer=\"0\" w:gutter=\"0\"/></w:sectPr></w:body></w:document>"));
             File.WriteAllBytes(outFile, zip.ToArray());
             return res;
+        }
+
+        // Лист знаками, линиями и картинками (opt — что брать): таблицы по линиям уходят в tables,
+        // картинки — в pics; возвращает строки вне таблиц
+        static List<Ln> Read(PdfDoc doc, int i, WordOptions opt, List<Tbl> tables, List<KeyValuePair<RectangleF, byte[]>> pics)
+        {
+            SizeF size = doc.Pages[i];
+            var chars = new List<Ch>();
+            var rules = new List<RectangleF>();
+            doc.ReadPageForWord(i, (p, tp, m, d) =>
+            {
+                var objs = new Dictionary<IntPtr, PObj>();
+                PObj cur = new PObj();
+                bool hidden = false;
+                for (int k = 0, cn = Pf.FPDFText_CountChars(tp); k < cn; k++)
+                {
+                    // Начертание и кегль — от текстового объекта знака; у вставленных движком
+                    // пробелов объекта нет, они берут начертание прошлого знака
+                    IntPtr o = Pf25.FPDFText_GetTextObject(tp, k);
+                    if (o != IntPtr.Zero && !objs.TryGetValue(o, out cur))
+                    {
+                        cur = new PObj(); PdfDoc.FillObj(cur, o, tp); objs[o] = cur;
+                        hidden |= Pf30.FPDFTextObj_GetTextRenderMode(o) == 3;
+                    }
+                    uint u = Pf.FPDFText_GetUnicode(tp, k);
+                    Pf.RectF g;
+                    chars.Add(new Ch { C = u == 0 ? ' ' : u <= 0xFFFF ? (char)u : '\uFFFD', Size = cur.Size, Bold = cur.Bold, Italic = cur.Italic,
+                        Box = Pf.FPDFText_GetLooseCharBox(tp, k, out g) != 0 && g.Right > g.Left && g.Top > g.Bottom ? m.DispRect(g.Left, g.Bottom, g.Right, g.Top) : RectangleF.Empty });
+                }
+                for (int k = 0, on = Pf.FPDFPage_CountObjects(p); k < on; k++)
+                {
+                    IntPtr o = Pf.FPDFPage_GetObject(p, k);
+                    int type = Pf.FPDFPageObj_GetType(o);
+                    Pf.Mx mx;
+                    Pf.FPDFPageObj_GetMatrix(o, out mx);
+                    if (type == Pf.PAGEOBJ_PATH && opt.Tables)
+                    {
+                        // Прямые отрезки контуров — кандидаты в линии таблиц; кривые не нужны
+                        PointF start = PointF.Empty, at = PointF.Empty;
+                        for (int s = 0, sn = Pf30.FPDFPath_CountSegments(o); s < sn; s++)
+                        {
+                            IntPtr seg = Pf31.FPDFPath_GetPathSegment(o, s);
+                            float x, y;
+                            Pf31.FPDFPathSegment_GetPoint(seg, out x, out y);
+                            PD q = m.ToDisp(mx.A * x + mx.C * y + mx.E, mx.B * x + mx.D * y + mx.F);
+                            PointF pt = new PointF((float)q.X, (float)q.Y);
+                            int st = Pf31.FPDFPathSegment_GetType(seg);
+                            if (st == 0) Rule(rules, at, pt);
+                            else if (st == 2) start = pt;
+                            if (Pf31.FPDFPathSegment_GetClose(seg) != 0) { Rule(rules, pt, start); pt = start; }
+                            at = pt;
+                        }
+                    }
+                    else if (type == Pf.PAGEOBJ_IMAGE && opt.Images)
+                    {
+                        float l, b, r, t;
+                        Pf.FPDFPageObj_GetBounds(o, out l, out b, out r, out t);
+                        RectangleF box = m.DispRect(l, b, r, t);
+                        // Картинка почти во весь лист под невидимым текстом — скан с распознанным
+                        // слоем: его текст уже взят
+                        if (hidden && box.Width * box.Height > size.Width * size.Height * 0.8f) continue;
+                        bool tr, up;
+                        try
+                        {
+                            using (Bitmap bmp = PdfDoc.AsShown(PdfDoc.ImagePixels(d, p, o, out tr), m, mx, out up))
+                            using (MemoryStream ms = new MemoryStream())
+                            {
+                                bmp.Save(ms, ImageFormat.Png);
+                                pics.Add(new KeyValuePair<RectangleF, byte[]>(box, ms.ToArray()));
+                            }
+                        }
+                        catch { }   // картинку, которую движок не отдаёт, пропускаем — остальное сохраняется
+                    }
+                }
+            });
+            tables.AddRange(Tables(rules));
+            List<Ln> lines = Lines(Assign(chars, tables));
+            // Сетка без единого знака внутри — рамка или рисунок, не таблица
+            tables.RemoveAll(t => t.Cells.Cast<List<Ch>>().All(c => c.Count == 0));
+            return lines;
+        }
+
+        // Строки листа сверху вниз для Excel: строка таблицы по линиям — тексты её клеток (слитая
+        // клетка — один раз), любая другая строка — её куски после больших пробелов; tables — сколько таблиц
+        internal static List<List<string>> Rows(PdfDoc doc, int page, out int tables)
+        {
+            var ts = new List<Tbl>();
+            var rows = new List<KeyValuePair<float, List<string>>>();
+            Func<List<Ch>, string> text = cs => new string(cs.Select(c => c.C).ToArray());
+            foreach (Ln l in Read(doc, page, new WordOptions { Images = false }, ts, null))
+                if (l.Tab) rows[rows.Count - 1].Value.Add(text(l.Chars));
+                else rows.Add(new KeyValuePair<float, List<string>>(l.Box.Top, new List<string> { text(l.Chars) }));
+            foreach (Tbl t in ts)
+                for (int r = 0; r + 1 < t.Ys.Length; r++)
+                    rows.Add(new KeyValuePair<float, List<string>>(t.Ys[r], Enumerable.Range(0, t.Xs.Length - 1).Where(c => t.Span[r, c] == c).Select(c => text(t.Cells[r, c])).ToList()));
+            tables = ts.Count;
+            return rows.OrderBy(r => r.Key).Select(r => r.Value).ToList();
         }
 
         // Пункты → twips (двадцатые доли пункта); отрицательное становится нулём

@@ -96,9 +96,12 @@ public class MainFormTests : IDisposable
     }
 
     // One A4 page with Helvetica text at the given points (PDF coordinates).
-    static byte[] TextPdf(params (float x, float y, string s)[] texts)
+    static byte[] TextPdf(params (float x, float y, string s)[] texts) { return TextPdf("", texts); }
+
+    // rules: content drawn before the texts (the lines of a table)
+    static byte[] TextPdf(string rules, params (float x, float y, string s)[] texts)
     {
-        var cs = new StringBuilder();
+        var cs = new StringBuilder(rules);
         foreach (var t in texts) cs.AppendFormat(CultureInfo.InvariantCulture, "BT /F1 12 Tf {0} {1} Td ({2}) Tj ET\n", t.x, t.y, t.s);
         string[] objs = { "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>",
             "<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<</Font<</F1 4 0 R>>>>/Contents 5 0 R>>",
@@ -361,9 +364,14 @@ public class MainFormTests : IDisposable
     [Fact]
     public void ExcelGetsTheTableCellByCellWithSumsAsNumbers()
     {
-        Start(Write(TextPdf((72, 760, "Name"), (300, 760, "Sum"), (72, 740, "Apples"), (300, 740, "1 234,50"), (72, 700, "A line of prose"))));
+        // A ruled table of two columns whose third row is one merged cell, then a line in two
+        // pieces and a line of prose.
+        Start(Write(TextPdf("66 714 354 61 re 66 754 m 420 754 l 66 734 m 420 734 l 290 775 m 290 734 l S\n",
+            (72, 760, "Name"), (300, 760, "Sum"), (72, 740, "Apples"), (300, 740, "1 234,50"), (72, 720, "Merged"),
+            (72, 690, "Total"), (300, 690, "99"), (72, 670, "A line of prose"))));
         Dialogs(Accept, Answer(DialogResult.No));
         Call("SaveToExcel");
+        Assert.EndsWith(Lng.T(" — таблиц ") + 1, Field<ToolStripLabel>("status").Text);
         using (ZipArchive z = ZipFile.OpenRead(Path.Combine(dir, "doc.xlsx")))
         {
             XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
@@ -374,8 +382,12 @@ public class MainFormTests : IDisposable
             Assert.Equal("Apples", cells["A2"]);
             Assert.Equal("1234.5", cells["B2"]);
             Assert.Null(sheet.Descendants(ns + "c").First(c => (string)c.Attribute("r") == "B2").Attribute("t"));
-            Assert.Equal("A line of prose", cells["A3"]);
+            Assert.Equal("Merged", cells["A3"]);
             Assert.False(cells.ContainsKey("B3"));
+            Assert.Equal("Total", cells["A4"]);
+            Assert.Equal("99", cells["B4"]);
+            Assert.Equal("A line of prose", cells["A5"]);
+            Assert.False(cells.ContainsKey("B5"));
             XDocument book = XDocument.Load(z.GetEntry("xl/workbook.xml").Open());
             Assert.Equal(Lng.T("Стр. ") + "1", (string)book.Descendants(ns + "sheet").Single().Attribute("name"));
         }
