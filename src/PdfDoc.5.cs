@@ -177,31 +177,34 @@ namespace PdfEditor {
     public void AddPageNumbers(int[] pages, Func<int, string> text, int pos, float size, float margin) {
       lock (Pdfium.Sync) {
         string used;
-        foreach (int i in pages) {
-          var sz = Pages[i];
-          WithPage(i, (p, m) => {
-            // The font is taken per page: a page written by appending reloads the document, and a
-            // font handle from before that belongs to the closed one.
-            var font = SysFont("Times New Roman", false, false, out used);
-            var obj = Pf.FPDFPageObj_CreateTextObj(doc, font, size);
-            if (obj == IntPtr.Zero) throw new Exception(Lng.T("не удалось создать текст номера"));
-            Pf.FPDFText_SetText(obj, text(i));
-            Pf.FPDFPageObj_SetFillColor(obj, 0, 0, 0, 255);
-            float l, b2, r, t;
-            // Without bounds the number is taken as two em wide.
-            float w = Pf.FPDFPageObj_GetBounds(obj, out l, out b2, out r, out t) != 0 ? r - l : size * 2;
-            int col = pos % 3;
-            // Column 0 puts the left edge at the margin, 1 centres it, 2 puts the right edge at
-            // the margin.
-            double x = col == 1 ? (sz.Width - w) / 2 : col == 0 ? (double)margin : sz.Width - margin - w;
-            double y = pos < 3 ? margin + size * 0.8 : sz.Height - margin;
-            // Subtracting l puts the visible left edge of the glyphs at x, not the object origin.
-            var bo = m.ToUser(x - l, y);
-            Pf.FPDFPageObj_Transform(obj, m.Ux, m.Uy, -m.Vx, -m.Vy, bo.X, bo.Y);
-            Pf.FPDFPage_InsertObject(p, obj);
-            return 0;
-          });
-        }
+        var font = SysFont("Times New Roman", false, false, out used);   // не меняется между страницами
+        // The pages are written in place, not appended: appending reloads the document, and the
+        // font would belong to the closed one.
+        noAppend = true;
+        try {
+          foreach (int i in pages) {
+            var sz = Pages[i];
+            WithPage(i, (p, m) => {
+              var obj = Pf.FPDFPageObj_CreateTextObj(doc, font, size);
+              if (obj == IntPtr.Zero) throw new Exception(Lng.T("не удалось создать текст номера"));
+              Pf.FPDFText_SetText(obj, text(i));
+              Pf.FPDFPageObj_SetFillColor(obj, 0, 0, 0, 255);
+              float l, b2, r, t;
+              // Without bounds the number is taken as two em wide.
+              float w = Pf.FPDFPageObj_GetBounds(obj, out l, out b2, out r, out t) != 0 ? r - l : size * 2;
+              int col = pos % 3;
+              // Column 0 puts the left edge at the margin, 1 centres it, 2 puts the right edge at
+              // the margin.
+              double x = col == 1 ? (sz.Width - w) / 2 : col == 0 ? (double)margin : sz.Width - margin - w;
+              double y = pos < 3 ? margin + size * 0.8 : sz.Height - margin;
+              // Subtracting l puts the visible left edge of the glyphs at x, not the object origin.
+              var bo = m.ToUser(x - l, y);
+              Pf.FPDFPageObj_Transform(obj, m.Ux, m.Uy, -m.Vx, -m.Vy, bo.X, bo.Y);
+              Pf.FPDFPage_InsertObject(p, obj);
+              return 0;
+            });
+          }
+        } finally { noAppend = false; }
       }
     }
 
@@ -210,36 +213,41 @@ namespace PdfEditor {
       if (text == null || text.Trim().Length == 0) return;
       lock (Pdfium.Sync) {
         string used;
-        foreach (int i in pages) {
-          var sz = Pages[i];
-          WithPage(i, (p, m) => {
-            var font = SysFont("Times New Roman", false, false, out used);
-            // Pale captions are never smaller than 28.
-            float h = pale ? Math.Max(size, 28) : size;
-            var obj = Pf.FPDFPageObj_CreateTextObj(doc, font, h);
-            if (obj == IntPtr.Zero) throw new Exception(Lng.T("не удалось создать надпись"));
-            Pf.FPDFText_SetText(obj, text);
-            // Alpha 70 of 255 makes the pale caption about 27% opaque.
-            if (pale)
-              Pf.FPDFPageObj_SetFillColor(obj, 90, 90, 90, 70);
-            else Pf.FPDFPageObj_SetFillColor(obj, 0, 0, 0, 255);
-            float l, b2, r, t;
-            // Without bounds the width is guessed as half the height per character.
-            float w = Pf.FPDFPageObj_GetBounds(obj, out l, out b2, out r, out t) != 0 ? r - l : h * text.Length * 0.5f;
-            double x, y;
-            // Pale captions ignore pos and margin and sit centred on the page.
-            if (pale) { x = (sz.Width - w) / 2; y = sz.Height / 2; }
-            else {
-              int col = pos % 3;
-              x = col == 1 ? (sz.Width - w) / 2 : col == 0 ? (double)margin : sz.Width - margin - w;
-              y = pos < 3 ? margin + h * 0.8 : sz.Height - margin;
-            }
-            var bo = m.ToUser(x - l, y);
-            Pf.FPDFPageObj_Transform(obj, m.Ux, m.Uy, -m.Vx, -m.Vy, bo.X, bo.Y);
-            Pf.FPDFPage_InsertObject(p, obj);
-            return 0;
-          });
-        }
+        var font = SysFont("Times New Roman", false, false, out used);   // не меняется между страницами
+        // The pages are written in place, not appended: appending reloads the document, and the
+        // font would belong to the closed one.
+        noAppend = true;
+        try {
+          foreach (int i in pages) {
+            var sz = Pages[i];
+            WithPage(i, (p, m) => {
+              // Pale captions are never smaller than 28.
+              float h = pale ? Math.Max(size, 28) : size;
+              var obj = Pf.FPDFPageObj_CreateTextObj(doc, font, h);
+              if (obj == IntPtr.Zero) throw new Exception(Lng.T("не удалось создать надпись"));
+              Pf.FPDFText_SetText(obj, text);
+              // Alpha 70 of 255 makes the pale caption about 27% opaque.
+              if (pale)
+                Pf.FPDFPageObj_SetFillColor(obj, 90, 90, 90, 70);
+              else Pf.FPDFPageObj_SetFillColor(obj, 0, 0, 0, 255);
+              float l, b2, r, t;
+              // Without bounds the width is guessed as half the height per character.
+              float w = Pf.FPDFPageObj_GetBounds(obj, out l, out b2, out r, out t) != 0 ? r - l : h * text.Length * 0.5f;
+              double x, y;
+              // Pale captions ignore pos and margin and sit centred on the page.
+              if (pale) { x = (sz.Width - w) / 2; y = sz.Height / 2; }
+              else {
+                int col = pos % 3;
+                x = col == 1 ? (sz.Width - w) / 2 : col == 0 ? (double)margin : sz.Width - margin - w;
+                y = pos < 3 ? margin + h * 0.8 : sz.Height - margin;
+              }
+              var bo = m.ToUser(x - l, y);
+              Pf.FPDFPageObj_Transform(obj, m.Ux, m.Uy, -m.Vx, -m.Vy, bo.X, bo.Y);
+              Pf.FPDFPage_InsertObject(p, obj);
+              return 0;
+            });
+          }
+        } finally { noAppend = false; }
       }
     }
 

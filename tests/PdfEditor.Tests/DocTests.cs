@@ -36,7 +36,7 @@ public class DocTests
 
     // One A4 page: text runs in one embedded font (display x and baseline y, 14 pt), then
     // filled rectangles (display boxes, grey level).
-    static PdfDoc Page((string text, float x, float y)[] runs, params (RectangleF box, int gray)[] rects)
+    internal static PdfDoc Page((string text, float x, float y)[] runs, params (RectangleF box, int gray)[] rects)
     {
         lock (Pdfium.Sync)
         {
@@ -218,6 +218,14 @@ public class DocTests
             int gen = d.Gen;
             d.AddOverlay(all, "  ", 0, 10, 10, false);    // blank text adds nothing
             Assert.Equal(gen, d.Gen);
+        }
+        // The font goes into the file once, not once a page.
+        using (PdfDoc one = Doc((595, 842)), four = Doc((595, 842), (595, 842), (595, 842), (595, 842)))
+        {
+            long o = one.ToFileBytes().Length, f = four.ToFileBytes().Length;
+            one.AddPageNumbers(new[] { 0 }, i => "1", 4, 10, 20);
+            four.AddPageNumbers(new[] { 0, 1, 2, 3 }, i => (i + 1).ToString(), 4, 10, 20);
+            Assert.True(four.ToFileBytes().Length - f < 1.5 * (one.ToFileBytes().Length - o));
         }
     }
 
