@@ -187,7 +187,7 @@ namespace PdfEditor {
                             if (cancel != null && cancel()) break;
                             // A result is kept only when it is smaller. Grey output is always kept
                             // even if it is larger, because the colour change is the goal.
-                            bool worked = s != null && s.Data != null && (s.Data.Length < data.Length || gray);
+                            bool worked = s != null && s.Changed > 0;
                             if (s != null && s.Data != null && (s.Data.Length < data.Length || gray)) { buf = s.Data; data = null; }
                             if (gray) Step(report, fileName, Lng.T("Серый"), worked ? Lng.T("сделано") : Lng.T("пропущено: нет картинок"));
                         } else if (ShrinkLevel >= 0) {

@@ -14,7 +14,7 @@ public class ScanTests
     const float K = 72f / 150;                           // scan px -> page points
     static readonly Color Blue = Color.FromArgb(60, 60, 170);
 
-    static Bitmap Page(Action<Graphics> draw)
+    internal static Bitmap Page(Action<Graphics> draw)
     {
         var bmp = new Bitmap(PW, PH, PixelFormat.Format24bppRgb);
         using (Graphics g = Graphics.FromImage(bmp)) { g.Clear(Color.FromArgb(250, 248, 240)); draw(g); }
@@ -22,14 +22,14 @@ public class ScanTests
     }
 
     // The page image goes into a PDF the way the program builds a PDF from photos and scans.
-    static PdfDoc Doc(Bitmap bmp)
+    internal static PdfDoc Doc(Bitmap bmp)
     {
         Pdfium.Init();
         byte[] pdf = PdfDoc.ImagesPdf(new List<PdfDoc.Jpeg> { new PdfDoc.Jpeg { Data = Conv.Jpeg(bmp, 92), W = bmp.Width, H = bmp.Height } }, false);
         return new PdfDoc(Path.Combine(Path.GetTempPath(), "scan.pdf"), pdf);
     }
 
-    static void Text(Graphics g, int y0, int y1)
+    internal static void Text(Graphics g, int y0, int y1)
     {
         for (int y = y0; y < y1; y += 40) for (int x = 100; x < 1100; x += 70) g.FillRectangle(Brushes.Black, x, y, 55, 14);
     }

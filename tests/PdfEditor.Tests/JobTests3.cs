@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using PdfEditor;
+using Xunit;
+
+// The hand-off to a running copy, the bug report's folder, the donation link, the settings pages,
+// the recent files and the page copy, each through the member its launch, button or menu calls.
+// No network is used and no dialog is meant to open: one that does is closed and fails the test.
+[Collection("settings")]
+public class JobTests3 : IDisposable
+{
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+    readonly string dir = Path.Combine(Path.GetTempPath(), "jobs3-" + Guid.NewGuid().ToString("N"));
+    readonly List<string> dialogs = new List<string>();
+    readonly EventHandler guard;
+    MainForm f;
+
+    public JobTests3()
+    {
+        Directory.CreateDirectory(dir);
+        Pdfium.Init();
+        Win11.Init();
+        Theme.Apply("Песочная");
+        guard = (s, e) =>
+        {
+            foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x.Modal).ToList()) { dialogs.Add(d.Text); d.Close(); }
+        };
+        Application.Idle += guard;
+    }
+
+    public void Dispose()
+    {
+        Application.Idle -= guard;
+        if (f != null) f.Dispose();
+        try { Directory.Delete(dir, true); } catch { }
+        Assert.Empty(dialogs);
+    }
+
+    static object Call(object o, string name, params object[] args)
+    {
+        Type t = o as Type ?? o.GetType();
+        MethodInfo m = t.GetMethods(Any).First(x => x.Name == name && x.GetParameters().Length == args.Length);
+        try { return m.Invoke(m.IsStatic ? null : o, args); }
+        catch (TargetInvocationException e) { throw e.InnerException; }
+    }
+
+    static T Get<T>(object o, string name)
+    {
+        Type t = o as Type ?? o.GetType();
+        MemberInfo m = t.GetMember(name, Any).First();
+        object target = o is Type ? null : o;
+        return (T)(m is FieldInfo fi ? fi.GetValue(target) : ((PropertyInfo)m).GetValue(target));
+    }
+
+    static IEnumerable<Control> All(Control c)
+    {
+        foreach (Control k in c.Controls) { yield return k; foreach (Control g in All(k)) yield return g; }
+    }
+
+    // Pumps the window's messages until the condition holds (at most 10 s).
+    static void Until(Func<bool> done)
+    {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && sw.ElapsedMilliseconds < 10000) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.True(done());
+    }
+
+    string Write(byte[] pdf, string name)
+    {
+        string p = Path.Combine(dir, name);
+        File.WriteAllBytes(p, pdf);
+        return p;
+    }
+
+    PdfDoc Doc { get { return Get<PdfDoc>(f, "doc"); } }
+
+    [Fact]
+    public void SecondLaunchHandsItsFilesAndModeToTheRunningWindow()
+    {
+        string a = Write(PdfiumTests.NewPdf((200, 300)), "a.pdf"), b = Write(PdfiumTests.NewPdf((300, 400)), "b.pdf");
+        f = new MainForm();
+        Ipc.Attach(f);
+        Ipc.StartServer();
+        // A relative path is sent as a full one: the running copy has its own working folder.
+        string cwd = Environment.CurrentDirectory;
+        try { Environment.CurrentDirectory = dir; Assert.True(Ipc.Send("open", new[] { "a.pdf" })); }
+        finally { Environment.CurrentDirectory = cwd; }
+        // Before the window is shown the request waits in the queue, then opens when it shows.
+        var pending = Get<List<KeyValuePair<string, string[]>>>(typeof(Ipc), "pending");
+        Until(() => { lock (Get<object>(typeof(Ipc), "gate")) return pending.Count == 1; });
+        f.Show();
+        Until(() => Doc != null);
+        Assert.Equal(a, Doc.Path);
+
+        // Merge requests are gathered for one merge, without repeats and without missing files
+        // (the merge timer is stopped before it would open the merge dialog).
+        Assert.True(Ipc.Send("merge", new[] { b, b, Path.Combine(dir, "none.pdf") }));
+        List<string> merge = Get<List<string>>(f, "mergePending");
+        Until(() => merge.Count > 0);
+        Get<System.Windows.Forms.Timer>(f, "mergeTimer").Stop();
+        Assert.Equal(new[] { b }, merge);
+    }
+
+    [Fact]
+    public void ReportThatCouldNotBeSentIsSavedAsAFolderWithTheTextAndLogs()
+    {
+        string desk = Path.Combine(dir, "Desktop"), was = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR");
+        Directory.CreateDirectory(desk);
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desk);
+        try
+        {
+            // The program log names hot-folder files on marked lines; those go only with the
+            // hot-folder log.
+            Log.Write("hot folder run\r\n  ✔ secret.pdf\r\n  ✖ other.pdf");
+            File.WriteAllText(HotFolder.NamesLog, "✔ secret.pdf\r\n");
+            string folder;
+            using (var r = new ReportForm("boom"))
+            {
+                Get<TextBox>(r, "mail").Text = " me@example.org ";
+                Get<CheckBox>(r, "withHot").Checked = true;
+                // What the "Save to desktop" button and the failed send both hand to SaveFolder.
+                var files = (List<KeyValuePair<string, byte[]>>)Call(r, "Files");
+                folder = Support.SaveFolder(Get<TextBox>(r, "text").Text.Trim(), Get<TextBox>(r, "mail").Text.Trim(), files);
+            }
+            Assert.Equal(desk, Path.GetDirectoryName(folder));
+            string about = File.ReadAllText(Path.Combine(folder, "Описание.txt"));
+            Assert.Contains("me@example.org\r\n", about);
+            Assert.EndsWith(Lng.T("\r\n\r\n— Сообщение программы: ").TrimStart() + "boom", about);
+            string log = File.ReadAllText(Path.Combine(folder, Lng.T("Журнал.log")));
+            Assert.Contains("hot folder run", log);
+            Assert.DoesNotContain("secret.pdf", log);
+            Assert.Contains("secret.pdf", File.ReadAllText(Path.Combine(folder, Lng.T("Горячая папка.log"))));
+            Assert.Equal(3, Directory.GetFiles(folder).Length);
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", was); }
+    }
+
+    [Fact]
+    public void DonationLinkKeepsTheSumInTheAmountFieldsRange()
+    {
+        Assert.Equal(Support.DonateRu + "&sum=500&pay=AC&go=1", Support.DonateUrl(500, false));
+        Assert.Equal(Support.DonateRu + "&sum=10&pay=AC&go=1", Support.DonateUrl(5, false));
+        Assert.Equal(Support.DonateRu + "&sum=100000&pay=PC&go=1", Support.DonateUrl(250000, true));
+        try { Lng.En = true; Assert.Equal(Support.DonateEn + "&sum=10&pay=PC&go=1", Support.DonateUrl(-3, true)); }
+        finally { Lng.En = false; }
+    }
+
+    [Fact]
+    public void SettingsPagesWriteEachChangeAndAskForARestartOnlyForTheLook()
+    {
+        string lang = Cfg.Get("Язык", Lng.Code);
+        Cfg.Set("ПечатьПоРазмеру", "1");
+        Cfg.Set("СкрытьПоддержку", "0");
+        Cfg.Set("Тема", App.ThemeName);
+        try
+        {
+            using (var s = new SettingsForm(Lng.T("Печать")))
+            {
+                CheckBox fit = All(s).OfType<CheckBox>().First(c => c.Text == Lng.T("Вписывать страницу в лист (по размеру бумаги)"));
+                Assert.True(fit.Checked);
+                fit.Checked = false;
+                Assert.Equal("0", Cfg.Get("ПечатьПоРазмеру", "?"));
+                s.Show();
+                s.Close();
+                Assert.False(s.NeedRestart);
+            }
+            // The language is only stored; closing then asks for the restart.
+            using (var s = new SettingsForm(null))
+            {
+                All(s).OfType<ComboBox>().First(c => c.Items.Contains("English")).SelectedIndex = 1;
+                Assert.Equal("en", Cfg.Get("Язык", "?"));
+                Assert.False(Lng.En);
+                s.Show();
+                s.Close();
+                Assert.True(s.NeedRestart);
+            }
+        }
+        finally { Cfg.Set("Язык", lang); }
+
+        // The panel side is only reported to the window, nothing is stored; the support card's
+        // box stores the opposite key ("hide").
+        Cfg.Set("ПанельСправа", "1");
+        using (var s = new SettingsForm(Lng.T("Панель страниц")))
+        {
+            var sides = new List<bool>();
+            s.PanelSideChanged += sides.Add;
+            All(s).OfType<ComboBox>().First().SelectedIndex = 1;
+            Assert.Equal(new[] { false }, sides);
+            Assert.Equal("1", Cfg.Get("ПанельСправа", "?"));
+        }
+        using (var s = new SettingsForm(Lng.T("О программе")))
+        {
+            All(s).OfType<CheckBox>().First(c => c.Text == Lng.T("Показывать на стартовом экране")).Checked = false;
+            Assert.Equal("1", Cfg.Get("СкрытьПоддержку", "?"));
+        }
+        Cfg.Set("СкрытьПоддержку", "0");
+    }
+
+    [Fact]
+    public void RecentFilesKeepThirtyWithThePinnedFirstAndNeverDropThePinned()
+    {
+        Cfg.Set(Lng.T("Недавние"), "");
+        Cfg.Set(Lng.T("Закреплённые"), "");
+        Type mf = typeof(MainForm);
+        Func<List<string>> recent = () => (List<string>)Call(mf, "Recent");
+        string[] p = Enumerable.Range(0, 32).Select(i => Path.Combine(dir, "f" + i + ".pdf")).ToArray();
+        Call(mf, "AddRecent", p[0]);
+        Call(mf, "TogglePin", p[0]);
+        foreach (string x in p.Skip(1)) Call(mf, "AddRecent", x);
+        // The oldest unpinned ones fall off; the pinned first file stays and leads.
+        List<string> l = recent();
+        Assert.Equal(30, l.Count);
+        Assert.Equal(p[0], l[0]);
+        Assert.Equal(p[31], l[1]);
+        Assert.DoesNotContain(p[1], l);
+        Assert.DoesNotContain(p[2], l);
+        // Opening again moves a file to the front, whatever the case of its name.
+        Call(mf, "AddRecent", p[10].ToUpperInvariant());
+        l = recent();
+        Assert.Equal(p[10].ToUpperInvariant(), l[1]);
+        Assert.Single(l, x => string.Equals(x, p[10], StringComparison.OrdinalIgnoreCase));
+
+        // Removing a pinned file unpins it too; pinning again unpins.
+        Call(mf, "TogglePin", p[20]);
+        Call(mf, "TogglePin", p[20]);
+        Call(mf, "RemoveRecent", p[0]);
+        l = recent();
+        Assert.DoesNotContain(p[0], l);
+        Assert.Equal(p[10].ToUpperInvariant(), l[0]);
+        Assert.Equal("", Cfg.Get(Lng.T("Закреплённые"), "?"));
+
+        // With only pinned files left, clearing asks nothing and keeps them.
+        f = new MainForm();
+        Cfg.Set(Lng.T("Недавние"), p[5]);
+        Call(mf, "TogglePin", p[5]);
+        Call(f, "ClearUnpinnedRecent");
+        Assert.Equal(new[] { p[5] }, recent());
+
+        // A tab that was never saved has no folder to show.
+        Call(f, "ShowInFolder", Path.Combine(dir, "new.pdf"));
+        Assert.Equal(Lng.T("Файл ещё не сохранён"), Get<ToolStripLabel>(f, "status").Text);
+    }
+
+    [Fact]
+    public void CopiedPagesAlsoGoOutAsAPdfFileOfJustThosePages()
+    {
+        f = new MainForm { OpenOnShow = new[] { Write(PdfiumTests.NewPdf((200, 300), (400, 500), (600, 700)), "doc.pdf") } };
+        f.Show();
+        Until(() => Doc != null);
+        Get<ThumbList>(f, "thumbs").SelectSet(new[] { 0, 2 });
+        Call(f, "CopyToClip");
+        string file = Get<string>(f, "lastClipFile");
+        Assert.Equal("doc — " + Lng.T("стр. ") + "1, 3.pdf", Path.GetFileName(file));
+        using (var d = new PdfDoc(file))
+            Assert.Equal(new[] { new SizeF(200, 300), new SizeF(600, 700) }, d.Pages);
+    }
+}
