@@ -319,7 +319,7 @@ namespace PdfEditor {
                 // «новых файлов нет» без ошибок бьёт по глазам каждые 3 с (watcher.Changed
                 // на любую запись — в том числе в свою же папку): показываем только то,
                 // что действительно произошло
-                if (s != "новых файлов нет" && s != "папка уже обрабатывается" && Status != null) Status(Lng.T("Горячая папка: ") + s + Lng.T(" — результат в «Готово»"));
+                if (s != Lng.T("новых файлов нет") && s != Lng.T("папка уже обрабатывается") && Status != null) Status(Lng.T("Горячая папка: ") + s + Lng.T(" — результат в «Готово»"));
                 bool pending = retryCopy;
                 // A file already being waited on, but not yet given up, keeps the polling going.
                 // Files that were never busy also count until they are handled.
