@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -16,54 +15,16 @@ using Xunit;
 // OK, window or run calls, on files made here. No dialog is meant to open: one that does is closed
 // and fails the test.
 [Collection("settings")]
-public class JobTests1 : IDisposable
+public class JobTests1 : JobTestBase
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-    readonly string dir = Path.Combine(Path.GetTempPath(), "jobs1-" + Guid.NewGuid().ToString("N"));
-    readonly List<string> dialogs = new List<string>();
-    readonly EventHandler guard;
+    // Text and page numbers need a font where the program looks for installed ones: DocTests puts it there.
+    static JobTests1() { System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(DocTests).TypeHandle); }
+    public JobTests1() : base("jobs1-") { }
 
-    public JobTests1()
+    public override void Dispose()
     {
-        // Text and page numbers need a font where the program looks for installed ones: DocTests puts it there.
-        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(DocTests).TypeHandle);
-        Directory.CreateDirectory(dir);
-        Pdfium.Init();
-        Win11.Init();
-        Theme.Apply("Песочная");
-        guard = (s, e) =>
-        {
-            foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x.Modal).ToList()) { dialogs.Add(d.Text); d.Close(); }
-        };
-        Application.Idle += guard;
-    }
-
-    public void Dispose()
-    {
-        Application.Idle -= guard;
         Cfg.Set("ГорячаяПапка", "");
-        try { Directory.Delete(dir, true); } catch { }
-        Assert.Empty(dialogs);
-    }
-
-    static object Call(object o, string name, params object[] args)
-    {
-        MethodInfo m = o.GetType().GetMethods(Any).First(x => x.Name == name && x.GetParameters().Length == args.Length);
-        try { return m.Invoke(o, args); }
-        catch (TargetInvocationException e) { throw e.InnerException; }
-    }
-
-    static T Get<T>(object o, string name)
-    {
-        MemberInfo m = o.GetType().GetMember(name, Any).First();
-        return (T)(m is FieldInfo fi ? fi.GetValue(o) : ((PropertyInfo)m).GetValue(o));
-    }
-
-    static void Until(Func<bool> done)
-    {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        while (!done() && sw.ElapsedMilliseconds < 20000) { Application.DoEvents(); Thread.Sleep(10); }
-        Assert.True(done());
+        base.Dispose();
     }
 
     string Tmp(string name) { return Path.Combine(dir, name); }

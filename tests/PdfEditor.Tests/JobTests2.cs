@@ -14,34 +14,9 @@ using Xunit;
 // or dialog button calls, on documents the tests make. No dialog is meant to open: one that does is
 // closed and fails the test.
 [Collection("settings")]
-public class JobTests2 : IDisposable
+public class JobTests2 : JobTestBase
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-    readonly string dir = Path.Combine(Path.GetTempPath(), "jobs2-" + Guid.NewGuid().ToString("N"));
-    readonly List<string> dialogs = new List<string>();
-    readonly EventHandler guard;
-    MainForm f;
-
-    public JobTests2()
-    {
-        Directory.CreateDirectory(dir);
-        Pdfium.Init();
-        Win11.Init();
-        Theme.Apply("Песочная");
-        guard = (s, e) =>
-        {
-            foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x.Modal).ToList()) { dialogs.Add(d.Text); d.Close(); }
-        };
-        Application.Idle += guard;
-    }
-
-    public void Dispose()
-    {
-        Application.Idle -= guard;
-        if (f != null) f.Dispose();
-        try { Directory.Delete(dir, true); } catch { }
-        Assert.Empty(dialogs);
-    }
+    public JobTests2() : base("jobs2-") { }
 
     void Start(byte[] pdf)
     {
@@ -52,15 +27,7 @@ public class JobTests2 : IDisposable
         for (int i = 0; i < 30; i++) Application.DoEvents();
     }
 
-    static object Call(object o, string name, params object[] args)
-    {
-        MethodInfo m = o.GetType().GetMethods(Any).First(x => x.Name == name && x.GetParameters().Length == args.Length);
-        try { return m.Invoke(o, args); }
-        catch (TargetInvocationException e) { throw e.InnerException; }
-    }
-
     T Field<T>(string name) { return (T)typeof(MainForm).GetField(name, Any).GetValue(f); }
-    PdfDoc Doc { get { return (PdfDoc)typeof(MainForm).GetProperty("doc", Any).GetValue(f); } }
     string Status { get { return Field<ToolStripLabel>("status").Text; } }
 
     // A recognised word with its box in points, from the top of the page.

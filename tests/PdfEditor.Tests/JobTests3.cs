@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using PdfEditor;
 using Xunit;
@@ -13,62 +11,13 @@ using Xunit;
 // the recent files and the page copy, each through the member its launch, button or menu calls.
 // No network is used and no dialog is meant to open: one that does is closed and fails the test.
 [Collection("settings")]
-public class JobTests3 : IDisposable
+public class JobTests3 : JobTestBase
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-    readonly string dir = Path.Combine(Path.GetTempPath(), "jobs3-" + Guid.NewGuid().ToString("N"));
-    readonly List<string> dialogs = new List<string>();
-    readonly EventHandler guard;
-    MainForm f;
-
-    public JobTests3()
-    {
-        Directory.CreateDirectory(dir);
-        Pdfium.Init();
-        Win11.Init();
-        Theme.Apply("Песочная");
-        guard = (s, e) =>
-        {
-            foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x.Modal).ToList()) { dialogs.Add(d.Text); d.Close(); }
-        };
-        Application.Idle += guard;
-    }
-
-    public void Dispose()
-    {
-        Application.Idle -= guard;
-        if (f != null) f.Dispose();
-        try { Directory.Delete(dir, true); } catch { }
-        Assert.Empty(dialogs);
-    }
-
-    static object Call(object o, string name, params object[] args)
-    {
-        Type t = o as Type ?? o.GetType();
-        MethodInfo m = t.GetMethods(Any).First(x => x.Name == name && x.GetParameters().Length == args.Length);
-        try { return m.Invoke(m.IsStatic ? null : o, args); }
-        catch (TargetInvocationException e) { throw e.InnerException; }
-    }
-
-    static T Get<T>(object o, string name)
-    {
-        Type t = o as Type ?? o.GetType();
-        MemberInfo m = t.GetMember(name, Any).First();
-        object target = o is Type ? null : o;
-        return (T)(m is FieldInfo fi ? fi.GetValue(target) : ((PropertyInfo)m).GetValue(target));
-    }
+    public JobTests3() : base("jobs3-") { }
 
     static IEnumerable<Control> All(Control c)
     {
         foreach (Control k in c.Controls) { yield return k; foreach (Control g in All(k)) yield return g; }
-    }
-
-    // Pumps the window's messages until the condition holds (at most 10 s).
-    static void Until(Func<bool> done)
-    {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        while (!done() && sw.ElapsedMilliseconds < 10000) { Application.DoEvents(); Thread.Sleep(10); }
-        Assert.True(done());
     }
 
     string Write(byte[] pdf, string name)
@@ -77,8 +26,6 @@ public class JobTests3 : IDisposable
         File.WriteAllBytes(p, pdf);
         return p;
     }
-
-    PdfDoc Doc { get { return Get<PdfDoc>(f, "doc"); } }
 
     [Fact]
     public void SecondLaunchHandsItsFilesAndModeToTheRunningWindow()
