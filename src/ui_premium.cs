@@ -75,6 +75,7 @@ namespace PdfEditor
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         }
+        private static string Note { get { return Lng.T("Construct PDF бесплатна. Если она вам помогает — будем благодарны за поддержку."); } }
         /// <summary>
         /// The height at which the note under the title fits at this width, laid out as OnPaint
         /// lays it: icon from 18, text from 84, button of 150 with 18 on either side.
@@ -84,7 +85,7 @@ namespace PdfEditor
             int tw = Math.Max(App.S(80), width - App.S(18 + 150 + 18) - App.S(84));
             int th;
             using (Font f = App.F(8.5f))
-                th = TextRenderer.MeasureText(Lng.T("Construct PDF бесплатна. Если она вам помогает — будем благодарны за поддержку."), f,
+                th = TextRenderer.MeasureText(Note, f,
                     new Size(tw, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height;
             // The note starts 24 below the icon's top and keeps 8 at the bottom; the icon is centred.
             return Math.Max(App.S(86), 2 * th + App.S(14));
@@ -142,7 +143,7 @@ namespace PdfEditor
             using (Font f = App.F(11f, FontStyle.Bold))
                 TextRenderer.DrawText(g, Lng.T("Поддержать проект"), f, new Rectangle(tx, ch.Y - App.S(4), tw, App.S(26)), Color.White, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             using (Font f = App.F(8.5f))
-                TextRenderer.DrawText(g, Lng.T("Construct PDF бесплатна. Если она вам помогает — будем благодарны за поддержку."), f,
+                TextRenderer.DrawText(g, Note, f,
                     new Rectangle(tx, ch.Y + App.S(24), tw, Height - ch.Y - App.S(24) - App.S(8)), H(0xF6DEDB), TextFormatFlags.EndEllipsis | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
         }
         protected override void OnMouseMove(MouseEventArgs e)
