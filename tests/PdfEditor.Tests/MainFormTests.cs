@@ -436,4 +436,93 @@ public class MainFormTests : IDisposable
         // The saved document is unchanged: "No" throws the rotation away.
         using (var d = new PdfDoc(Path.Combine(dir, "doc.pdf"))) Assert.False(d.Landscape(0));
     }
+    [Fact]
+    public void FindInFolderListsEachFileAndPageWithThePhraseAndOpensTheChosenHit()
+    {
+        // The phrase on page 1 of a file in the folder and on page 2 of a file in a subfolder.
+        string root = Path.Combine(dir, "papers"), two = Path.Combine(root, "old", "two.pdf");
+        Directory.CreateDirectory(Path.GetDirectoryName(two));
+        File.WriteAllBytes(Path.Combine(root, "one.pdf"), TextPdf((72, 760, "Lease Agreement of May")));
+        File.WriteAllBytes(Path.Combine(root, "none.pdf"), TextPdf((72, 760, "Nothing here")));
+        using (var d = new PdfDoc(two, TextPdf((72, 760, "First page"))))
+        {
+            d.InsertBytes(TextPdf((72, 700, "The lease agreement")), 1);
+            File.WriteAllBytes(two, d.ToBytes());
+        }
+        Cfg.Set("ПоискПапка", root);
+        Start();
+        string[] rows = null;
+        Dialogs(d => { All(d).OfType<TextBox>().First().Text = "lease agreement"; Accept(d); }, d => {
+            ListView lv = All(d).OfType<ListView>().Single();
+            rows = lv.Items.Cast<ListViewItem>().Select(x => x.SubItems[0].Text + " " + x.SubItems[1].Text).ToArray();
+            lv.Items[1].Selected = true;
+            typeof(Control).GetMethod("OnDoubleClick", Any).Invoke(lv, new object[] { EventArgs.Empty });
+        });
+        Call("FindInFolder");
+        Assert.Equal(new[] { "one.pdf 1", "two.pdf 2" }, rows);
+        Assert.Equal(two, Doc.Path);
+        Assert.Equal(1, View.CurrentPage);
+    }
+
+    [Fact]
+    public void TheCheckedLargeLinesBecomeBookmarksOnTheirPages()
+    {
+        // Three pages, each under a 24-point heading over two lines of 12-point body text.
+        Func<string, byte[]> page = h => TextPdf("BT /F1 24 Tf 72 780 Td (" + h + ") Tj ET\n", (72, 740, "Body text of the page"), (72, 720, "More of the body text"));
+        string p = Path.Combine(dir, "doc.pdf");
+        using (var d = new PdfDoc(p, page("Introduction")))
+        {
+            d.InsertBytes(page("Results"), 1);
+            d.InsertBytes(page("Appendix"), 2);
+            File.WriteAllBytes(p, d.ToBytes());
+        }
+        Start(p);
+        string[] listed = null;
+        Dialogs(d => {
+            CheckedListBox list = All(d).OfType<CheckedListBox>().Single();
+            listed = list.Items.Cast<object>().Select(x => x.ToString()).ToArray();
+            list.SetItemChecked(2, false);
+            Accept(d);
+        });
+        Call("BmFromHeads");
+        Assert.Equal(new[] { "Introduction", "Results", "Appendix" }.Select((t, i) => Lng.T("стр. ") + (i + 1) + " — " + t), listed);
+        Assert.Equal(new[] { "Introduction 0", "Results 1" }, Doc.Bookmarks().Select(b => b.Title + " " + b.Page));
+    }
+
+    [Fact]
+    public void EFilingWritesAFileABookmarkNamedWithItsSheetsAndWithinTheSizeLimit()
+    {
+        // The template: 1 MB a file, split by bookmarks, sheets in the name. The first part carries
+        // a picture of noise too big for the limit.
+        string tpl = Path.Combine(App.DataDir, "Шаблоны подачи.txt");
+        Directory.CreateDirectory(App.DataDir);
+        File.WriteAllLines(tpl, new[] { "[Суд]", "Размер_МБ=1", "Разделить=да", "Листы_в_имени=да" }, Encoding.UTF8);
+        Cfg.Set("ПодачаШаблон", "0");
+        string p = Path.Combine(dir, "case.pdf");
+        using (var d = new PdfDoc(p, PdfiumTests.NewPdf((595, 842), (595, 842), (595, 842))))
+        {
+            var noise = new Bitmap(900, 900, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            var bits = noise.LockBits(new Rectangle(0, 0, 900, 900), System.Drawing.Imaging.ImageLockMode.WriteOnly, noise.PixelFormat);
+            var px = new byte[bits.Stride * 900];
+            new Random(1).NextBytes(px);
+            System.Runtime.InteropServices.Marshal.Copy(px, 0, bits.Scan0, px.Length);
+            noise.UnlockBits(bits);
+            d.PasteObj(0, new ObjClip { Type = 3, Bmp = noise, Size = new SizeF(500, 500) }, new RectangleF(40, 40, 500, 500));
+            d.SetBookmarks(new List<BmNode> { new BmNode { Title = "Claim", Page = 0 }, new BmNode { Title = "Power of attorney", Page = 2 } });
+            File.WriteAllBytes(p, d.ToBytes());
+        }
+        Assert.True(new FileInfo(p).Length > 1 << 20);
+        try
+        {
+            Start(p);
+            Dialogs(Accept, Answer(DialogResult.No));
+            Call("SubmitStart");
+        }
+        finally { File.Delete(tpl); }
+        string folder = Path.Combine(dir, "case — для подачи");
+        var made = Directory.GetFiles(folder).OrderBy(x => x).Select(x => {
+            using (var d = new PdfDoc(x)) return Path.GetFileName(x) + " " + d.Count + " " + (new FileInfo(x).Length <= 1 << 20);
+        });
+        Assert.Equal(new[] { "Claim" + Lng.T(" на ") + "2" + Lng.T(" л") + ".pdf 2 True", "Power of attorney" + Lng.T(" на ") + "1" + Lng.T(" л") + ".pdf 1 True" }, made);
+    }
 }
