@@ -178,10 +178,7 @@ namespace PdfEditor {
       lock (Pdfium.Sync) {
         string used;
         var font = SysFont("Times New Roman", false, false, out used);   // не меняется между страницами
-        // The pages are written in place, not appended: appending reloads the document, and the
-        // font would belong to the closed one.
-        noAppend = true;
-        try {
+        InPlace(() => {
           foreach (int i in pages) {
             var sz = Pages[i];
             WithPage(i, (p, m) => {
@@ -204,8 +201,15 @@ namespace PdfEditor {
               return 0;
             });
           }
-        } finally { noAppend = false; }
+        });
       }
+    }
+
+    // The pages are written in place, not appended: appending reloads the document, and a font
+    // loaded before the page edits would belong to the closed one.
+    void InPlace(Action edits) {
+      noAppend = true;
+      try { edits(); } finally { noAppend = false; }
     }
 
     // сквозная надпись: pale — крупно полупрозрачным серым по центру («черновик», «копия»)
@@ -214,10 +218,7 @@ namespace PdfEditor {
       lock (Pdfium.Sync) {
         string used;
         var font = SysFont("Times New Roman", false, false, out used);   // не меняется между страницами
-        // The pages are written in place, not appended: appending reloads the document, and the
-        // font would belong to the closed one.
-        noAppend = true;
-        try {
+        InPlace(() => {
           foreach (int i in pages) {
             var sz = Pages[i];
             WithPage(i, (p, m) => {
@@ -247,7 +248,7 @@ namespace PdfEditor {
               return 0;
             });
           }
-        } finally { noAppend = false; }
+        });
       }
     }
 
