@@ -12,23 +12,10 @@ using Xunit;
 public class DocTests
 {
     static readonly string Dir = Path.Combine(Path.GetTempPath(), "doctests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-    static readonly string Sans;
+    // the font that the tests draw their text in, from the pack beside the program
+    static readonly string Sans = Path.Combine(FontPick.PackDir, "DejaVuSans.ttf");
 
-    // Text needs a TrueType font where the program looks for installed ones (the fonts folder);
-    // on Linux that folder is ~/.fonts, so DejaVu is put there when it holds no font yet.
-    static DocTests()
-    {
-        Directory.CreateDirectory(Dir);
-        string fonts = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
-        Directory.CreateDirectory(fonts);
-        foreach (string n in new[] { "DejaVuSans.ttf", "DejaVuSerif.ttf" })
-        {
-            string have = Path.Combine(fonts, n);
-            if (!File.Exists(have))
-                File.Copy(Directory.GetFiles("/usr/share/fonts", n, SearchOption.AllDirectories)[0], have);
-        }
-        Sans = Path.Combine(fonts, "DejaVuSans.ttf");
-    }
+    static DocTests() { Directory.CreateDirectory(Dir); }
 
     static string Tmp(string name) { return Path.Combine(Dir, name); }
     static PdfDoc Doc(params (double w, double h)[] pages) { return new PdfDoc(Tmp("t.pdf"), PdfiumTests.NewPdf(pages)); }
@@ -105,6 +92,16 @@ public class DocTests
         }
         Assert.False(File.Exists(o + ".construct-tmp"));
         using (PdfDoc d = new PdfDoc(o)) Assert.Equal(new[] { 842f, 100f }, Widths(d));
+    }
+
+    // The run's fonts folder is empty: a family that no installed font has comes from the pack, Arial as its metric twin.
+    [Fact]
+    public void AFamilyNotInstalledComesFromThePack()
+    {
+        FontFace f = FontPick.Quiet("Arial", true, false, out FontPick.How how);
+        Assert.Equal(FontPick.How.Twin, how);
+        Assert.True(f.Packed && f.Bold && !f.Italic);
+        Assert.Equal("LiberationSans", f.Family);
     }
 
     [Fact]
