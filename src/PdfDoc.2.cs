@@ -368,7 +368,8 @@ namespace PdfEditor {
 			}
 			// pages is the index of the last page, so pages + 1 pages are created.
 			PdfDoc opis = new PdfDoc(Lng.T("Опись вложений.pdf"), BlankPages(pages + 1));
-			try {
+			// written in place, so that each font is loaded and embedded once, not once a line
+			try { opis.InPlace(() => {
 				Color black = Color.Black;
 				using (Bitmap bb = new Bitmap(1, 1)) using (Graphics g0 = Graphics.FromImage(bb)) using (Font tf = TNR(14, FontStyle.Bold)) {
 					g0.PageUnit = GraphicsUnit.Point;
@@ -395,7 +396,7 @@ namespace PdfEditor {
 						float ty = (ys.Count > 0 ? ys[ys.Count - 1] : top + 40) + 16.5f + 10;
 						opis.AddText(pages, new PointF(left, ty), w1, 12, black, "Times New Roman", false, false);
 					}
-				}
+				} });
 				return opis.ToBytes();
 			} finally { opis.Dispose(); }
 		}

@@ -101,7 +101,8 @@ namespace PdfEditor
         public int CutRegion(int i, RectangleF r, bool erase, out ObjClip clip)
         {
             ObjClip result = null;
-            int outIdx = WithPage(i, (p, m) =>
+            int outIdx = -1;
+            Action cutOut = () => outIdx = WithPage(i, (p, m) =>
             {
                 // The area starts at 0 and the comparison is strict. Images that only touch r, or
                 // that have no bounds, are never picked, and of two equal overlaps the lower index
@@ -229,6 +230,8 @@ namespace PdfEditor
                 result = new ObjClip { Type = 3, Bmp = clipBmp, Size = r.Size };
                 return Pf.FPDFPage_CountObjects(p) - 1;
             });
+            // Erasing rewrites the scan's own pixels, which an appended page would not carry.
+            if (erase) InPlace(cutOut); else cutOut();
             clip = result;
             return outIdx;
         }

@@ -169,6 +169,9 @@ namespace PdfEditor
 
         void RefreshSizes()
         {
+            // The page kept open for the form layer was loaded before the change and would be
+            // drawn as it was: it is opened again when next needed.
+            FormClosePage();
             int n = Pdfium.FPDF_GetPageCount(doc);
             SizeF[] s = new SizeF[n];
             for (int i = 0; i < n; i++)

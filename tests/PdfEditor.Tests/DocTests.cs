@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using PdfEditor;
 using Xunit;
@@ -116,6 +117,14 @@ public class DocTests
             Assert.Equal(new SizeF(200, 100), d.Pages[0]);
             Assert.True(d.Modified);
         }
+        // a page clicked before (opened for the form layer) is drawn turned too: the square at its top left goes to the top right
+        using (PdfDoc d = Page(new (string, float, float)[0], (new RectangleF(0, 0, 100, 100), 0)))
+        {
+            d.FormFieldAt(0, new PointF(300, 400));
+            d.Rotate(new[] { 0 }, 1);
+            using (Bitmap b = d.Render(0, 210, d.Gen))
+                Assert.True(b.GetPixel(200, 10).GetBrightness() < 0.5f && b.GetPixel(10, 10).GetBrightness() > 0.5f);
+        }
     }
 
     [Fact]
@@ -224,6 +233,22 @@ public class DocTests
             four.AddPageNumbers(new[] { 0, 1, 2, 3 }, i => (i + 1).ToString(), 4, 10, 20);
             Assert.True(four.ToFileBytes().Length - f < 1.5 * (one.ToFileBytes().Length - o));
         }
+    }
+
+    // The inventory page that Merge puts first: a line a document and the total, in one embedded copy of each face.
+    [Fact]
+    public void InventoryListsTheDocumentsWithOneCopyOfEachFont()
+    {
+        var items = new[] { "Claim", "Contract", "Receipt", "Power of attorney" }.Select((n, k) => new OpisItem { Name = n, Sheets = k + 1 }).ToList();
+        Pdfium.Init();
+        byte[] pdf = PdfDoc.OpisPdf("Inventory", items, true);
+        using (PdfDoc d = new PdfDoc("o.pdf", pdf))
+        {
+            string text = d.GetText(0).Text;
+            Assert.All(items, it => Assert.Contains(it.Name, text));
+            Assert.Contains("10", text);
+        }
+        Assert.Equal(2, Regex.Matches(Encoding.ASCII.GetString(pdf), "/FontFile2").Count);
     }
 
     [Fact]

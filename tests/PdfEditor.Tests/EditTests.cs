@@ -185,6 +185,20 @@ public class EditTests
             d.DeleteObj(0, idx);
             Assert.Equal(0, Dark(d, RectangleF.Inflate(r, -2, -2)), 2);
         }
+        // a JPEG scan gets the white in its own pixels, and keeps it
+        byte[] jpg;
+        using (Bitmap b = new Bitmap(300, 300))
+        {
+            using (Graphics g = Graphics.FromImage(b)) g.Clear(Color.FromArgb(30, 30, 30));
+            jpg = Conv.Jpeg(b, 90);
+        }
+        using (PdfDoc d = new PdfDoc("t.pdf", PdfDoc.ImagesPdf(new List<PdfDoc.Jpeg> { new PdfDoc.Jpeg { Data = jpg, W = 300, H = 300 } }, false)))
+        {
+            var r = new RectangleF(40, 40, 40, 40);
+            ObjClip clip;
+            d.DeleteObj(0, d.CutRegion(0, r, true, out clip));
+            Assert.Equal(0, Dark(d, RectangleF.Inflate(r, -3, -3)), 2);
+        }
     }
 
     [Fact]
