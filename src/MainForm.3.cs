@@ -320,20 +320,22 @@ namespace PdfEditor
             }
             if (mode == "word" || mode == "submit" || mode == "unlock")
             {
-                foreach (string one in files)
+                string m = mode;
+                // The files are taken in turn in one deferred call, after the request returns:
+                // each file's tab is opened and acted on only once the action before has ended,
+                // as a dialog's own loop would otherwise run the next file's action inside it.
+                BeginInvoke(new Action(delegate
                 {
-                    if (!File.Exists(one)) { continue; }
-                    OpenFile(one);
-                    string m = mode;
-                    // The action is deferred so it runs after the opened tab has become current.
-                    BeginInvoke(new Action(delegate
+                    foreach (string one in files)
                     {
-                        if (doc == null) { return; }
+                        if (!File.Exists(one)) { continue; }
+                        OpenFile(one);
+                        if (doc == null) { continue; }
                         if (m == "word") { SaveToWord(); }
                         else if (m == "submit") { SubmitStart(); }
                         else { UnlockPdf(); }
-                    }));
-                }
+                    }
+                }));
                 return;
             }
             foreach (string f in files) { if (File.Exists(f)) { OpenFile(f); } }
@@ -426,7 +428,7 @@ namespace PdfEditor
         }
         public void ShowStatus(string t) { Status(t); }
         private void Error(string what, Exception ex)
-        { MessageBox.Show(this, what + Lng.T(".\n\nПричина: ") + ex.Message, "Construct PDF", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+        { MessageBox.Show(this, Lng.T(what) + Lng.T(".\n\nПричина: ") + ex.Message, "Construct PDF", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         private static string[] PdfFrom(IDataObject d)
         {
             string[] all = d.GetData(DataFormats.FileDrop) as string[];

@@ -227,10 +227,11 @@ internal partial class MainForm : Form {
 				if (f.Nums) { try { NumberCopy(path, 1, part.Value.Length, "", 0); say += Lng.T(" · листы пронумерованы"); } catch (Exception ex) { warn = true; say += Lng.T(" · номера не ставились: ") + ex.Message; } }
 				made.Add(path);
 				// A part still over the limit after compression, or compressed to low resolution,
-				// turns the report into a warning.
-				bool bad = f.MaxBytes > 0 && outPdf.Length > f.MaxBytes, low = SubmitRun.LowDpi(liv);
+				// turns the report into a warning. The size is the written file's, numbers included.
+				long size = new FileInfo(path).Length;
+				bool bad = f.MaxBytes > 0 && size > f.MaxBytes, low = SubmitRun.LowDpi(liv);
 				if (bad || low) warn = true;
-				report.Append(bad || low ? "  ⚠ " : "  ✔ ").Append(shortName).Append(" — ").Append(Shrink.Size(outPdf.Length)).Append(say)
+				report.Append(bad || low ? "  ⚠ " : "  ✔ ").Append(shortName).Append(" — ").Append(Shrink.Size(size)).Append(say)
 					.Append(bad ? Lng.T(" · больше лимита: в файле мало картинок, сжимать нечего — разделите его") : "")
 					.Append(low ? Lng.T(" · разрешение ниже 200 точек: для суда обычно нужно 200–300") : "").Append('\n');
 			}

@@ -38,12 +38,12 @@ namespace PdfEditor
         }
 
         /// <summary>
-        /// An unknown name falls back to the translated «Песочная». Every App colour field is
+        /// An unknown name falls back to «Песочная». Every App colour field is
         /// overwritten on each call, so the order of calls does not matter.
         /// </summary>
         public static void Apply(string name)
         {
-            if (Array.IndexOf(Names, name) < 0) name = Lng.T("Песочная");
+            if (Array.IndexOf(Names, name) < 0) name = "Песочная";
             App.ThemeName = name;
 
             // Cleared first because only the «Графитовая» and «Тёмная» cases set it again.
@@ -55,8 +55,7 @@ namespace PdfEditor
             App.Accent = (name == "Песочная" || name == "Фирменная")
                 ? H(0x8E1F3C) : SysAccent;
 
-            // Cases compare against the untranslated literals, so a name from Names that matches
-            // none of them gets the «Кремовая» palette.
+            // «Кремовая» is the one name of Names that no case holds: it takes the default palette.
             switch (name)
             {
                 case "Песочная":   // тёплые бежевые тона
@@ -129,10 +128,11 @@ namespace PdfEditor
         }
 
         /// <summary>
-        /// Built with Lng.T, and Apply checks incoming names against these entries.
+        /// The names as the settings keep them and Apply compares them, in Russian in either
+        /// language; the cards show them through Lng.T.
         /// </summary>
         public static readonly string[] Names = new string[] {
-            Lng.T("Песочная"), Lng.T("Фирменная"), Lng.T("Светлая"), Lng.T("Серая"),
-            Lng.T("Графитовая"), Lng.T("Кремовая"), Lng.T("Тёмная") };
+            "Песочная", "Фирменная", "Светлая", "Серая",
+            "Графитовая", "Кремовая", "Тёмная" };
     }
 }

@@ -236,6 +236,30 @@ public class MainFormTests : IDisposable
         Assert.False(File.Exists(Path.Combine(dir, "plain" + Lng.T(" (без защиты).pdf"))));
     }
 
+    // Several files handed over with --unlock: each is unlocked on its own tab.
+    [Fact]
+    public void UnlockOfSeveralHandedFilesActsOnEachFilesOwnTab()
+    {
+        byte[] locked = PdfCrypt.Encrypt(PdfiumTests.NewPdf((595, 842)), "", "owner", false, true, true);
+        string[] two = { Write(locked, "q1.pdf"), Write(locked, "q2.pdf") };
+        Start();
+        var asked = new List<string>();
+        var seen = new HashSet<Form>();
+        // The boxes open from the queued call, inside DoEvents, where Mono raises no Idle: a timer answers them.
+        using (var t = new Timer { Interval = 50, Enabled = true })
+        {
+            t.Tick += (s, e) =>
+            {
+                Form d = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && x.Modal && !seen.Contains(x));
+                if (d == null) return;
+                seen.Add(d); asked.Add(Doc.Path); d.DialogResult = DialogResult.Cancel;
+            };
+            f.Remote("unlock", two);
+            for (int i = 0; i < 200 && asked.Count < 2; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+        }
+        Assert.Equal(two, asked);
+    }
+
     [Fact]
     public void ProtectWritesACopyThatOpensOnlyWithThePassword()
     {

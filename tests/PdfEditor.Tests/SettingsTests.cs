@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using PdfEditor;
 using Xunit;
@@ -27,11 +28,18 @@ public class SettingsTests
             Lng.Init();
             Assert.Equal("Cancel", Lng.T("Отмена"));
             Assert.Equal("  Cancel\n", Lng.T("  Отмена\n"));
+            // a key's spaces stay in its English, and the counted word forms are translated
+            Assert.Equal("Total: 3 documents on 6 sheets", Lng.T("Всего: ") + 3 + " " + Lng.T("документа") + Lng.T(" на ") + 6 + " " + Lng.T("листах"));
+            Assert.Equal("Delete page", Lng.T("Удалить ") + Lng.T("страницу"));
+            // a program started in English: the theme a card names and saves gets its own palette
+            typeof(Theme).TypeInitializer.Invoke(null, null);
+            Theme.Apply(Theme.Names[2]);
+            Assert.Equal(Color.FromArgb(0xF3, 0xF3, 0xF3), App.Panel);
             Cfg.Set("Язык", "ru");
             Lng.Init();
             Assert.Equal("Отмена", Lng.T("Отмена"));
         }
-        finally { Lng.En = false; }
+        finally { Lng.En = false; typeof(Theme).TypeInitializer.Invoke(null, null); }
     }
 
     [Fact]
