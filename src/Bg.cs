@@ -38,7 +38,10 @@ namespace PdfEditor
             // is returned.
             using (var f = new BgForm<T>(title, start, work))
             {
+                Control had = (owner as ContainerControl)?.ActiveControl;
                 f.ShowDialog(owner);
+                // The control that had the keyboard takes it back, where no window manager gives it.
+                had?.Focus();
                 return f.Result;
             }
         }

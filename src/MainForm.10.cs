@@ -127,6 +127,8 @@ namespace PdfEditor
             findBar.Items.Add(new ToolStripLabel(Lng.T("Найти:")) { Font = App.F(9.5f, FontStyle.Bold), ForeColor = App.Text });
             findBox.AutoSize = false;
             findBox.Width = App.S(200);
+            // Mono lays a hosted text box out at its preferred width, which is nothing without a minimum.
+            findBox.TextBox.MinimumSize = new Size(findBox.Width, 0);
             findBox.BackColor = App.Input; findBox.ForeColor = App.Text;
             findBox.BorderStyle = BorderStyle.FixedSingle; findBox.Font = App.F(10f);
             findBox.KeyDown += delegate (object s, KeyEventArgs e) {
@@ -141,6 +143,7 @@ namespace PdfEditor
             findBar.Items.Add(new ToolStripLabel(Lng.T("Заменить:")) { ForeColor = App.Text });
             replaceBox.AutoSize = false;
             replaceBox.Width = App.S(160);
+            replaceBox.TextBox.MinimumSize = new Size(replaceBox.Width, 0);
             replaceBox.BackColor = App.Input; replaceBox.ForeColor = App.Text;
             replaceBox.BorderStyle = BorderStyle.FixedSingle; replaceBox.Font = App.F(10f);
             replaceBox.KeyDown += delegate (object s, KeyEventArgs e) {

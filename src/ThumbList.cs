@@ -687,10 +687,12 @@ namespace PdfEditor
             dropSlot = -1; gapSlot = -1; gapAmt = 0; gapAnim.Stop();
             if (doc == null) return;
             // A drag released outside the control is reported as DropOutside. No reordering takes
-            // place.
-            if (was && !ClientRectangle.Contains(e.Location))
+            // place. The place is the pointer's own: Mono reports a release over another control at
+            // the wrong height.
+            Point at = PointToClient(MousePosition);
+            if (was && !ClientRectangle.Contains(at))
             {
-                if (DropOutside != null && src != null) DropOutside(src, pages, PointToScreen(e.Location));
+                if (DropOutside != null && src != null) DropOutside(src, pages, MousePosition);
                 Invalidate();
                 return;
             }
