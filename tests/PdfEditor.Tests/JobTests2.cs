@@ -43,41 +43,69 @@ public class JobTests2 : JobTestBase
         finally { set.SetValue(null, null); tried.SetValue(null, false); }
     }
 
+    // A scan at 150 dpi with a line of Russian, one of English, and a Russian line whose last word
+    // is misspelt, recognised by the engine beside the program (ocr/) as the dialog of Recognize text
+    // runs it.
+    PdfDoc Recognised(out Dictionary<int, List<OcrWord>> words)
+    {
+        PdfDoc d;
+        using (Font font = new Font("Liberation Serif", 40, GraphicsUnit.Pixel))
+        using (Bitmap b = ScanTests.Page(g =>
+        {
+            g.DrawString("Договор поставки товаров", font, Brushes.Black, 150, 200);
+            g.DrawString("Delivery contract for goods", font, Brushes.Black, 150, 300);
+            g.DrawString("Покупатель оплачивает счот", font, Brushes.Black, 150, 400);
+        }))
+            d = ScanTests.Doc(b);
+        Assert.Equal(new[] { 0 }, d.PagesWithoutText());
+        string tmp = Path.Combine(dir, "ocr");
+        Directory.CreateDirectory(tmp);
+        words = new Dictionary<int, List<OcrWord>>();
+        WinOcr.Result res = OcrForm.Recognize(d, d.PagesWithoutText(), tmp, words, () => false);
+        Assert.True(res.Error == null && res.Missed == null, res.Error ?? res.Missed);
+        return d;
+    }
+
     [Fact]
     public void RecognisedWordsBecomeAnInvisibleTextLayer()
     {
-        // The engine leaves its words beside each page picture (300 dpi): "L" starts a line, "W"
-        // gives a word's box in pixels. The Russian pass misread the address, the English one did not.
-        const float px = 300f / 72;
-        Func<string, float, float, string> w = (t, x, y) => string.Format(System.Globalization.CultureInfo.InvariantCulture, "W\t{0}\t{1}\t{2}\t{3}\t{4}", x * px, y * px, 80 * px, 14 * px, t);
-        string tmp = Path.Combine(dir, "ocr");
-        Directory.CreateDirectory(tmp);
-        File.WriteAllLines(Path.Combine(tmp, "p0001.png.ru.txt"), new[] { "L", w("Договор", 72, 100), w("поставки", 160, 100), "L", w("ivаn@mаil.ru", 72, 140) });
-        File.WriteAllLines(Path.Combine(tmp, "p0001.png.en.txt"), new[] { "L", w("Dogovor", 72, 100), "L", w("ivan@mail.ru", 72, 140) });
-        var words = new Dictionary<int, List<OcrWord>>();
-        // The program's own stand-in for the engine: it waits for those files instead of making them.
-        Environment.SetEnvironmentVariable("CPDF_OCR_FAKE", "1");
-        try
+        Dictionary<int, List<OcrWord>> words;
+        using (PdfDoc d = Recognised(out words))
         {
-            using (PdfDoc d = new PdfDoc(Path.Combine(dir, "scan.pdf"), PdfiumTests.NewPdf((595, 842))))
-            {
-                Assert.Equal(new[] { 0 }, d.PagesWithoutText());
-                WinOcr.Result res = OcrForm.Recognize(d, d.PagesWithoutText(), tmp, words, () => false);
-                Assert.True(res.Error == null && res.Missed == null);
-                Assert.Equal(new[] { "Договор", "поставки", "ivan@mail.ru" }, words[0].Select(x => x.Text));
-                Assert.Equal(3, d.AddOcrLayer(0, words[0]));
-                Assert.Empty(d.PagesWithoutText());
-                PageText t = d.GetText(0);
-                int at = t.Low.IndexOf("договор", StringComparison.Ordinal);
-                Assert.True(at >= 0 && t.Text.Contains("поставки") && t.Text.Contains("ivan@mail.ru"), t.Text);
-                Assert.InRange(t.Box[at].X, 70, 76);
-                Assert.InRange(t.Box[at].Bottom, 108, 118);
-                // The layer is not drawn: the page stays white.
-                using (Bitmap b = d.Render(0, 300, d.Gen))
-                    for (int y = 0; y < b.Height; y += 2) for (int x = 0; x < b.Width; x += 2) Assert.True(b.GetPixel(x, y).GetBrightness() > 0.9f);
-            }
+            Assert.Equal("Договор поставки товаров Delivery contract for goods Покупатель оплачивает счот", string.Join(" ", words[0].Select(x => x.Text)));
+            Func<byte[]> look = () => { using (Bitmap b = d.Render(0, 150, d.Gen)) using (var m = new MemoryStream()) { b.Save(m, System.Drawing.Imaging.ImageFormat.Png); return m.ToArray(); } };
+            byte[] before = look();
+            Assert.Equal(10, d.AddOcrLayer(0, words[0]));
+            Assert.Empty(d.PagesWithoutText());
+            PageText t = d.GetText(0);
+            int at = t.Low.IndexOf("договор", StringComparison.Ordinal);
+            Assert.True(at >= 0 && t.Text.Contains("contract") && t.Text.Contains("оплачивает"), t.Text);
+            // Where it was drawn: 150 px from the left and 200 px down at 150 dpi, 72 and 96 points.
+            Assert.InRange(t.Box[at].X, 70, 76);
+            Assert.InRange(t.Box[at].Y, 94, 104);
+            Assert.InRange(t.Box[at].Bottom, 110, 122);
+            // The layer is not drawn: the page looks as before.
+            Assert.Equal(before, look());
         }
-        finally { Environment.SetEnvironmentVariable("CPDF_OCR_FAKE", null); }
+    }
+
+    [Fact]
+    public void F8OnARecognisedScanStepsToItsMisspeltWordOnly()
+    {
+        Dictionary<int, List<OcrWord>> words;
+        using (PdfDoc d = Recognised(out words))
+        {
+            d.AddOcrLayer(0, words[0]);
+            Start(d.ToBytes());
+        }
+        // The word list beside the program (Словарь.gz) knows every word of the scan but the last.
+        Assert.Equal(new[] { "счот" }, Doc.Suspects(0).Select(s => s.Word));
+        Field<PageView>("view").ShowSuspects = true;
+        for (int i = 0; i < 2; i++)
+        {
+            Call(f, "NextSuspect", 1);
+            Assert.Equal("«счот» — " + Lng.T("нет в словаре") + Lng.T(" (стр. ") + "1)", Status);
+        }
     }
 
     [Fact]
