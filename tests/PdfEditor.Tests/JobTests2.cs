@@ -54,7 +54,7 @@ public class JobTests2 : JobTestBase
         {
             g.DrawString("Договор поставки товаров", font, Brushes.Black, 150, 200);
             g.DrawString("Delivery contract for goods", font, Brushes.Black, 150, 300);
-            g.DrawString("Покупатель оплачивает счот", font, Brushes.Black, 150, 400);
+            g.DrawString("Покупатель оплачивает плотежом", font, Brushes.Black, 150, 400);
         }))
             d = ScanTests.Doc(b);
         Assert.Equal(new[] { 0 }, d.PagesWithoutText());
@@ -72,7 +72,7 @@ public class JobTests2 : JobTestBase
         Dictionary<int, List<OcrWord>> words;
         using (PdfDoc d = Recognised(out words))
         {
-            Assert.Equal("Договор поставки товаров Delivery contract for goods Покупатель оплачивает счот", string.Join(" ", words[0].Select(x => x.Text)));
+            Assert.Equal("Договор поставки товаров Delivery contract for goods Покупатель оплачивает плотежом", string.Join(" ", words[0].Select(x => x.Text)));
             Func<byte[]> look = () => { using (Bitmap b = d.Render(0, 150, d.Gen)) using (var m = new MemoryStream()) { b.Save(m, System.Drawing.Imaging.ImageFormat.Png); return m.ToArray(); } };
             byte[] before = look();
             Assert.Equal(10, d.AddOcrLayer(0, words[0]));
@@ -99,12 +99,12 @@ public class JobTests2 : JobTestBase
             Start(d.ToBytes());
         }
         // The word list beside the program (Словарь.gz) knows every word of the scan but the last.
-        Assert.Equal(new[] { "счот" }, Doc.Suspects(0).Select(s => s.Word));
+        Assert.Equal(new[] { "плотежом" }, Doc.Suspects(0).Select(s => s.Word));
         Field<PageView>("view").ShowSuspects = true;
         for (int i = 0; i < 2; i++)
         {
             Call(f, "NextSuspect", 1);
-            Assert.Equal("«счот» — " + Lng.T("нет в словаре") + Lng.T(" (стр. ") + "1)", Status);
+            Assert.Equal("«плотежом» — " + Lng.T("нет в словаре") + Lng.T(" (стр. ") + "1)", Status);
         }
     }
 
