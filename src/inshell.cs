@@ -321,7 +321,9 @@ namespace PdfEditor {
         }
 
         static string ViaOffice(string progId, string f, string tmp, Action<object> work) {
-            Type t = Type.GetTypeFromProgID(progId);
+            // Mono throws here instead of returning null; either way there is no Office.
+            Type t = null;
+            try { t = Type.GetTypeFromProgID(progId); } catch { }
             if (t == null)
                 return Lng.T("для «") + Path.GetFileName(f) + Lng.T("» нужен Microsoft Office (") + progId.Split('.')[0] + Lng.T(") или LibreOffice — на этом компьютере их нет");
             object app = null;
@@ -352,10 +354,11 @@ namespace PdfEditor {
         static bool LibreOffice(string f, string tmp) {
             foreach (string dir in new string[] {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"LibreOffice\program\soffice.exe"),
-                Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles(x86)") ?? "", @"LibreOffice\program\soffice.exe") }) {
+                Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles(x86)") ?? "", @"LibreOffice\program\soffice.exe"), "soffice" }) {
                 // The 64-bit Program Files path is tried first; when ProgramFiles(x86) is unset
-                // the second path is relative and normally does not exist.
-                if (!File.Exists(dir)) continue;
+                // the second path is relative and normally does not exist. Last comes a bare
+                // "soffice", which Process.Start looks up on the PATH (where Debian puts it).
+                if (!File.Exists(dir) && dir != "soffice") continue;
                 // один свой каталог на запуск: иначе два запуска мешали бы друг другу
                 string outDir = Path.Combine(Path.GetTempPath(), "ConstructPDF-lo-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(outDir);

@@ -394,6 +394,26 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void WordAndExcelFilesOpenAsPdfPagesThroughLibreOffice()
+    {
+        // The program's own writers make the .docx and the .xlsx; Office is missing here, so Open
+        // turns them into PDF with soffice.
+        Start(Write(TextPdf((72, 760, "Quarterly"), (300, 760, "1200"), (72, 720, "Apples and pears"))));
+        Dialogs(Accept, Accept, Answer(DialogResult.No));
+        Call("SaveToWord");
+        Dialogs(Accept, Answer(DialogResult.No));
+        Call("SaveToExcel");
+        foreach (string ext in new[] { ".docx", ".xlsx" })
+        {
+            f.OpenFile(Path.Combine(dir, "doc" + ext));
+            Assert.Equal(Path.Combine(dir, "doc (2).pdf"), Doc.Path);
+            string text = Doc.GetText(0).Text;
+            foreach (string w in new[] { "Quarterly", "1200", "Apples and pears" }) Assert.Contains(w, text);
+        }
+        Assert.Equal(3, Field<List<DocTab>>("tabs").Count);
+    }
+
+    [Fact]
     public void ShortcutsReachTheirJobsAndAnUnnamedKeyGetsNothing()
     {
         string a = Write(PdfiumTests.NewPdf((200, 300), (400, 500)), "a.pdf"), b = Write(PdfiumTests.NewPdf((595, 842)), "b.pdf");
