@@ -20,7 +20,16 @@ namespace PdfEditor
         public static bool Available
         {
             // Only checks that the COM class is registered; no device is opened.
-            get { return Type.GetTypeFromProgID("WIA.CommonDialog") != null; }
+            get { return DialogType() != null; }
+        }
+
+        // The COM class of WIA's dialog. Off Windows, where the ProgID can't be had (Mono throws),
+        // the stand-in in stubs/ that scans through SANE.
+        private static Type DialogType()
+        {
+            bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            try { return Type.GetTypeFromProgID("WIA.CommonDialog") ?? (windows ? null : typeof(WIA.CommonDialog)); }
+            catch when (!windows) { return typeof(WIA.CommonDialog); }
         }
 
         private static object Call(object o, string m, params object[] a)
@@ -32,7 +41,7 @@ namespace PdfEditor
         // null — пользователь закрыл окно, бросает понятное исключение, если драйвера нет.
         public static PdfDoc.Jpeg Acquire(IntPtr owner)
         {
-            Type type = Type.GetTypeFromProgID("WIA.CommonDialog");
+            Type type = DialogType();
             if (type == null) throw new Exception(Lng.T("служба сканирования Windows (WIA) недоступна на этом компьютере"));
             object dlg = Activator.CreateInstance(type);
             object file = null;
@@ -72,7 +81,7 @@ namespace PdfEditor
         // Возвращает число страниц; 0 — отмена, -1 — образец получить не удалось.
         public static int AcquireBatch(Action<PdfDoc.Jpeg> each)
         {
-            Type type = Type.GetTypeFromProgID("WIA.CommonDialog");
+            Type type = DialogType();
             if (type == null) throw new Exception(Lng.T("служба сканирования Windows (WIA) недоступна на этом компьютере"));
             object dlg = Activator.CreateInstance(type);
             object dev = null;
