@@ -525,4 +525,64 @@ public class MainFormTests : IDisposable
         });
         Assert.Equal(new[] { "Claim" + Lng.T(" на ") + "2" + Lng.T(" л") + ".pdf 2 True", "Power of attorney" + Lng.T(" на ") + "1" + Lng.T(" л") + ".pdf 1 True" }, made);
     }
+
+    // Answers once the condition holds, as a user waits for a window to finish its work.
+    static void Once(Func<bool> ready, Action answer)
+    {
+        EventHandler h = null;
+        h = (s, e) => { if (ready()) { Application.Idle -= h; answer(); } };
+        Application.Idle += h;
+    }
+
+    static bool Scanning(Form d) { return (bool)typeof(ScanDialog).GetField("busy", Any).GetValue(d); }
+
+    // The Scan button with SANE's test device (tests/run points SANE at stubs/sane), whose feeder
+    // holds 10 sheets: the dialog takes the stack, Done puts it in a new tab, a picture a page.
+    [Fact]
+    public void ScanTakesTheTestDevicesStackIntoANewTab()
+    {
+        Start();
+        int sheets = 0;
+        Dialogs(d => Once(() => ((ScanDialog)d).Pages.Count > 0 && !Scanning(d), () =>
+        {
+            sheets = ((ScanDialog)d).Pages.Count;
+            All(d).OfType<Button>().First(x => x.DialogResult == DialogResult.OK).PerformClick();
+        }));
+        Call("ScanDialogShow");
+        Assert.Equal(10, sheets);
+        Assert.Single(Field<List<DocTab>>("tabs"));
+        Assert.Equal(sheets, Doc.Count);
+        var m = new MiniPdf(Doc.ToBytes());
+        for (int i = 0; i < sheets; i++)
+        {
+            var res = (PdfDict)m.Resolve(((PdfDict)m.Resolve(m.PageRef(i)))["Resources"]);
+            var pictures = ((PdfDict)m.Resolve(res["XObject"])).Select(x => ((PdfName)((PdfDict)m.Resolve(x.Value))["Subtype"]).N);
+            Assert.Equal(new[] { "Image" }, pictures);
+        }
+    }
+
+    // With no scanner listed, the scan dialog tells so and no tab opens.
+    [Fact]
+    public void ScanWithNoScannerSaysSoAndOpensNothing()
+    {
+        string was = Environment.GetEnvironmentVariable("SANE_CONFIG_DIR");
+        File.WriteAllText(Path.Combine(dir, "dll.conf"), "");
+        Environment.SetEnvironmentVariable("SANE_CONFIG_DIR", dir);
+        try
+        {
+            Start();
+            string said = null;
+            // The message comes while the scan dialog scans: whichever is seen first, the message
+            // is read and closed, then the scan dialog is cancelled.
+            Action<Form> answer = d => {
+                if (d is ScanDialog) Once(() => said != null && !Scanning(d), () => d.DialogResult = DialogResult.Cancel);
+                else { said = (string)d.GetType().GetField("msgbox_text", Any).GetValue(d); d.DialogResult = DialogResult.OK; }
+            };
+            Dialogs(answer, answer);
+            Call("ScanDialogShow");
+            Assert.Equal(Lng.T("Не удалось отсканировать.\n\nПричина: ") + Lng.T("сканер не найден. Проверьте, что он включён, подключён и в Windows установлен его драйвер (Параметры → Bluetooth и устройства → Принтеры и сканеры)"), said);
+            Assert.Empty(Field<List<DocTab>>("tabs"));
+        }
+        finally { Environment.SetEnvironmentVariable("SANE_CONFIG_DIR", was); }
+    }
 }
