@@ -178,6 +178,21 @@ namespace PdfEditor
             };
             pd.PrintPage += (s, e) =>
             {
+                // Mono's printing has no printer DC: the page goes onto e.Graphics, in hundredths
+                // of an inch (100 per inch), within the paper less the hard margins, since the
+                // origin there is the paper's corner. Mono keeps the sheet upright, so a landscape
+                // page is turned a quarter to the left onto it, as a printer turns it.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    Rectangle a = Rectangle.Inflate(e.PageBounds, -(int)e.PageSettings.HardMarginX, -(int)e.PageSettings.HardMarginY);
+                    System.Drawing.Drawing2D.GraphicsState st = e.Graphics.Save();
+                    if (e.PageSettings.Landscape) { e.Graphics.TranslateTransform(0, e.PageBounds.Height); e.Graphics.RotateTransform(-90); a = new Rectangle(a.Y, a.X, a.Height, a.Width); }
+                    d.PrintPage(IntPtr.Zero, pages[k], a, fit, 100, 100, e.Graphics);
+                    e.Graphics.Restore(st);
+                    k++;
+                    e.HasMorePages = k < pages.Count;
+                    return;
+                }
                 // Drawing goes straight to the printer DC. The finally must release it before the
                 // handler returns, or the Graphics object stays locked.
                 IntPtr hdc = e.Graphics.GetHdc();

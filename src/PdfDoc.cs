@@ -258,7 +258,7 @@ namespace PdfEditor
             return bmp;
         }
 
-        public void PrintPage(IntPtr hdc, int index, Rectangle area, bool fit, float dpiX, float dpiY)
+        public void PrintPage(IntPtr hdc, int index, Rectangle area, bool fit, float dpiX, float dpiY, Graphics g = null)
         {
             SizeF[] snap = Pages;
             if (index < 0 || index >= snap.Length) return;
@@ -274,6 +274,9 @@ namespace PdfEditor
                 lw *= s; lh *= s;
             }
             int x = area.X + (int)((area.Width - lw) / 2), y = area.Y + (int)((area.Height - lh) / 2);
+            // Without a printer DC (Mono) the page is rendered as for the screen, at the printer's
+            // resolution, and drawn onto g, whose page units the area and dpi are given in.
+            if (g != null) { using (Bitmap b = Render(index, (int)(lw * g.DpiX / dpiX), Gen)) if (b != null) g.DrawImage(b, x, y, lw, lh); return; }
             lock (Pdfium.Sync)
             {
                 if (doc == IntPtr.Zero) return;
