@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -7,6 +8,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using PdfEditor;
@@ -524,5 +526,79 @@ public class MainFormTests : IDisposable
             using (var d = new PdfDoc(x)) return Path.GetFileName(x) + " " + d.Count + " " + (new FileInfo(x).Length <= 1 << 20);
         });
         Assert.Equal(new[] { "Claim" + Lng.T(" на ") + "2" + Lng.T(" л") + ".pdf 2 True", "Power of attorney" + Lng.T(" на ") + "1" + Lng.T(" л") + ".pdf 1 True" }, made);
+    }
+
+    static string Run(string exe, string args)
+    {
+        var p = Process.Start(new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false });
+        string o = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return o.Trim();
+    }
+
+    // Prints through the member that Print and Ctrl+P call. Printing goes to the CUPS queue "PDF"
+    // of cups-pdf (README), which writes each job into PDF/ under its owner's home as the system
+    // gives it (the tests' HOME is a fresh one). Waits, at most 60 s, until the queue is empty and
+    // a new file stands there, and returns the text of its pages: they are pictures, so they are
+    // read by OCR.
+    string[] Printed()
+    {
+        string home = File.ReadLines("/etc/passwd").Select(l => l.Split(':')).First(x => x[0] == Environment.UserName)[5];
+        string outDir = Path.Combine(home, "PDF");
+        var before = new HashSet<string>(Directory.Exists(outDir) ? Directory.GetFiles(outDir) : new string[0]);
+        // A failure shows a message box: it is closed and fails the test.
+        var boxes = new List<string>();
+        EventHandler shut = (s, e) =>
+        {
+            foreach (Form b in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x.GetType().DeclaringType == typeof(MessageBox)).ToList()) { boxes.Add(b.Text); b.Close(); }
+        };
+        Application.Idle += shut;
+        try { Call("Print"); }
+        finally { Application.Idle -= shut; }
+        Assert.Empty(boxes);
+        string got = null;
+        var sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < 60000 && (got == null || Run("lpstat", "-o PDF") != ""))
+        {
+            Thread.Sleep(200);
+            got = Directory.Exists(outDir) ? Directory.GetFiles(outDir).FirstOrDefault(x => !before.Contains(x)) : null;
+        }
+        Assert.True(got != null, "cups-pdf wrote nothing into " + outDir + ": is cupsd running with the PDF queue?");
+        string png = Path.Combine(dir, "printed-" + Path.GetFileNameWithoutExtension(got));
+        Run("pdftoppm", "-r 150 -png \"" + got + "\" \"" + png + "\"");
+        File.Delete(got);
+        return Directory.GetFiles(dir, Path.GetFileName(png) + "-*.png").OrderBy(x => x).Select(x => Run("tesseract", "\"" + x + "\" stdout")).ToArray();
+    }
+
+    [Fact]
+    public void PrintSendsEveryPageThenARangeToThePrinter()
+    {
+        string p = Path.Combine(dir, "three.pdf");
+        string[] words = { "ALPHA PAGE ONE", "BRAVO PAGE TWO", "CHARLIE PAGE THREE" };
+        using (var d = new PdfDoc(p, TextPdf((60, 700, words[0]))))
+        {
+            d.InsertBytes(TextPdf((60, 700, words[1])), 1);
+            d.InsertBytes(TextPdf((60, 700, words[2])), 2);
+            File.WriteAllBytes(p, d.ToBytes());
+        }
+        Start(p);
+        // The user picks the PDF queue and all pages, then pages 2 to 3.
+        Dialogs(d =>
+        {
+            All(d).OfType<ComboBox>().First().SelectedItem = "PDF";
+            All(d).OfType<RadioButton>().First().Checked = true;
+            Accept(d);
+        });
+        Assert.Equal(words, Printed());
+        Dialogs(d =>
+        {
+            RadioButton some = All(d).OfType<RadioButton>().ElementAt(1);
+            some.Checked = true;
+            TextBox[] range = some.Parent.Controls.OfType<TextBox>().OrderBy(x => x.Left).ToArray();
+            range[0].Text = "2";
+            range[1].Text = "3";
+            Accept(d);
+        });
+        Assert.Equal(words.Skip(1), Printed());
     }
 }
