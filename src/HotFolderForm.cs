@@ -136,7 +136,7 @@ namespace PdfEditor
             };
             // Errors while opening Explorer are ignored, and nothing happens if the folder does
             // not exist.
-            open.Click += (s, e) => { if (Directory.Exists(folder.Text)) { try { Process.Start(folder.Text); } catch { } } };
+            open.Click += (s, e) => { if (Directory.Exists(folder.Text)) { Support.Open(folder.Text); } };
             save.Click += (s, e) => { if (Apply()) DialogResult = DialogResult.OK; };
             Controls.AddRange(new Control[] { now, open, save, close });
             CancelButton = close;

@@ -90,9 +90,9 @@ namespace PdfEditor
             {
                 try
                 {
-                    // UseShellExecute opens the .docx in whatever program Windows has for that
+                    // ShellOpen opens the .docx in whatever program the system has for that
                     // type. A missing association ends in the catch below.
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(outFile) { UseShellExecute = true });
+                    Support.ShellOpen(outFile);
                 }
                 catch (Exception ex)
                 {

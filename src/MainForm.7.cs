@@ -118,7 +118,7 @@ namespace PdfEditor {
           Directory.CreateDirectory(tmp);
           path = PdfDoc.SafeAttachPath(tmp, sel.Name);
           File.WriteAllBytes(path, data);
-          try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }); }
+          try { Support.ShellOpen(path); }
           catch(Exception ex) { Error("Не удалось открыть вложение", ex); }
         };
         // Errors in go are caught here because an exception escaping a click handler would reach

@@ -148,7 +148,7 @@ namespace PdfEditor
             Button open = new Button { Text = Lng.T("Шаблоны…"), FlatStyle = FlatStyle.System, Bounds = new Rectangle(P, y, App.S(110), App.S(32)) };
             // Opening the template file goes through the shell; any failure, such as no program
             // for the type, is ignored.
-            open.Click += delegate { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(SubmitTpl.TplPath) { UseShellExecute = true }); } catch { } };
+            open.Click += delegate { Support.Open(SubmitTpl.TplPath); };
             Button go = new Button { Text = Lng.T("Сохранить"), FlatStyle = FlatStyle.Flat, BackColor = Theme.AccentOn, ForeColor = Color.White, Font = App.F(9.5f, FontStyle.Bold), Cursor = Cursors.Hand };
             go.FlatAppearance.BorderSize = 0;
             Button esc = new Button { Text = Lng.T("Отмена"), FlatStyle = FlatStyle.System, DialogResult = DialogResult.Cancel, Bounds = new Rectangle(W - P - App.S(124), y, App.S(124), App.S(32)) };

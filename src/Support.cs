@@ -53,7 +53,7 @@ namespace PdfEditor
             {
                 // The subject is escaped so spaces survive in the mailto link. If the shell cannot
                 // open mailto, the address is copied instead.
-                Process.Start(new ProcessStartInfo("mailto:support@vendor.example?subject=" + Uri.EscapeDataString("Construct PDF " + App.Version)) { UseShellExecute = true });
+                ShellOpen("mailto:support@vendor.example?subject=" + Uri.EscapeDataString("Construct PDF " + App.Version));
             }
             catch { CopyMail(owner); }
         }
@@ -288,7 +288,15 @@ namespace PdfEditor
         /// <summary>Открыть ссылку в браузере. Провалилось молча — сказать «ничего не вышло» пользователю нечем.</summary>
         public static void Open(string url)
         {
-            try { Process.Start(url); } catch { }
+            try { ShellOpen(url); } catch { }
+        }
+
+        /// <summary>Opens a link, a mailto:, a document or a folder with the program the system has for it.
+        ///  Mono finds no way to do this off Windows, so there the desktop's opener, xdg-open, gets it.</summary>
+        public static void ShellOpen(string target)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            else Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false });
         }
 
         /// <summary>Отправка отчёта на сайт multipart-запросом, без сторонних библиотек.</summary>
