@@ -387,4 +387,27 @@ public class JobTests1 : JobTestBase
         }
         Assert.True(File.Exists(Hot("", "later.pdf")));
     }
+
+    [Fact]
+    public void HotFolderScheduleCreatesReportsAndDeletesItsTaskInTheScheduler()
+    {
+        Hot();
+        Cfg.Set("ГорячаяСледить", "0");
+        Cfg.Set("ГорячаяМинут", "30");
+        string tasks = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), "schtasks.tasks");
+        // The window asks the scheduler (stubs/schtasks.exe) whether the task is there; Save
+        // creates it when the box is ticked and deletes it when the box is cleared.
+        foreach (bool on in new[] { true, false })
+            using (var h = new HotFolderForm())
+            {
+                h.Show();
+                Until(() => Get<bool>(h, "schedKnown"));
+                CheckBox sched = Get<CheckBox>(h, "sched");
+                Assert.Equal(!on, sched.Checked);
+                sched.Checked = on;
+                h.Controls.OfType<Button>().First(b => b.Text == Lng.T("Сохранить")).PerformClick();
+                Assert.Equal(on ? 0 : 1, HotFolder.QuerySchedule());
+                if (on) Assert.Equal(HotFolder.TaskName + "\t30\t\"" + Application.ExecutablePath + "\" --hot-folder\n", File.ReadAllText(tasks));
+            }
+    }
 }

@@ -88,6 +88,58 @@ public class JobTests3 : JobTestBase
         finally { Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", was); }
     }
 
+    // What reaches the desktop's opener while act runs: a stand-in xdg-open, first on PATH for this
+    // test only, writes down its argument.
+    string Opened(Action act)
+    {
+        string bin = Path.Combine(dir, "bin"), seen = Path.Combine(dir, "opened"), path = Environment.GetEnvironmentVariable("PATH");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nprintf '%s\\n' \"$1\" >> '" + seen + "'\n");
+        System.Diagnostics.Process.Start("chmod", "+x \"" + bin + "/xdg-open\"").WaitForExit();
+        try
+        {
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            act();
+            Until(() => File.Exists(seen) && File.ReadAllText(seen).EndsWith("\n"));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        return File.ReadAllText(seen).TrimEnd('\n');
+    }
+
+    // Explorer (stubs/explorer.exe) is asked to select the file and opens its folder.
+    [Fact]
+    public void ShowInFolderOpensTheFilesFolderThroughExplorer()
+    {
+        string a = Write(PdfiumTests.NewPdf((200, 300)), "a.pdf");
+        f = new MainForm();
+        Assert.Equal(dir, Opened(() => Call(f, "ShowInFolder", a)));
+    }
+
+    // Notepad (stubs/notepad.exe) gets the program's log, made first if there was none.
+    [Fact]
+    public void OpenProgramLogOpensTheLogThroughNotepad()
+    {
+        if (File.Exists(Log.FilePath)) File.Delete(Log.FilePath);
+        using (var s = new SettingsForm(Lng.T("О программе")))
+        {
+            s.Show();
+            Button open = All(s).OfType<Button>().First(b => b.Text == Lng.T("Открыть журнал программы"));
+            Assert.Equal(Log.FilePath, Opened(open.PerformClick));
+        }
+        Assert.True(File.Exists(Log.FilePath));
+    }
+
+    [Fact]
+    public void DonationOpensThePaymentPageWithTheChosenSum()
+    {
+        using (var s = new SupportForm())
+        {
+            s.Show();
+            All(s).OfType<Button>().First(b => b.Text == "500 ₽").PerformClick();
+            Assert.Equal(Support.Donate + "&sum=500&pay=AC&go=1", Opened(Get<Button>(s, "donate").PerformClick));
+        }
+    }
+
     [Fact]
     public void DonationLinkKeepsTheSumInTheAmountFieldsRange()
     {
