@@ -110,7 +110,8 @@ namespace PdfEditor {
                 try { owns = mx.WaitOne(0); }
                 catch (AbandonedMutexException) { owns = true; }   // прежний владелец умер — берём замок на себя
                 if (!owns) return Lng.T("папка уже обрабатывается");
-                try { return Process(dir, cancel, progress); }
+                // Mono keeps the mutex inside its process: a run in another one holds the lock.
+                try { using (Stream held = Ipc.Lock("ConstructPDF-HotFolder-" + Environment.UserName)) return held == null ? Lng.T("папка уже обрабатывается") : Process(dir, cancel, progress); }
                 finally { mx.ReleaseMutex(); }
             }
         }

@@ -32,6 +32,65 @@ namespace PdfEditor
             get { return "ConstructPDF-" + User; }
         }
 
+        // Mono keeps a named Mutex or EventWaitHandle inside its process; what its processes share
+        // is files. Off Windows a name is held by a lock on a file of that name in the data folder:
+        // null while another process holds it; the lock ends with the stream or the process.
+        // Windows keeps its named objects, and nothing is held there.
+        public static Stream Lock(string name)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                return Stream.Null;
+            }
+            FileStream fs = null;
+            try
+            {
+                fs = new FileStream(Path.Combine(App.DataDir, name + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                fs.Lock(0, 1);
+                return fs;
+            }
+            catch
+            {
+                if (fs != null)
+                {
+                    fs.Dispose();
+                }
+                return null;
+            }
+        }
+
+        // Off Windows an event that another process sets by its name is a file of that name: Set
+        // writes it, and Watch sets this process's own event once it appears.
+        public static void Set(string name)
+        {
+            File.WriteAllText(Path.Combine(App.DataDir, name + ".set"), "");
+        }
+
+        public static void Watch(EventWaitHandle ev, string name)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                return;
+            }
+            string file = Path.Combine(App.DataDir, name + ".set");
+            File.Delete(file);
+            new Thread(delegate()
+            {
+                try
+                {
+                    while (!File.Exists(file))
+                    {
+                        Thread.Sleep(250);
+                    }
+                    File.Delete(file);
+                    ev.Set();
+                }
+                catch
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
         private static readonly List<KeyValuePair<string, string[]>> pending
             = new List<KeyValuePair<string, string[]>>();
 

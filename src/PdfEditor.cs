@@ -204,8 +204,9 @@ namespace PdfEditor
             // The mutex is named per user, so each user runs only one watcher. A second copy
             // returns at once.
             using (new Mutex(true, "ConstructPDF-PrintWatch-" + Environment.UserName, out first))
+            using (Stream held = Ipc.Lock("ConstructPDF-PrintWatch-" + Environment.UserName))   // Mono: the other processes
             {
-                if (!first) return;
+                if (!first || held == null) return;
                 DropOldPrints();
                 try { Directory.CreateDirectory(Dir); } catch { }
                 if (!Directory.Exists(Dir)) return;
@@ -216,6 +217,7 @@ namespace PdfEditor
                 {
                     fw.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite;
                     fw.EnableRaisingEvents = true;
+                    Ipc.Watch(exit, "ConstructPDF-PrintWatch-Exit-" + Environment.UserName);
                     int ttl = 0;
                     while (true)
                     {

@@ -258,6 +258,10 @@ namespace PdfEditor
             catch
             {
             }
+            // Mono keeps the mutex inside its process: there the copy that locks its file, which
+            // the other copies see, is primary.
+            Stream held = Ipc.Lock(Ipc.MutexName);
+            primary &= held != null;
             // "--new" forces a separate window. Otherwise files go to the running copy, and this
             // process opens a window itself only if sending fails.
             if (!primary && Array.IndexOf(args, "--new") < 0)
@@ -330,9 +334,10 @@ namespace PdfEditor
                 }
             };
             Application.Run(main);
-            // Keeps the mutex alive to the end of Main. Without this the garbage collector could
-            // free it early and let a second copy become primary.
+            // Keeps the mutex and the lock alive to the end of Main. Without this the garbage
+            // collector could free them early and let a second copy become primary.
             GC.KeepAlive(mu);
+            GC.KeepAlive(held);
         }
     }
 }

@@ -175,6 +175,14 @@ namespace PdfEditor
                 { ev.Set(); System.Threading.Thread.Sleep(1500); }
             }
             catch { }
+            // Mono keeps the event inside the watcher's process: a watcher that holds its lock is
+            // told by the file of the event's name.
+            try
+            {
+                using (var free = Ipc.Lock("ConstructPDF-PrintWatch-" + Environment.UserName))
+                    if (free == null) { Ipc.Set("ConstructPDF-PrintWatch-Exit-" + Environment.UserName); System.Threading.Thread.Sleep(1500); }
+            }
+            catch { }
         }
     }
 }

@@ -65,5 +65,24 @@ public abstract class JobTestBase : IDisposable
         Assert.True(done());
     }
 
+    // The program as the build lays it in the tests' folder (the runner loads shadow copies).
+    protected static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Construct PDF.exe");
+
+    // The program started with mono in a process of its own, as a user, the installer or the
+    // task scheduler starts it; its exit code.
+    protected static int Launch(string args, string cwd = null)
+    {
+        var si = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Exe + "\" " + args) { UseShellExecute = false };
+        if (cwd != null) si.WorkingDirectory = cwd;
+        using (var p = System.Diagnostics.Process.Start(si))
+        {
+            // A copy that stays (a window of its own) is ended, so the run does not wait on it.
+            bool ended = p.WaitForExit(60000);
+            if (!ended) p.Kill();
+            Assert.True(ended);
+            return p.ExitCode;
+        }
+    }
+
     private protected PdfDoc Doc { get { return Get<PdfDoc>(f, "doc"); } }
 }

@@ -385,6 +385,9 @@ public class JobTests1 : JobTestBase
             release.Set();
             t.Join();
         }
+        // A scheduled run in another process leaves it alone too.
+        using (Stream held = Ipc.Lock("ConstructPDF-HotFolder-" + Environment.UserName))
+            Assert.Equal(0, Launch("--hot-folder"));
         Assert.True(File.Exists(Hot("", "later.pdf")));
     }
 }

@@ -31,13 +31,15 @@ public class JobTests3 : JobTestBase
     public void SecondLaunchHandsItsFilesAndModeToTheRunningWindow()
     {
         string a = Write(PdfiumTests.NewPdf((200, 300)), "a.pdf"), b = Write(PdfiumTests.NewPdf((300, 400)), "b.pdf");
+        // This process is the running copy: it holds what Main takes to be primary, and listens.
+        using Stream held = Ipc.Lock(Ipc.MutexName);
+        Assert.NotNull(held);
         f = new MainForm();
         Ipc.Attach(f);
         Ipc.StartServer();
-        // A relative path is sent as a full one: the running copy has its own working folder.
-        string cwd = Environment.CurrentDirectory;
-        try { Environment.CurrentDirectory = dir; Assert.True(Ipc.Send("open", new[] { "a.pdf" })); }
-        finally { Environment.CurrentDirectory = cwd; }
+        // A second copy hands its file over and ends. A relative path is sent as a full one: the
+        // running copy has its own working folder.
+        Assert.Equal(0, Launch("a.pdf", dir));
         // Before the window is shown the request waits in the queue, then opens when it shows.
         var pending = Get<List<KeyValuePair<string, string[]>>>(typeof(Ipc), "pending");
         Until(() => { lock (Get<object>(typeof(Ipc), "gate")) return pending.Count == 1; });
@@ -52,6 +54,24 @@ public class JobTests3 : JobTestBase
         Until(() => merge.Count > 0);
         Get<System.Windows.Forms.Timer>(f, "mergeTimer").Stop();
         Assert.Equal(new[] { b }, merge);
+    }
+
+    [Fact]
+    public void SetupStopEndsTheRunningPrintWatcher()
+    {
+        // The watcher's port folder lies under PUBLIC, as on Windows: here the test's folder.
+        var si = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Exe + "\" --print-watch") { UseShellExecute = false };
+        si.EnvironmentVariables["PUBLIC"] = dir;
+        using (var w = System.Diagnostics.Process.Start(si))
+            try
+            {
+                // Once it holds its lock the watcher lays the folder, then waits for prints.
+                Until(() => Directory.Exists(Path.Combine(dir, "ConstructPDF")));
+                Assert.False(w.WaitForExit(1000));
+                Assert.Equal(0, Launch("--setup-stop"));
+                Assert.True(w.WaitForExit(5000));
+            }
+            finally { if (!w.HasExited) w.Kill(); }
     }
 
     [Fact]
