@@ -74,7 +74,8 @@ namespace PdfEditor
             // предложить приложение для .pdf, не присваивая расширение —
             // иначе нажатие «Да» при установке перехватило бы все PDF
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.pdf\OpenWithProgids"))
-                key.SetValue(ProgId, new byte[0], RegistryValueKind.None);
+                try { key.SetValue(ProgId, new byte[0], RegistryValueKind.None); }
+                catch (ArgumentException) { }   // Mono's registry keeps no value without a type
 
             // имя файла приложения для «Открыть с помощью»
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\Applications\" + Path.GetFileName(exe)))
@@ -120,7 +121,7 @@ namespace PdfEditor
             }
             catch { }
 
-            SHChangeNotify(0x08000000, 0, IntPtr.Zero, IntPtr.Zero); // SHCNE_ASSOCCHANGED
+            AssocChanged();
             if (wasWatching) VPrinter.StartWatcher();
         }
 
@@ -163,7 +164,14 @@ namespace PdfEditor
                                     "Construct PDF", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     VPrinter.Remove();
             }
-            SHChangeNotify(0x08000000, 0, IntPtr.Zero, IntPtr.Zero);
+            AssocChanged();
+        }
+
+        // SHCNE_ASSOCCHANGED: Explorer rereads the associations. There is no shell32 off Windows.
+        static void AssocChanged()
+        {
+            try { SHChangeNotify(0x08000000, 0, IntPtr.Zero, IntPtr.Zero); }
+            catch (DllNotFoundException) { }
         }
 
         static void StopWatcher()

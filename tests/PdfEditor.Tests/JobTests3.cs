@@ -57,6 +57,28 @@ public class JobTests3 : JobTestBase
     }
 
     [Fact]
+    public void InstallerSwitchesRegisterTheProgramAndRemoveItAgain()
+    {
+        string exe = Exe;
+        string[] keys = { @"Software\Classes\ConstructPDF.Document\shell\open\command", @"Software\Mivavan\Construct PDF\Capabilities\FileAssociations",
+            @"Software\Classes\Applications\Construct PDF.exe\shell\open\command", @"Software\Classes\SystemFileAssociations\.pdf\shell\ConstructPDF.Merge\command" };
+        string[] values = { "\"" + exe + "\" \"%1\"", "ConstructPDF.Document", "\"" + exe + "\" \"%1\"", "\"" + exe + "\" --merge \"%1\"" };
+        Func<string, object> read = k =>
+        {
+            using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(k)) return key == null ? null : key.GetValue(k.EndsWith("FileAssociations") ? ".pdf" : "");
+        };
+        // The installer's switches run in a process of their own; the user's registry (under
+        // ~/.mono on Mono) is where they write.
+        Assert.Equal(0, Launch("--setup-register --lang=en"));
+        Assert.Equal(values, keys.Select(read));
+        Assert.Equal("PDF Document", read(@"Software\Classes\ConstructPDF.Document"));
+        Assert.Equal(0, Launch("--setup-unregister --quiet"));
+        Assert.All(keys, k => Assert.Null(read(k)));
+        using (var apps = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\RegisteredApplications"))
+            Assert.True(apps == null || apps.GetValue("Construct PDF") == null);
+    }
+
+    [Fact]
     public void SetupStopEndsTheRunningPrintWatcher()
     {
         // The watcher's port folder lies under PUBLIC, as on Windows: here the test's folder.
