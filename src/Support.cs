@@ -16,9 +16,10 @@ namespace PdfEditor
     /// <summary>Связь с сайтом/почтой для отчётов, проверка обновлений и онлайн-ссылка на поддержку автора.</summary>
     internal static class Support
     {
-        public const string Site = "https://www.vendor.example";
-        public const string ReportUrl = "https://www.vendor.example/api/report";
-        public const string VersionUrl = "https://www.vendor.example/version.json";
+        /// <summary>Адрес сайта. CPDF_SITE (например http://127.0.0.1:8080, без «/» в конце) ставит на его место другой, stubs/website.py.</summary>
+        public static string Site { get { return Environment.GetEnvironmentVariable("CPDF_SITE") ?? "https://www.vendor.example"; } }
+        public static string ReportUrl { get { return Site + "/api/report"; } }
+        public static string VersionUrl { get { return Site + "/version.json"; } }
         public const string Mail = "support@vendor.example";
         /// <summary>Страница добровольного перевода автору. Программа только открывает её в браузере:
         ///  реквизиты карты/кошелька не вводятся в программу и не читаются из неё.</summary>
@@ -191,8 +192,8 @@ namespace PdfEditor
         private static string Https(string s)
         {
             // Only links under Site followed by a slash pass. The slash keeps out a longer host
-            // name that merely starts with the same text. Because Site is https, anything accepted
-            // is https too. Case is ignored.
+            // name that merely starts with the same text. Without CPDF_SITE, Site is https, and so is
+            // anything accepted. Case is ignored.
             return s != null && s.StartsWith(Site + "/", StringComparison.OrdinalIgnoreCase) ? s : null;
         }
         /// <summary>Может ли программа обновиться сама: она поставлена установщиком (рядом есть деинсталлятор)
