@@ -128,7 +128,7 @@ class UpdateWindow : Form
 		var head = Wrap(Lng.T("Вышла новая версия") + " Construct PDF " + u.Ver,
 			App.F(14f, FontStyle.Bold), App.Text, App.Bar, tx, y, th);
 		Controls.Add(head);
-		sub.Text = Lng.T("У вас версия") + " 1.7. " +
+		sub.Text = Lng.T("У вас версия") + " " + App.Version + ". " +
 			(Upd.CanInApp(u)
 				? Lng.T("Обновление займёт около минуты, ваши настройки сохранятся.")
 				: Lng.T("Новую версию можно скачать на странице загрузки."));
