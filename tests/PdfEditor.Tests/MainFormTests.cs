@@ -16,7 +16,7 @@ using Xunit;
 // documents the tests make. Dialogs are answered as a user would answer them: each queued action
 // takes the next modal window that opens (progress windows are left to finish on their own).
 [Collection("settings")]
-public class MainFormTests : IDisposable
+public partial class MainFormTests : IDisposable
 {
     const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     readonly string dir = Path.Combine(Path.GetTempPath(), "mainform-" + Guid.NewGuid().ToString("N"));
