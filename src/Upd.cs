@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
@@ -176,8 +177,20 @@ namespace PdfEditor
         /// <summary>Распаковать архив в папку (она создаётся). Повреждённый архив — ошибкой с понятным текстом.</summary>
         public static void Extract(string zipFile, string dir)
         {
-            try { ZipFile.ExtractToDirectory(zipFile, dir); }
+            try
+            {
+                ZipFile.ExtractToDirectory(zipFile, dir);
+                // Mono drops the Unix mode that the zip keeps (the execute bit of ocr/tesseract.exe): it is set again.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    using (ZipArchive z = ZipFile.OpenRead(zipFile))
+                        foreach (ZipArchiveEntry e in z.Entries)
+                            if (e.Name.Length > 0 && (e.ExternalAttributes >> 16 & 0x1FF) != 0)
+                                chmod(Path.Combine(dir, e.FullName), e.ExternalAttributes >> 16 & 0xFFF);
+            }
             catch (InvalidDataException) { throw new Exception(Lng.T("архив повреждён")); }
         }
+
+        [DllImport("libc")]
+        private static extern int chmod(string path, int mode);
     }
 }

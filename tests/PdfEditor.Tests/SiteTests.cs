@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -37,10 +36,13 @@ public partial class MainFormTests
     [Fact]
     public void CheckForUpdatesOffersTheNewerZipAndTakesItOnlyWithTheListedChecksum()
     {
-        string exe = Path.Combine(dir, "pkg", "Construct PDF", "Construct PDF.exe"), zip = Path.Combine(dir, "9.0.zip");
-        Directory.CreateDirectory(Path.GetDirectoryName(exe));
-        File.WriteAllText(exe, "new build");
-        ZipFile.CreateFromDirectory(Path.Combine(dir, "pkg"), zip);
+        string pkg = Path.Combine(dir, "pkg", "Construct PDF"), zip = Path.Combine(dir, "9.0.zip");
+        string engine = Path.Combine("ocr", "tesseract.exe"), laid = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, engine);
+        Directory.CreateDirectory(Path.Combine(pkg, "ocr"));
+        File.WriteAllText(Path.Combine(pkg, "Construct PDF.exe"), "new build");
+        File.Copy(laid, Path.Combine(pkg, engine));
+        // As the README makes a release: Python's zipfile keeps the files' Unix modes.
+        Run("python3", "-m zipfile -c \"" + zip + "\" \"" + pkg + "\"");
         byte[] good = File.ReadAllBytes(zip);
         File.WriteAllText(Path.Combine(dir, "9.0.txt"), "Faster\n- Opens big files at once\n- Prints in colour\n");
         Process site = Website(dir, 1 << 20);
@@ -74,7 +76,17 @@ public partial class MainFormTests
             Assert.True(refused);
             // The good archive is unpacked, and the folder with the program waits for the close.
             Assert.True(f.IsDisposed);
-            Assert.Equal("new build", File.ReadAllText(Path.Combine((string)pending.GetValue(null), "Construct PDF.exe")));
+            string got = (string)pending.GetValue(null);
+            Assert.Equal("new build", File.ReadAllText(Path.Combine(got, "Construct PDF.exe")));
+            // The engine is unpacked runnable, and copied over the program's folder as the build lays it
+            // (--apply-update), it runs there and nothing outside the folder changes.
+            Assert.StartsWith("tesseract", Run(Path.Combine(got, engine), "--version"));
+            string prog = Path.Combine(dir, "program"), outside = Run("stat", "-c %a:%z /usr/bin/tesseract");
+            Directory.CreateDirectory(Path.Combine(prog, "ocr"));
+            Run("cp", "-a \"" + laid + "\" \"" + Path.Combine(prog, engine) + "\"");
+            typeof(UpdateApply).GetMethod("Copy", Any).Invoke(null, new object[] { got, prog });
+            Assert.StartsWith("tesseract", Run(Path.Combine(prog, engine), "--version"));
+            Assert.Equal(outside, Run("stat", "-c %a:%z /usr/bin/tesseract"));
         }
         finally
         {
