@@ -425,7 +425,7 @@ namespace PdfEditor
                             Check(Lng.T("Показывать на стартовом экране"), Cfg.Get("СкрытьПоддержку", "0") != "1", on => Cfg.Set("СкрытьПоддержку", on ? "0" : "1"));
                         }
                         // 1. О программе
-                        InfoCard c1 = NewCard(cw, "i", "Construct PDF 1.7", App.Input, App.Line, Color.FromArgb(0x5B, 0x6B, 0x7D), Tint(Color.FromArgb(0x5B, 0x6B, 0x7D), 0.16f), Color.FromArgb(0x3B, 0x46, 0x54));
+                        InfoCard c1 = NewCard(cw, "i", "Construct PDF " + App.Version, App.Input, App.Line, Color.FromArgb(0x5B, 0x6B, 0x7D), Tint(Color.FromArgb(0x5B, 0x6B, 0x7D), 0.16f), Color.FromArgb(0x3B, 0x46, 0x54));
                         CardNote(c1, Lng.T("Работает без интернета: распознавание, сравнение, Word, сжатие, подпись — на этом компьютере. Документы никуда не отправляются. Интернет нужен только для проверки обновлений (можно отключить) и для отчёта об ошибке — по вашей кнопке."), false);
                         CardNote(c1, Lng.T("Разработчик: ") + "Example Developer · © 2026 Example Developer", false);
                         CardNote(c1, Lng.T("Движок PDF — PDFium (лицензии BSD и Apache 2.0), сборка pdfium-binaries (MIT)."), false);

@@ -571,10 +571,11 @@ namespace PdfEditor
 
         /// <summary>
         /// Russian plural rule. For example, 1, 21 and 101 take "one"; 2–4, 22 and 104 take "few";
-        /// 11–14, 111 and 25 take "many".
+        /// 11–14, 111 and 25 take "many". In English only 1 takes "one".
         /// </summary>
         public static string Plural(int n, string one, string few, string many)
         {
+            if (Lng.En) return n == 1 ? one : many;
             int m10 = n % 10, m100 = n % 100;
             if (m10 == 1 && m100 != 11) return one;
             if (m10 >= 2 && m10 <= 4 && (m100 < 12 || m100 > 14)) return few;
@@ -677,7 +678,7 @@ namespace PdfEditor
         {
             // The drag state is copied into locals before everything is reset. The events raised
             // below can then run with the control already back to idle.
-            bool was = dragging;
+            bool was = dragging, pressed = mouseDown;
             int slot = dropSlot;
             PdfDoc src = dragDoc;
             int[] pages = dragPages;
@@ -722,7 +723,7 @@ namespace PdfEditor
                 for (int k = 0; k < from.Length; k++) if (from[k] != newStart + k) { noop = false; break; }
                 if (!noop && MoveRequested != null) MoveRequested(from, newStart);
             }
-            else if (!was && (ModifierKeys & (Keys.Shift | Keys.Control)) == 0)
+            else if (pressed && !was && (ModifierKeys & (Keys.Shift | Keys.Control)) == 0)
             {
                 int hit = CellAt(new Point(e.X, e.Y + Off));
                 // Pressing inside an existing set kept it for dragging. A release without a drag

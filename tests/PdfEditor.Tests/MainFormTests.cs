@@ -705,4 +705,66 @@ public partial class MainFormTests : IDisposable
         });
         Assert.Equal(words.Skip(1), Printed());
     }
+
+    // Pages 2 and 3 selected, then right-clicked: the menu and what it does take both; a left click
+    // inside the set without a drag narrows it to that page. In English only 1 takes the singular.
+    [Fact]
+    public void PageMenuActsOnTheWholeSelectionAndCountsInEnglish()
+    {
+        Start(Write(PdfiumTests.NewPdf(Enumerable.Repeat((200.0, 300.0), 22).ToArray())));
+        ContextMenuStrip menu = null;
+        typeof(ThumbList).GetField("MenuRequested", Any).SetValue(Thumbs, (Action<Point>)(pt => menu = (ContextMenuStrip)Call("PageMenu")));
+        Thumbs.SelectSet(new[] { 1, 2 });
+        Action<MouseButtons> click = b =>
+        {
+            Rectangle cell = ((Rectangle[])typeof(ThumbList).GetField("cells", Any).GetValue(Thumbs))[2];
+            int off = (int)typeof(ThumbList).GetProperty("Off", Any).GetValue(Thumbs);
+            var e = new MouseEventArgs(b, 1, cell.X + cell.Width / 2, cell.Y + cell.Height / 2 - off, 0);
+            foreach (string h in new[] { "OnMouseDown", "OnMouseUp" }) typeof(ThumbList).GetMethod(h, Any).Invoke(Thumbs, new object[] { e });
+        };
+        click(MouseButtons.Right);
+        menu.Items.Cast<ToolStripItem>().First(i => i.Text == Lng.T("Дублировать ") + "2 " + Lng.T("страницы")).PerformClick();
+        Assert.Equal(24, Doc.Count);
+        Thumbs.SelectSet(new[] { 1, 2 });
+        click(MouseButtons.Left);
+        Assert.Equal(new[] { 2 }, Thumbs.Selected);
+
+        Thumbs.SelectSet(Enumerable.Range(0, 21).ToArray());
+        Lng.En = true;
+        try { Assert.Contains("Delete 21 pages", ((ContextMenuStrip)Call("PageMenu")).Items.Cast<ToolStripItem>().Select(i => i.Text)); }
+        finally { Lng.En = false; }
+    }
+
+    // Header and watermark: the style and the destination are two choices, and each pair reaches
+    // the page as chosen: a header at the edge or pale text in the middle, in the document or a copy.
+    [Fact]
+    public void HeaderOrPaleTextGoesIntoTheDocumentOrACopyAsChosen()
+    {
+        Start();
+        foreach (bool pale in new[] { false, true })
+            foreach (bool copy in new[] { false, true })
+            {
+                byte[] blank = PdfiumTests.NewPdf((595, 842));
+                string p = Write(blank, pale + "-" + copy + ".pdf");
+                f.OpenFile(p);
+                Dialogs(d =>
+                {
+                    All(d).OfType<RadioButton>().First(r => r.Text == Lng.T(pale ? "Бледная надпись по центру листа (ПРОЕКТ, КОПИЯ)" : "Колонтитул — обычным текстом у края")).Checked = true;
+                    All(d).OfType<RadioButton>().First(r => r.Text == Lng.T(copy ? "В копию рядом — исходный файл не меняется" : "В этот документ (можно отменить)")).Checked = true;
+                    Accept(d);
+                });
+                Call("MarkPages");
+                string made = Directory.GetFiles(dir).SingleOrDefault(x => x != p && Path.GetFileName(x).StartsWith(pale + "-" + copy));
+                Assert.Equal(copy, made != null);
+                Assert.Equal(copy, Doc.GetText(0).Text.Length == 0);
+                using (PdfDoc d = copy ? new PdfDoc(made) : null)
+                {
+                    PageText t = (d ?? Doc).GetText(0);
+                    int at = t.Text.IndexOf(Lng.T("КОПИЯ"), StringComparison.Ordinal);
+                    RectangleF box = t.Rects(at, at + Lng.T("КОПИЯ").Length).Aggregate(RectangleF.Union);
+                    Assert.Equal(pale, Math.Abs(box.Top + box.Height / 2 - 421) < 100);
+                }
+                Assert.Equal(blank, File.ReadAllBytes(p));
+            }
+    }
 }
