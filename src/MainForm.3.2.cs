@@ -118,13 +118,14 @@ partial class MainForm {
             if (bar.Items[i].Text == Lng.T("Добавить PDF") || bar.Items[i].Text == Lng.T("В картинки"))
                 bar.Items.RemoveAt(i);
         // старые разделители убираем — поставим сами
+        // Separators are removed only when FollowsKnown says so, while the items they stand before
+        // are still there; fresh ones are inserted from the order list.
+        for (int i = bar.Items.Count - 1; i > at; i--)
+            if (bar.Items[i] is ToolStripSeparator && FollowsKnown(i)) bar.Items.RemoveAt(i);
         Dictionary<string, ToolStripItem> items = new Dictionary<string, ToolStripItem>();
         for (int i = bar.Items.Count - 1; i > at; i--) {
             ToolStripItem it = bar.Items[i];
-            if (it.Alignment == ToolStripItemAlignment.Right) continue;
-            // Separators are removed only when FollowsKnown says so; fresh ones are inserted from
-            // the order list.
-            if (it is ToolStripSeparator) { if (i > at && FollowsKnown(i)) bar.Items.RemoveAt(i); continue; }
+            if (it.Alignment == ToolStripItemAlignment.Right || it is ToolStripSeparator) continue;
             foreach (string p in order)
                 if (p != "|" && it.Text == p && !items.ContainsKey(p)) { items[p] = it; bar.Items.RemoveAt(i); break; }
         }
