@@ -128,11 +128,13 @@ namespace PdfEditor
 
             status.Alignment = ToolStripItemAlignment.Right;
             status.ForeColor = App.TextDim;
-            // Mono draws a label's text 7 px in from its left edge in the overflow, at its full width: the room on the right keeps it whole.
+            // Mono draws a label's text 7 px in from its left edge in the overflow, at its full width:
+            // the room on the right keeps it whole.
             status.Padding = new Padding(0, 0, 8, 0);
             bar.Items.Add(status);
             statusTimer.Tick += (s, e) => { statusTimer.Stop(); status.Text = ""; };
-            // A new text lays the whole bar out again: Mono would lay out only the overflow that holds the label.
+            // A new text lays the whole bar out again: Mono would lay out only the overflow that holds
+            // the label.
             status.TextChanged += (s, e) => bar.PerformLayout();
             Prof.Mark(Lng.T("  окно: верхняя панель"));
 

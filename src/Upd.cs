@@ -180,7 +180,8 @@ namespace PdfEditor
             try
             {
                 ZipFile.ExtractToDirectory(zipFile, dir);
-                // Mono drops the Unix mode that the zip keeps (the execute bit of ocr/tesseract.exe): it is set again.
+                // Mono drops the Unix mode that the zip keeps (the execute bit of ocr/tesseract.exe): it
+                // is set again.
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                     using (ZipArchive z = ZipFile.OpenRead(zipFile))
                         foreach (ZipArchiveEntry e in z.Entries)
