@@ -148,9 +148,9 @@ namespace PdfEditor
  margin=Add(new TextBox{Text="10"},0);
  here=Add(new RadioButton{Text=Lng.T("В этот документ (можно отменить)"),Checked=true,ForeColor=App.Text},App.S(24));
  copy=Add(new RadioButton{Text=Lng.T("В копию рядом — исходный файл не меняется"),ForeColor=App.Text},App.S(24));
-// The destination pair is a group of its own, apart from header / pale text.
-Panel dest=new Panel{Bounds=System.Drawing.Rectangle.Union(here.Bounds,copy.Bounds)};Controls.Add(dest);
-foreach(RadioButton r in new[]{here,copy}){r.Top-=dest.Top;r.Left-=dest.Left;dest.Controls.Add(r);}
+ // The destination pair is a group of its own, apart from header / pale text.
+ Panel dest=new Panel{Bounds=System.Drawing.Rectangle.Union(here.Bounds,copy.Bounds)};Controls.Add(dest);
+ foreach(RadioButton r in new[]{here,copy}){r.Top-=dest.Top;r.Left-=dest.Left;dest.Controls.Add(r);}
  // The place and margin apply only to a header, so they are disabled for the pale centred text.
  header.CheckedChanged+=delegate{place.Enabled=margin.Enabled=header.Checked;};
  Buttons(Lng.T("Поставить"));
