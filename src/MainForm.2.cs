@@ -134,8 +134,9 @@ namespace PdfEditor
             bar.Items.Add(status);
             statusTimer.Tick += (s, e) => { statusTimer.Stop(); status.Text = ""; };
             // A new text lays the whole bar out again: Mono would lay out only the overflow that holds
-            // the label.
-            status.TextChanged += (s, e) => bar.PerformLayout();
+            // the label. Mono places a right-aligned item by the width it had before the pass (the
+            // overflow's, when it comes back from there), so a second pass places it by its new width.
+            status.TextChanged += (s, e) => { bar.PerformLayout(); bar.PerformLayout(); };
             Prof.Mark(Lng.T("  окно: верхняя панель"));
 
             StyleStrip(sideBar, wine);

@@ -134,6 +134,9 @@ partial class MainForm {
             if (p == "|") bar.Items.Insert(k++, new ToolStripSeparator());
             else { ToolStripItem it; if (items.TryGetValue(p, out it)) bar.Items.Insert(k++, it); }
         }
+        // Mono measures a moved button again only when the bar is laid out: until then it keeps the
+        // narrower width it was given while out of the bar.
+        bar.PerformLayout();
     }
 
 }
