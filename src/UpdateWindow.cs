@@ -49,10 +49,20 @@ class UpdateWindow : Form
 	// Подпись с переносом строк по ширине w.
 	static Label Wrap(string text, Font f, Color fore, Color back, int x, int y, int w)
 	{
-		return new Label {
+		return Fit(new Label {
 			Text = text, Font = f, ForeColor = fore, BackColor = back,
 			AutoSize = true, MaximumSize = new Size(w, 0), Location = new Point(x, y),
-		};
+		});
+	}
+	// Mono keeps an AutoSize label on one line and cuts it at its MaximumSize width: off Windows the
+	// label gets the size of its text wrapped to that width.
+	static Label Fit(Label l)
+	{
+		if (Environment.OSVersion.Platform != PlatformID.Win32NT) {
+			l.AutoSize = false;
+			l.Size = TextRenderer.MeasureText(l.Text, l.Font, new Size(l.MaximumSize.Width, 0), TextFormatFlags.WordBreak);
+		}
+		return l;
 	}
 	// Цвет, осветлённый к белому на долю k — для наведения.
 	static Color Light(Color c, float k)
@@ -136,6 +146,7 @@ class UpdateWindow : Form
 		sub.Font = App.F(9.5f);
 		sub.AutoSize = true;
 		sub.MaximumSize = new Size(th, 0);
+		Fit(sub);
 		sub.Location = new Point(tx, head.Bottom + App.S(4f));
 		Controls.Add(sub);
 		// The next block starts below whichever is taller, the icon or the wrapped subtitle.
