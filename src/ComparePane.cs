@@ -50,7 +50,7 @@ namespace PdfEditor {
             if (cacheW != w) { foreach (var b in cache.Values) if (b != null) b.Dispose(); cache.Clear(); cacheW = w; }
         }
         protected override void OnResize(EventArgs e) { base.OnResize(e); Layout2(); Invalidate(); }
-        protected override void OnMouseWheel(MouseEventArgs e) { ScrollBy(-e.Delta / 120 * App.S(80)); }
+        protected override void OnMouseWheel(MouseEventArgs e) { ScrollBy(-e.Delta * App.S(80) / 120); }
         protected override void OnMouseDown(MouseEventArgs e) { Focus(); base.OnMouseDown(e); }
         public void ScrollBy(int dy) { SetY(sb.Value + dy); if (Scrolled != null) Scrolled(); }
         /// <summary>

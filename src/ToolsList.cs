@@ -146,7 +146,7 @@ namespace PdfEditor
             if (!scroll.Visible) return; // пользователь листает только доступный список, не больше
             // Each 120-unit wheel notch moves S(60) pixels. The upper bound equals the scrollbar's
             // reachable maximum, Maximum - LargeChange + 1.
-            scrollY = Math.Max(0, Math.Min(scroll.Maximum - scroll.LargeChange + 1, scrollY - e.Delta / 120 * App.S(60)));
+            scrollY = Math.Max(0, Math.Min(scroll.Maximum - scroll.LargeChange + 1, scrollY - e.Delta * App.S(60) / 120));
             scroll.Value = Math.Max(0, scrollY);
             Invalidate();
         }
