@@ -540,7 +540,8 @@ namespace PdfEditor
                     case "2.16.840.1.101.3.4.2.1": using (var s = System.Security.Cryptography.SHA256.Create()) got = s.ComputeHash(data); break;
                     case "1.3.14.3.2.26": using (var s = System.Security.Cryptography.SHA1.Create()) got = s.ComputeHash(data); break;
                     case "2.16.840.1.101.3.4.2.3": using (var s = System.Security.Cryptography.SHA512.Create()) got = s.ComputeHash(data); break;
-                    default: got = Hash(data, si.DigestAlgorithm.Value); break;
+                    case "1.2.643.7.1.1.2.2": case "1.2.643.7.1.1.2.3": case "1.2.643.2.2.9": got = Hash(data, si.DigestAlgorithm.Value); break;
+                    default: got = null; break;
                 }
                 if (got == null) return null;
                 // The comparison is plain and stops at the first differing byte.
