@@ -34,7 +34,7 @@ namespace PdfEditor {
         // Возвращает список блоков правок [aStart,aEnd,bStart,bEnd]: удалённые слова из A и вставленные из B.
         public static List<int[]> Run(List<Tok> A, List<Tok> B, int maxD, Func<bool> go = null) {
             int n = A.Count, m = B.Count, m2 = n + m;
-            var v = new int[2 * m2 + 2];
+            var v = new int[2 * m2 + 3];
             var trace = new List<int[]>();
             int off = m2 + 1;
             bool done = false;
