@@ -104,7 +104,10 @@ namespace PdfEditor {
         // record.
         bool hit = wr != null && sub != null && sub.N == "Widget" && rc != null
             && rc[0] < box[2] && rc[2] > box[0] && rc[1] < box[3] && rc[3] > box[1];
-        if (hit) { gone.Add(wr.Num); removed++; PdfRef par = w["Parent"] as PdfRef; if (par != null) parents.Add(par.Num); }
+        if (hit) {
+          gone.Add(wr.Num); removed++; PdfRef par = w["Parent"] as PdfRef;
+          while (par != null && parents.Add(par.Num)) { PdfDict pd = mp.Get(par.Num) as PdfDict; par = pd != null ? pd["Parent"] as PdfRef : null; }
+        }
         else keep.Add(a);
       }
       // With nothing hit, the input bytes come back unchanged and no incremental section is
@@ -124,7 +127,7 @@ namespace PdfEditor {
             PdfRef kr = k as PdfRef;
             if (kr != null && gone.Contains(kr.Num)) continue;
             PdfDict d = mp.Resolve(k) as PdfDict;
-            // Only a parent recorded from a removed widget gets its Kids pruned and rewritten;
+            // Only an ancestor recorded from a removed widget gets its Kids pruned and rewritten;
             // other branches are kept as they stand.
             if (kr != null && d != null && parents.Contains(kr.Num) && d["Kids"] != null) {
               PdfArr kids = prune(Arr(mp, d["Kids"]));
