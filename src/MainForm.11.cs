@@ -208,8 +208,8 @@ namespace PdfEditor {
             if (q.Length == 0) { Status(Lng.T("Напишите, что найти")); return; }
             string repl = replaceBox.Text ?? "";
             // This refreshes findHits for the current query; FindStep may stop on cancel and leave
-            // the old hits, so the index check below still guards against that.
-            if (q != findFor) FindStep(1);
+            // the old hits, so the replace stops when the hits are not for this query.
+            if (q != findFor) { FindStep(1); if (q != findFor) return; }
             if (findHits.Count == 0) { Status(Lng.T("Не найдено")); return; }
             if (!all && (findCur < 0 || findCur >= findHits.Count)) { Status(Lng.T("Нет текущего вхождения")); return; }
             if (!SignCheck()) return;
