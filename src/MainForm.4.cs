@@ -73,9 +73,8 @@ namespace PdfEditor
             if (PlaceNote(page, pt)) return;        // sticky note
             if (PlaceSignature(page, pt)) return;   // signature block
             float size = 12f;
-            // If the size box is empty or cannot be parsed, TryParse sets size to 0, not to the 12
-            // it started with.
-            float.TryParse((string)sizeBox.SelectedItem, out size);
+            // If the size box is empty or cannot be parsed, size falls back to 12.
+            if (!float.TryParse((string)sizeBox.SelectedItem, out size)) size = 12f;
             string fam = (string)fontBox.SelectedItem ?? "Times New Roman";
             ShowInline(page, new RectangleF(pt.X, pt.Y, 120, size * 1.2f), size, fam, true, "", t =>
             {
@@ -287,8 +286,8 @@ namespace PdfEditor
                     }
                     else if (Clipboard.ContainsText() && view.EditMode)
                     {
-                        // Same as above: an unparsable size box gives a font size of 0.
-                        float fs = 12f; float.TryParse((string)sizeBox.SelectedItem, out fs);
+                        // Same as above: an unparsable size box gives the default font size of 12.
+                        float fs = 12f; if (!float.TryParse((string)sizeBox.SelectedItem, out fs)) fs = 12f;
                         c = new ObjClip { Type = 1, Text = Clipboard.GetText(), FontSize = fs, Font = (string)fontBox.SelectedItem };
                     }
                 }
