@@ -67,6 +67,7 @@ namespace PdfEditor
         /// </summary>
         readonly HashSet<int> pend = new HashSet<int>();
         readonly Queue<LoadJob> queue = new Queue<LoadJob>();
+        readonly Dictionary<int, int> redo = new Dictionary<int, int>(); // незавершённых пересборок на файл
         readonly object qGate = new object();
         RenderWorker worker;
         PdfDoc doc;
@@ -181,6 +182,7 @@ namespace PdfEditor
             Label outLbl = new Label { Text = Lng.T("Итоговый файл:"), AutoSize = true, ForeColor = App.TextDim };
             outBox.BackColor = App.Input;
             outBox.ForeColor = App.Text;
+            outBox.TextChanged += OnTyped;
             Button browse = Btn(Lng.T("Обзор…"), Browse);
             openAfter.Text = Lng.T("Открыть результат");
             openAfter.Checked = true;
@@ -446,7 +448,9 @@ namespace PdfEditor
             if (IsDisposed || closing) return;
             if (j.Replace)
             {
-                pend.Remove(j.File);
+                int left = redo[j.File] - 1;
+                redo[j.File] = left;
+                if (left == 0) pend.Remove(j.File);
                 if (err == null && data != null) ReplacePages(j.File, data);
                 UpdateInfo();
                 return;
@@ -505,6 +509,9 @@ namespace PdfEditor
                 if (!fis.Contains(r.File) && Conv.IsImage(files[r.File])) fis.Add(r.File);
             foreach (int fi in fis)
             {
+                int c;
+                redo.TryGetValue(fi, out c);
+                redo[fi] = c + 1;
                 pend.Add(fi);
                 Enqueue(new LoadJob { File = fi, Path = files[fi], Replace = true });
             }
