@@ -45,6 +45,11 @@ namespace PdfEditor
         /// is blocked.
         /// </summary>
         readonly HashSet<int> pend = new HashSet<int>();
+        /// <summary>
+        /// Number of re-conversion jobs still outstanding per file; the file leaves pend only when
+        /// the last of them has finished.
+        /// </summary>
+        readonly Dictionary<int, int> redo = new Dictionary<int, int>();
         readonly Queue<LoadJob> queue = new Queue<LoadJob>();
         readonly object qGate = new object();
         readonly RenderWorker worker;
@@ -155,6 +160,7 @@ namespace PdfEditor
             var outLbl = new Label { Text = Lng.T("Итоговый файл:"), AutoSize = true, ForeColor = App.TextDim };
             outBox.BackColor = App.Input;
             outBox.ForeColor = App.Text;
+            outBox.TextChanged += OnTyped;
             var browse = Btn(Lng.T("Обзор…"), Browse);
             openAfter.Text = Lng.T("Открыть результат"); openAfter.Checked = true; openAfter.AutoSize = true;
             opis.Text = Lng.T("Опись вложений первым листом");
@@ -476,7 +482,9 @@ namespace PdfEditor
             // order stay as they are. On failure the old pages remain.
             if (j.Replace)
             {
-                pend.Remove(j.File);
+                int left = redo[j.File] - 1;
+                if (left > 0) redo[j.File] = left;
+                else { redo.Remove(j.File); pend.Remove(j.File); }
                 if (err == null && data != null) ReplacePages(j.File, data);
                 UpdateInfo();
                 return;
@@ -548,6 +556,8 @@ namespace PdfEditor
             foreach (int fi in list)
             {
                 pend.Add(fi);
+                int cnt;
+                redo[fi] = redo.TryGetValue(fi, out cnt) ? cnt + 1 : 1;
                 Enqueue(new LoadJob { File = fi, Path = files[fi], Replace = true });
             }
             UpdateInfo();

@@ -308,6 +308,15 @@ public class JobTests1 : JobTestBase
         }
         using (var m = new PdfDoc(Tmp("a (объединённый).pdf"))) Assert.Equal(new[] { 200f, 100f, 210f }, m.Pages.Select(p => p.Width));
         Outline(Tmp("a (объединённый).pdf"), new[] { "b", "a", "b" }, new[] { 0, 1, 2 });
+        // A name typed while the window holds no file stays when files come.
+        using (var d = new MergeDialog(new[] { Tmp("notes.txt") }))
+        {
+            d.Show();
+            Get<TextBox>(d, "outBox").Text = Tmp("mine.pdf");
+            d.AddLate(new[] { a });
+            Until(() => Get<HashSet<int>>(d, "pend").Count == 0);
+            Assert.Equal(Tmp("mine.pdf"), d.OutPath);
+        }
     }
 
     // ---------------------------------------------------------------- §18 Hot folder
