@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Windows.Forms;
 namespace PdfEditor
 {
@@ -44,7 +45,7 @@ namespace PdfEditor
       {foreach(string part in Ranges.Text.Split(';'))if(part.Trim().Length>0)
         {var g=PageRange.Parse(part,count,out err);if(g==null){err="«"+part.Trim()+"» — "+err;break;}Groups.Add(g);}
        if(err==null&&Groups.Count==0)err=Lng.T("не указаны части");}
-     else {double mb;if(!double.TryParse(Mb.Text.Trim().Replace('.',','),out mb)&&!double.TryParse(Mb.Text.Trim(),out mb)||mb<=0)err=Lng.T("укажите размер в мегабайтах");
+     else {double mb;if(!double.TryParse(Mb.Text.Trim().Replace(',','.'),NumberStyles.Float,CultureInfo.InvariantCulture,out mb)&&!double.TryParse(Mb.Text.Trim(),out mb)||mb<=0)err=Lng.T("укажите размер в мегабайтах");
       else {Limit=(long)(mb*1024*1024);Cfg.Set("РазделитьМБ",Mb.Text.Trim());}}
      // Cancelling the close keeps the dialog open with the user's input so it can be corrected.
      if(err!=null){MessageBox.Show(this,err,"Construct PDF",MessageBoxButtons.OK,MessageBoxIcon.Warning);e.Cancel=true;}
@@ -89,7 +90,7 @@ namespace PdfEditor
  Result=PageRange.Parse(Pages.Text,count,out err);
  if(Result==null)err=Lng.T("Страницы: ")+err;
  else if(!int.TryParse(Start.Text.Trim(),out StartNo)||StartNo<0)err=Lng.T("Первый номер — целое число");
- else if(!float.TryParse(MarginBox.Text.Trim().Replace('.',','),out MarginMm)&&!float.TryParse(MarginBox.Text.Trim(),out MarginMm)||MarginMm<0||MarginMm>100)err=Lng.T("Отступ — число от 0 до 100 мм");
+ else if(!float.TryParse(MarginBox.Text.Trim().Replace(',','.'),NumberStyles.Float,CultureInfo.InvariantCulture,out MarginMm)&&!float.TryParse(MarginBox.Text.Trim(),out MarginMm)||MarginMm<0||MarginMm>100)err=Lng.T("Отступ — число от 0 до 100 мм");
  if(err!=null){MessageBox.Show(this,err,"Construct PDF",MessageBoxButtons.OK,MessageBoxIcon.Warning);e.Cancel=true;return;}
  // Pages are sorted so numbers go up in page order whatever order the ranges were typed in.
  Result=Result.OrderBy(x=>x).ToArray();
@@ -160,7 +161,7 @@ namespace PdfEditor
  if(Words.Length==0)err=Lng.T("Напишите текст");
  else if(Words.Length>80)err=Lng.T("Текст длиннее 80 знаков");
  // The margin is read only when the text is valid, so the user sees one message at a time.
- float m=0;if(err==null&&(!float.TryParse(margin.Text.Trim().Replace('.',','),out m)&&!float.TryParse(margin.Text.Trim(),out m)||m<0||m>100))err=Lng.T("Отступ — число от 0 до 100 мм");
+ float m=0;if(err==null&&(!float.TryParse(margin.Text.Trim().Replace(',','.'),NumberStyles.Float,CultureInfo.InvariantCulture,out m)&&!float.TryParse(margin.Text.Trim(),out m)||m<0||m>100))err=Lng.T("Отступ — число от 0 до 100 мм");
  if(err!=null){MessageBox.Show(this,err,"Construct PDF",MessageBoxButtons.OK,MessageBoxIcon.Warning);e.Cancel=true;return;}
  Pale=water.Checked;AsCopy=copy.Checked;Place=place.SelectedIndex;
  // A size that fails to parse falls back to 12 pt.

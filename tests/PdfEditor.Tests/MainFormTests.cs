@@ -192,6 +192,11 @@ public partial class MainFormTests : IDisposable
             using (var part = new PdfDoc(Path.Combine(dir, "doc" + Lng.T(" — часть ") + (i + 1) + Lng.T(" (стр. ") + r + ").pdf"))) return part.Count;
         }).ToArray();
         Assert.Equal(new[] { 2, 2, 1 }, counts);
+        // A size in megabytes reads its decimal point in any language.
+        long limit = 0;
+        Dialogs(d => { var s = (SplitForm)d; s.Mb.Text = "1.5"; s.FormClosed += delegate { limit = s.Limit; }; Accept(d); }, Answer(DialogResult.Cancel));
+        Call("SplitPdf");
+        Assert.Equal(3 << 19, limit);
     }
 
     [Fact]
