@@ -293,7 +293,8 @@ namespace PdfEditor {
         public static Bitmap Load(string f) {
             // The bytes are read into memory first so the bitmap does not hold the file open; the
             // PNG can then be overwritten or deleted while the image is in use.
-            using (MemoryStream ms = new MemoryStream(File.ReadAllBytes(f))) return new Bitmap(ms);
+            using (MemoryStream ms = new MemoryStream(File.ReadAllBytes(f)))
+            using (Bitmap tmp = new Bitmap(ms)) return new Bitmap(tmp);
         }
         // СКАН → ПОДПИСЬ
         // Яркость листа берётся по 90-му перцентилю, штрих получает прозрачность
