@@ -241,11 +241,12 @@ namespace PdfEditor {
 				int i = ar[0] + 1;
 				for (; i < ar[1] && (b[i] == 32 || b[i] == 10 || b[i] == 13 || b[i] == 9); i++) { }
 				while (i < ar[1]) {
-					if (b[i] == '(' || b[i] == '<') tj += StrGlyphs(b, i, ar[1]);
+					int st = i;
 					// Parentheses nest inside a literal string and a backslash escapes the next
 					// byte, so depth is tracked to find the real closing parenthesis.
 					if (b[i] == '(') { int d = 0; for (; i < ar[1]; i++) { if (b[i] == '\\') i++; else if (b[i] == '(') d++; else if (b[i] == ')') { if (--d == 0) { i++; break; } } } }
 					else if (b[i] == '<') { for (; i < ar[1] && b[i] != '>'; i++) { } if (i < ar[1]) i++; } else i++;
+					if (b[st] == '(' || b[st] == '<') tj += StrGlyphs(b, st, i);
 					for (; i < ar[1] && (b[i] == 32 || b[i] == 10 || b[i] == 13 || b[i] == 9); i++) { }
 				}
 				// An operator whose strings hold no glyphs still counts as one, so the box never

@@ -274,6 +274,12 @@ public class EditTests
             Assert.DoesNotContain("SECRET", d.GetText(0).Text);
             Assert.Equal(5, d.RawBoxes(0)[0][0]);
         }
+        // A TJ of several strings, all under the stamp, is cut as a whole.
+        using (PdfDoc d = Doc("q /Fm1 Do Q\n", form: "BT /F1 12 Tf 76 250 Td [(SEC) -20 (RET)] TJ ET"))
+        {
+            Assert.Equal(1, d.RedactChecked(new Dictionary<int, List<RectangleF>> { { 0, stamp } }, Color.Black).Pass);
+            Assert.DoesNotContain("SEC", d.GetText(0).Text);
+        }
         using (PdfDoc d = Doc("q /Fm1 Do Q\n", form: "BT /F1 12 Tf 40 250 Td (Name SECRET) Tj ET"))
         {
             PdfDoc.RedactResult res = d.RedactChecked(new Dictionary<int, List<RectangleF>> { { 0, stamp } }, Color.Black);
