@@ -656,6 +656,7 @@ namespace PdfEditor
             // The name is read on the UI thread. The worker builds its own PrinterSettings and
             // never touches the form's.
             string name = ps.PrinterName;
+            SynchronizationContext ui = SynchronizationContext.Current;
             new Thread(() =>
             {
                 PrInfo pi = new PrInfo();
@@ -679,16 +680,17 @@ namespace PdfEditor
                     }
                 }
                 catch { }
-                // If the form no longer has a window, BeginInvoke throws. The swallowed exception
-                // simply means the reply is lost.
-                try { BeginInvoke(new Action(() =>
+                // The reply is posted to the UI thread's context, which works before the window
+                // exists. A swallowed exception simply means the reply is lost.
+                try { Action apply = new Action(() =>
                 {
                     // infoGen is bumped on every printer change, so a reply for a printer that has
                     // since been replaced is dropped. The same check skips a form that is already
                     // disposed.
                     if (gen != infoGen || IsDisposed) return;     // устаревший ответ
                     ApplyInfo(pi);
-                })); } catch { }
+                });
+                if (ui != null) ui.Post(_ => apply(), null); else BeginInvoke(apply); } catch { }
             }) { IsBackground = true, Name = "CPDF-PrinterInfo" }.Start();
         }
 
@@ -904,11 +906,18 @@ namespace PdfEditor
             pageList = Pages(out err);
             range.BackColor = (pagesBox.SelectedIndex == 3 && err != null) ? Light(H(0xB3261E), .8f) : App.Input;
             PrOptions o = Options();
-            // With paper by PDF size, the printable area for the layout comes from the paper
-            // matched to the first listed page.
-            sheets = PrLayout.Build(pageList, i => doc.Pages[i],
-                land => Area(land, mode == 0 && paperByPdf.Checked && pageList.Count > 0
-                    ? PaperFor(doc.Pages[pageList[0]]) : SelectedPaper), o);
+            // With paper by PDF size, each page is laid out for the paper matched to that page.
+            if (mode == 0 && paperByPdf.Checked)
+            {
+                sheets = new List<PrSheet>();
+                foreach (int pg in pageList)
+                {
+                    PaperSize pp = PaperFor(doc.Pages[pg]);
+                    sheets.AddRange(PrLayout.Build(new List<int> { pg }, i => doc.Pages[i], land => Area(land, pp), o));
+                }
+            }
+            else
+                sheets = PrLayout.Build(pageList, i => doc.Pages[i], land => Area(land, SelectedPaper), o);
             if (mode == 3 && pageList.Count > 0)
             {
                 // A poster prints landscape when its first page is wider than tall or landscape is
