@@ -16,6 +16,7 @@ namespace PdfEditor
         public int Size;
         private readonly Dictionary<int, X> xref = new Dictionary<int, X>();
         private readonly Dictionary<int, object> cache = new Dictionary<int, object>();
+        private readonly HashSet<int> tableFree = new HashSet<int>();   // free in this section's table, open to its XRefStm
 
         public MiniPdf(byte[] b)
         {
@@ -27,6 +28,7 @@ namespace PdfEditor
             {
                 PdfDict tr;
                 int p = (int)off;
+                tableFree.Clear();
                 SkipWs(ref p);
                 if (Match(p, "xref"))
                 {
@@ -112,7 +114,10 @@ namespace PdfEditor
                     string off = Token(ref p), gen = Token(ref p), t = Token(ref p);
                     int num = start + i;
                     if (!xref.ContainsKey(num))   // keep first (from the newest revision)
+                    {
                         xref[num] = t == "n" ? new X { Type = 1, Off = long.Parse(off), Gen = int.Parse(gen) } : new X { Type = 0 };
+                        if (t != "n") tableFree.Add(num);
+                    }
                 }
             }
         }
@@ -139,7 +144,7 @@ namespace PdfEditor
                     long f2 = Be(data, q + w0, w1);
                     long f3 = Be(data, q + w0 + w1, w2);
                     int num = spans[s] + i;
-                    if (!xref.ContainsKey(num))
+                    if (!xref.ContainsKey(num) || tableFree.Remove(num))
                     {
                         if (t == 1) xref[num] = new X { Type = 1, Off = f2, Gen = (int)f3 };
                         else if (t == 2) xref[num] = new X { Type = 2, Stm = (int)f2, Idx = (int)f3 };

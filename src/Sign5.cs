@@ -56,6 +56,7 @@ namespace PdfEditor
         class X { public int Type; public long Off; public int Stm; public int Idx; public int Gen; }
         readonly Dictionary<int, X> xref = new Dictionary<int, X>();
         readonly Dictionary<int, object> cache = new Dictionary<int, object>();
+        readonly HashSet<int> tableFree = new HashSet<int>();
 
         public MiniPdf(byte[] b)
         {
@@ -66,6 +67,7 @@ namespace PdfEditor
             while (off > 0 && off < B.Length && seen.Add(off))
             {
                 int p = (int)off;
+                tableFree.Clear();
                 SkipWs(ref p);
                 PdfDict d;
                 if (Match(p, "xref")) d = ReadTable(p + 4);
@@ -112,7 +114,7 @@ namespace PdfEditor
                 {
                     string off = Token(ref p), gen = Token(ref p), kind = Token(ref p);
                     int k = start + i;
-                    if (!xref.ContainsKey(k)) xref[k] = kind == "n" ? new X { Type = 1, Off = long.Parse(off), Gen = int.Parse(gen) } : new X { Type = 0 };
+                    if (!xref.ContainsKey(k)) { xref[k] = kind == "n" ? new X { Type = 1, Off = long.Parse(off), Gen = int.Parse(gen) } : new X { Type = 0 }; if (kind != "n") tableFree.Add(k); }
                 }
             }
         }
@@ -138,7 +140,7 @@ namespace PdfEditor
                     long t = w0 == 0 ? 1 : Be(data, pos, w0);
                     long a = Be(data, pos + w0, w1), g = Be(data, pos + w0 + w1, w2);
                     int num = ranges[r] + i;
-                    if (!xref.ContainsKey(num))
+                    if (!xref.ContainsKey(num) || tableFree.Remove(num))
                     {
                         if (t == 1) xref[num] = new X { Type = 1, Off = a, Gen = (int)g };
                         else if (t == 2) xref[num] = new X { Type = 2, Stm = (int)a, Idx = (int)g };
