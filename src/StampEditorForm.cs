@@ -357,9 +357,8 @@ namespace PdfEditor
                 if (int.TryParse(Convert.ToString(r.Cells[3].Value), out sz))
                     ln.Size = Math.Max(30, Math.Min(300, sz));
                 string a = Convert.ToString(r.Cells[4].Value);
-                // These are compared with the untranslated labels, while the grid shows Lng.T
-                // text. The match assumes the two are the same.
-                ln.Align = a == "по центру" ? 1 : (a == "справа" ? 2 : 0);
+                // These are compared with the same Lng.T labels that the grid shows.
+                ln.Align = a == Lng.T("по центру") ? 1 : (a == Lng.T("справа") ? 2 : 0);
             }
             Changed();
         }

@@ -4,7 +4,9 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
+using System.Windows.Forms;
 using PdfEditor;
 using Xunit;
 
@@ -46,6 +48,22 @@ public class DialogTests
         Assert.Equal(130, last.Size);
         Assert.Equal(2, last.Align);
         Assert.Same(r, StampLayouts.Current);
+
+        // In English the grid shows the alignments translated; editing a line's text keeps them.
+        Theme.Apply("Песочная");
+        Cfg.Set("Язык", "en"); Lng.Init();
+        try
+        {
+            using (var f = new StampEditorForm(null, "Мой макет"))
+            {
+                f.Show();
+                DataGridView grid = f.Controls.OfType<DataGridView>().Single();
+                grid.Rows[grid.Rows.Count - 1].Cells[0].Value = "Вх. №";
+                var work = (List<StampLayout>)typeof(StampEditorForm).GetField("work", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                Assert.Equal(2, work.Single(w => w.Name == "Мой макет").Lines.Last().Align);
+            }
+        }
+        finally { Cfg.Set("Язык", "ru"); Lng.En = false; }
 
         // An empty file falls back to the built-in layouts; a name that is gone falls back to the first.
         File.WriteAllText(Path.Combine(App.DataDir, "Макеты подписи.txt"), "; пусто\r\n");
