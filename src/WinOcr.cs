@@ -239,9 +239,10 @@ exit 0
                 {
                     if (cancel())
                     {
-                        // After a kill the result is returned as it is. Whatever the reader thread
-                        // has not yet parsed is lost.
+                        // After a kill the reader thread is given up to 3 s to read to the end of the
+                        // closed stream, then the result is returned as it is.
                         try { pr.Kill(); } catch { }
+                        reader.Join(3000);
                         return res;
                     }
                 }
