@@ -1396,7 +1396,7 @@ namespace PdfEditor
                 foreach (Edit e in edits)
                 {
                     int a = e.Pos, z = e.Pos + e.Len;
-                    if (a >= s1) break;
+                    if (a > s1 || (a == s1 && z > a)) break;
                     // An edit that starts in an earlier part but extends into this one writes no
                     // text here. It only skips the bytes it covers, and its text goes into the
                     // part where it starts.
