@@ -64,7 +64,7 @@ namespace PdfEditor
             // written as a new object revision.
             var page = MiniPdf.Clone((PdfDict)mp.Get(tref.Num));
             var tmp = (PdfDict)mp.Get(tmpRef.Num);
-            var tc = Cs20.Read(file, tmpIndex);
+            var tc = ContentStream.Read(file, tmpIndex);
             if (tc == null) throw new Exception(Lng.T("не прочитан временный лист"));
             // Code page 28591 maps every byte to one char and back, so binary bytes in the content
             // survive the regex rewrite and re-encoding.
@@ -121,7 +121,7 @@ namespace PdfEditor
             var streams = new Dictionary<int, byte[]>();
             Func<string, PdfRef> newStream = s =>
             {
-                var data = Cs20.Deflate(System.Text.Encoding.GetEncoding(28591).GetBytes(s));
+                var data = ContentStream.Deflate(System.Text.Encoding.GetEncoding(28591).GetBytes(s));
                 int id = next++;
                 objects[id] = "<< /Filter /FlateDecode /Length " + data.Length + " >>";
                 streams[id] = data;
@@ -169,9 +169,9 @@ namespace PdfEditor
                 nav = d["Parent"] as PdfRef;
             }
 
-            // The changed and new objects are handed to Cs20.Append together with the next free
+            // The changed and new objects are handed to ContentStream.Append together with the next free
             // number.
-            return Cs20.Append(mp, objects, streams, next);
+            return ContentStream.Append(mp, objects, streams, next);
         }
     }
 }

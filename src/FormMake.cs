@@ -146,7 +146,7 @@ namespace PdfEditor {
         if (af != null) objects[af.Num] = MiniPdf.Ser(f2);
         else { catalog["AcroForm"] = f2; objects[root.Num] = MiniPdf.Ser(catalog); }
       }
-      return Cs20.Append(mp, objects, new Dictionary<int, byte[]>(), mp.Size);
+      return ContentStream.Append(mp, objects, new Dictionary<int, byte[]>(), mp.Size);
     }
 
     // Добавление полей формы (текст, многострочный текст, ячейки, флажки) на страницы
@@ -269,7 +269,7 @@ namespace PdfEditor {
       af["Fields"] = fields2;
       if (afRef != null) objects[afRef.Num] = MiniPdf.Ser(af);
       else { catalog["AcroForm"] = af; objects[root.Num] = MiniPdf.Ser(catalog); }
-      return Cs20.Append(mp, objects, streams, next);
+      return ContentStream.Append(mp, objects, streams, next);
     }
   }
 }

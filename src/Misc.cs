@@ -131,7 +131,7 @@ namespace PdfEditor {
                 LastRenamed = cnt;
                 // Changed objects are appended as an incremental update in ascending object order,
                 // and the original bytes are left as they are.
-                return Cs20.Append(mp, put, new Dictionary<int, byte[]>(), mp.Size);
+                return ContentStream.Append(mp, put, new Dictionary<int, byte[]>(), mp.Size);
             } catch { return data; }
         }
         // случайный старт, затем шаг 37 при каждом обращении

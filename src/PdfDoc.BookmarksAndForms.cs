@@ -28,7 +28,7 @@ namespace PdfEditor
             {
                 double[] u = Map(i).UserBox(RectangleF.FromLTRB(l, t, r, b));
                 nint p = PageH(i);
-                try { Pf26.FPDFPage_SetCropBox(p, (float)u[0], (float)u[1], (float)u[2], (float)u[3]); }
+                try { PfCropBox.FPDFPage_SetCropBox(p, (float)u[0], (float)u[1], (float)u[2], (float)u[3]); }
                 finally { Pdfium.FPDF_ClosePage(p); }
                 ResetCaches(); RefreshSizes(); Touch();
             }
@@ -57,32 +57,32 @@ namespace PdfEditor
             // after 5000 entries.
             if (depth > 32) return;            // a malformed file can loop; real tables are shallow
             int guard = 0;
-            nint b = Pf28.FPDFBookmark_GetFirstChild(doc, parent);
+            nint b = PfBookmarks.FPDFBookmark_GetFirstChild(doc, parent);
             while (b != IntPtr.Zero && guard++ < 5000)
             {
                 BmNode nd = new BmNode();
                 // The first call passes a null buffer to learn the byte length. The title is
                 // UTF-16, so a length of 2 or less holds only the terminator and leaves Title
                 // unset.
-                uint n = Pf28.FPDFBookmark_GetTitle(b, null, 0);
-                if (n > 2) { byte[] u = new byte[n]; Pf28.FPDFBookmark_GetTitle(b, u, n); nd.Title = Pf23.Utf16(u, n); }
-                nint dest = Pf28.FPDFBookmark_GetDest(doc, b);
+                uint n = PfBookmarks.FPDFBookmark_GetTitle(b, null, 0);
+                if (n > 2) { byte[] u = new byte[n]; PfBookmarks.FPDFBookmark_GetTitle(b, u, n); nd.Title = PfInfo.Utf16(u, n); }
+                nint dest = PfBookmarks.FPDFBookmark_GetDest(doc, b);
                 // Some bookmarks carry their target in a GoTo action rather than a direct
                 // destination, so the action is tried when there is no destination.
                 if (dest == IntPtr.Zero)
                 {
-                    nint a = Pf28.FPDFBookmark_GetAction(b);
-                    if (a != IntPtr.Zero) dest = Pf28.FPDFAction_GetDest(doc, a);
+                    nint a = PfBookmarks.FPDFBookmark_GetAction(b);
+                    if (a != IntPtr.Zero) dest = PfBookmarks.FPDFAction_GetDest(doc, a);
                 }
-                nd.Page = dest != IntPtr.Zero ? Pf28.FPDFDest_GetDestPageIndex(doc, dest) : -1;
+                nd.Page = dest != IntPtr.Zero ? PfBookmarks.FPDFDest_GetDestPageIndex(doc, dest) : -1;
                 // A negative count from PDFium marks a closed entry. A count of zero, as on a
                 // leaf, is read as open.
-                nd.Open = Pf28.FPDFBookmark_GetCount(b) >= 0;
+                nd.Open = PfBookmarks.FPDFBookmark_GetCount(b) >= 0;
                 // Children are read before the node is added, so each node arrives with its whole
                 // subtree already attached.
                 ReadBm(b, nd.Kids, depth + 1);
                 into.Add(nd);
-                b = Pf28.FPDFBookmark_GetNextSibling(doc, b);
+                b = PfBookmarks.FPDFBookmark_GetNextSibling(doc, b);
             }
         }
 
@@ -151,7 +151,7 @@ namespace PdfEditor
             over[rootRef.Num] = MiniPdf.Ser(root);
             // The changed objects are added as an incremental update, and the empty byte
             // dictionary means no streams are added.
-            return Cs20.Append(mp, over, new Dictionary<int, byte[]>(), size);
+            return ContentStream.Append(mp, over, new Dictionary<int, byte[]>(), size);
         }
 
         /// <summary>Entries for one level of the outline. Returns { first, last } object numbers.</summary>
@@ -240,13 +240,13 @@ namespace PdfEditor
                         // Whitespace and zero characters end a word. PDFium reports generated
                         // spaces and line breaks this way.
                         if (Char.IsWhiteSpace(ch) || c == 0) { flush(); continue; }
-                        nint o = Pf25.FPDFText_GetTextObject(tp, k);
+                        nint o = PfObjects.FPDFText_GetTextObject(tp, k);
                         bool h;
                         if (o == IntPtr.Zero) h = false;
                         else if (!hiddenOf.TryGetValue(o, out h))
                         {
                             // render mode 3 is text that was never drawn at all
-                            h = Pf4.FPDFTextObj_GetTextRenderMode(o) == 3;
+                            h = PfTextRender.FPDFTextObj_GetTextRenderMode(o) == 3;
                             hiddenOf[o] = h;
                         }
                         // A word is split wherever its visibility changes, so hidden and drawn
@@ -446,7 +446,7 @@ namespace PdfEditor
                 int cp = char.ConvertToUtf32(s, k);
                 if (char.IsHighSurrogate(s[k])) k++;
                 float gw;
-                if (Pf35.FPDFFont_GetGlyphWidth(font, (uint)cp, fs, out gw) == 0) { ok = false; break; }
+                if (PfGlyphs.FPDFFont_GetGlyphWidth(font, (uint)cp, fs, out gw) == 0) { ok = false; break; }
                 w += gw;
             }
             if (ok && w > 0) return w;
@@ -565,7 +565,7 @@ namespace PdfEditor
                 lock (Pdfium.Sync)
                 {
                     if (form == IntPtr.Zero) return false;
-                    try { return Pf27.FPDF_GetFormType(doc) == 1; }    // AcroForm
+                    try { return PfFormFill.FPDF_GetFormType(doc) == 1; }    // AcroForm
                     catch { return false; }
                 }
             }
@@ -575,8 +575,8 @@ namespace PdfEditor
         {
             try
             {
-                Pf27.FPDF_SetFormFieldHighlightColor(form, 0, 0xFFE6DDu);
-                Pf27.FPDF_SetFormFieldHighlightAlpha(form, 110);
+                PfFormFill.FPDF_SetFormFieldHighlightColor(form, 0, 0xFFE6DDu);
+                PfFormFill.FPDF_SetFormFieldHighlightAlpha(form, 110);
             }
             catch { }
         }
@@ -614,7 +614,7 @@ namespace PdfEditor
                 PD u = Map(i).ToUser(disp.X, disp.Y);
                 nint p = FormPage(i);
                 if (p == IntPtr.Zero) return -1;
-                return Pf27.FPDFPage_HasFormFieldAtPoint(form, p, u.X, u.Y);
+                return PfFormFill.FPDFPage_HasFormFieldAtPoint(form, p, u.X, u.Y);
             }
         }
 
@@ -641,10 +641,10 @@ namespace PdfEditor
                 int r;
                 switch (kind)
                 {
-                    case 1: r = Pf27.FORM_OnLButtonDown(form, p, m, u.X, u.Y); break;
-                    case 2: r = Pf27.FORM_OnLButtonUp(form, p, m, u.X, u.Y); break;
-                    case 3: r = Pf27.FORM_OnLButtonDoubleClick(form, p, m, u.X, u.Y); break;
-                    default: r = Pf27.FORM_OnMouseMove(form, p, m, u.X, u.Y); break;
+                    case 1: r = PfFormFill.FORM_OnLButtonDown(form, p, m, u.X, u.Y); break;
+                    case 2: r = PfFormFill.FORM_OnLButtonUp(form, p, m, u.X, u.Y); break;
+                    case 3: r = PfFormFill.FORM_OnLButtonDoubleClick(form, p, m, u.X, u.Y); break;
+                    default: r = PfFormFill.FORM_OnMouseMove(form, p, m, u.X, u.Y); break;
                 }
                 // Moves, kind 0, do not mark the document changed. Other values do.
                 if (kind != 0) Touch();
@@ -659,9 +659,9 @@ namespace PdfEditor
                 // Key events go to the page last opened by a mouse or hit test, so no key is
                 // handled before one.
                 if (form == IntPtr.Zero || formPage == IntPtr.Zero) return false;
-                int r = Pf27.FORM_OnKeyDown(form, formPage, vk, Mods(mods));
+                int r = PfFormFill.FORM_OnKeyDown(form, formPage, vk, Mods(mods));
                 // Key down and key up are sent as a pair for each key.
-                Pf27.FORM_OnKeyUp(form, formPage, vk, Mods(mods));
+                PfFormFill.FORM_OnKeyUp(form, formPage, vk, Mods(mods));
                 Touch();
                 return r != 0;
             }
@@ -672,7 +672,7 @@ namespace PdfEditor
             lock (Pdfium.Sync)
             {
                 if (form == IntPtr.Zero || formPage == IntPtr.Zero) return false;
-                int r = Pf27.FORM_OnChar(form, formPage, c, Mods(mods));
+                int r = PfFormFill.FORM_OnChar(form, formPage, c, Mods(mods));
                 Touch();
                 return r != 0;
             }
@@ -683,7 +683,7 @@ namespace PdfEditor
             lock (Pdfium.Sync)
             {
                 if (form == IntPtr.Zero || formPage == IntPtr.Zero) return;
-                Pf27.FORM_ReplaceSelection(form, formPage, t);
+                PfFormFill.FORM_ReplaceSelection(form, formPage, t);
                 Touch();
             }
         }
@@ -693,7 +693,7 @@ namespace PdfEditor
             lock (Pdfium.Sync)
             {
                 if (form == IntPtr.Zero || formPage == IntPtr.Zero) return;
-                Pf27.FORM_SelectAllText(form, formPage);
+                PfFormFill.FORM_SelectAllText(form, formPage);
                 Touch();
             }
         }
@@ -703,13 +703,13 @@ namespace PdfEditor
             lock (Pdfium.Sync)
             {
                 if (form == IntPtr.Zero || formPage == IntPtr.Zero) return "";
-                uint n = Pf27.FORM_GetSelectedText(form, formPage, null, 0);
+                uint n = PfFormFill.FORM_GetSelectedText(form, formPage, null, 0);
                 // The length is in bytes and includes a two-byte terminator, so 2 or less means
                 // nothing is selected.
                 if (n <= 2) return "";
                 byte[] u = new byte[n];
-                Pf27.FORM_GetSelectedText(form, formPage, u, n);
-                return Pf23.Utf16(u, n);
+                PfFormFill.FORM_GetSelectedText(form, formPage, u, n);
+                return PfInfo.Utf16(u, n);
             }
         }
 
@@ -718,8 +718,8 @@ namespace PdfEditor
             lock (Pdfium.Sync)
             {
                 if (form == IntPtr.Zero || formPage == IntPtr.Zero) return false;
-                if (Pf27.FORM_CanUndo(form, formPage) == 0) return false;
-                bool done = Pf27.FORM_Undo(form, formPage) != 0;
+                if (PfFormFill.FORM_CanUndo(form, formPage) == 0) return false;
+                bool done = PfFormFill.FORM_Undo(form, formPage) != 0;
                 Touch();
                 return done;
             }
@@ -731,7 +731,7 @@ namespace PdfEditor
             lock (Pdfium.Sync)
             {
                 if (form == IntPtr.Zero) return;
-                try { Pf27.FORM_ForceToKillFocus(form); } catch { }
+                try { PfFormFill.FORM_ForceToKillFocus(form); } catch { }
                 Touch();
             }
         }

@@ -213,7 +213,7 @@ namespace PdfEditor
         }
 
         // «под текстом»: объект рисуется умножением, как оттиск печати, — буквы под ним видны;
-        // отметка Pf9.Under хранит это в содержимом листа. Индекс объекта не меняется
+        // отметка PfMarks.Under хранит это в содержимом листа. Индекс объекта не меняется
         public int SetUnderText(int i, int idx, bool under)
         {
             return SetUnderTextMany(i, new List<int> { idx }, under)[0];
@@ -226,10 +226,10 @@ namespace PdfEditor
                 foreach (int k in idx)
                 {
                     IntPtr o = ObjAt(p, k);
-                    Pf7.FPDFPageObj_SetBlendMode(o, under ? "Multiply" : "Normal");
-                    IntPtr mark = Pf9.FindMark(o, Pf9.Under);
-                    if (under && mark == IntPtr.Zero) Pf9.FPDFPageObj_AddMark(o, Pf9.Under);
-                    if (!under && mark != IntPtr.Zero) Pf9.FPDFPageObj_RemoveMark(o, mark);
+                    PfBlend.FPDFPageObj_SetBlendMode(o, under ? "Multiply" : "Normal");
+                    IntPtr mark = PfMarks.FindMark(o, PfMarks.Under);
+                    if (under && mark == IntPtr.Zero) PfMarks.FPDFPageObj_AddMark(o, PfMarks.Under);
+                    if (!under && mark != IntPtr.Zero) PfMarks.FPDFPageObj_RemoveMark(o, mark);
                 }
                 return 0;
             }), idx);

@@ -20,7 +20,7 @@ namespace PdfEditor {
 						// Appearance streams for all three modes are cleared so viewers redraw the
 						// mark in the new colour; the calls may be missing from older PDFium
 						// builds, hence the swallowed exception.
-						try { Pf17.FPDFAnnot_SetAP(an, 0, null); Pf17.FPDFAnnot_SetAP(an, 1, null); Pf17.FPDFAnnot_SetAP(an, 2, null); } catch { }
+						try { PfAnnotAp.FPDFAnnot_SetAP(an, 0, null); PfAnnotAp.FPDFAnnot_SetAP(an, 1, null); PfAnnotAp.FPDFAnnot_SetAP(an, 2, null); } catch { }
 						ok = Pf.FPDFAnnot_SetColor(an, 0, c.R, c.G, c.B, 255) != 0;
 						Pf.FPDFAnnot_SetStringValue(an, "M", PdfDate(DateTime.Now));
 					} finally { Pf.FPDFPage_CloseAnnot(an); }
@@ -86,12 +86,12 @@ namespace PdfEditor {
 			}
 		}
 		static string Str(IntPtr an, string key) {
-			uint nb = Pf23.FPDFAnnot_GetStringValue(an, key, null, 0);
+			uint nb = PfInfo.FPDFAnnot_GetStringValue(an, key, null, 0);
 			// The length includes the two-byte UTF-16 terminator, so 2 or less means an empty
 			// value.
 			if (nb <= 2) return "";
-			byte[] b = new byte[nb]; Pf23.FPDFAnnot_GetStringValue(an, key, b, nb);
-			return Pf23.Utf16(b, nb);
+			byte[] b = new byte[nb]; PfInfo.FPDFAnnot_GetStringValue(an, key, b, nb);
+			return PfInfo.Utf16(b, nb);
 		}
 		public void SetNoteText(int i, int k, string text) {
 			lock (Pdfium.Sync) {
@@ -194,11 +194,11 @@ namespace PdfEditor {
 		}
 		public string Meta(string tag) {
 			lock (Pdfium.Sync) {
-				uint nb = Pf23.FPDF_GetMetaText(doc, tag, null, 0);
+				uint nb = PfInfo.FPDF_GetMetaText(doc, tag, null, 0);
 				if (nb <= 2) return "";
 				byte[] b = new byte[nb];
-				Pf23.FPDF_GetMetaText(doc, tag, b, nb);
-				return Pf23.Utf16(b, nb);
+				PfInfo.FPDF_GetMetaText(doc, tag, b, nb);
+				return PfInfo.Utf16(b, nb);
 			}
 		}
 		static string PdfText(string s) {
@@ -234,7 +234,7 @@ namespace PdfEditor {
 					if (rd != null && rd["Metadata"] != null) { PdfDict rc = MiniPdf.Clone(rd); rc["Metadata"] = null; mods[root.Num] = MiniPdf.Ser(rc); }
 				}
 				m.Trailer["Info"] = new PdfRef(nNew, 0);
-				byte[] outb = Cs20.Append(m, mods, new Dictionary<int, byte[]>(), sz);
+				byte[] outb = ContentStream.Append(m, mods, new Dictionary<int, byte[]>(), sz);
 				Load(outb); Touch();
 			}
 		}
@@ -266,8 +266,8 @@ namespace PdfEditor {
 						int rot;
 						try {
 							// CropBox — видимая область страницы, как её видит читатель и печать
-							if (Pf23.FPDFPage_GetCropBox(sp, out cl, out cb, out cr, out ct) == 0
-							 && Pf23.FPDFPage_GetMediaBox(sp, out cl, out cb, out cr, out ct) == 0) {
+							if (PfInfo.FPDFPage_GetCropBox(sp, out cl, out cb, out cr, out ct) == 0
+							 && PfInfo.FPDFPage_GetMediaBox(sp, out cl, out cb, out cr, out ct) == 0) {
 								cl = cb = 0; cr = Pages[i].Width; ct = Pages[i].Height;
 							}
 							rot = Pdfium.FPDFPage_GetRotation(sp);
@@ -291,14 +291,14 @@ namespace PdfEditor {
 						double[] r = (rot == 1) ? new double[] { 0, -1, 1, 0, 0, sW } :
 							(rot == 2) ? new double[] { -1, 0, 0, -1, sW, sH } :
 							(rot == 3) ? new double[] { 0, 1, -1, 0, sH, 0 } : new double[] { 1, 0, 0, 1, 0, 0 };
-						m = Cs20.Mul(m, r);
+						m = ContentStream.Mul(m, r);
 						// Scale then centre: e.g. a 300 pt wide page at scale 1 on a 595.28 pt
 						// sheet is shifted by 147.64 pt.
-						m = Cs20.Mul(m, new double[] { sc, 0, 0, sc, (fW - dW * sc) / 2, (fH - dH * sc) / 2 });
-						IntPtr xo = Pf14.FPDF_NewXObjectFromPage(doc, a, i);
+						m = ContentStream.Mul(m, new double[] { sc, 0, 0, sc, (fW - dW * sc) / 2, (fH - dH * sc) / 2 });
+						IntPtr xo = PfXObject.FPDF_NewXObjectFromPage(doc, a, i);
 						if (xo == IntPtr.Zero) continue;
 						try {
-							IntPtr form = Pf14.FPDF_NewFormObjectFromXObject(xo);
+							IntPtr form = PfXObject.FPDF_NewFormObjectFromXObject(xo);
 							if (form == IntPtr.Zero) continue;     // страницу не трогаем, если что-то сорвалось
 							// The page is replaced only after the form object exists, so a failure
 							// before this leaves it intact.
@@ -310,7 +310,7 @@ namespace PdfEditor {
 								if (Pf.FPDFPage_GenerateContent(np) == 0) throw new Exception(Lng.T("PDFium не записал лист ") + (i + 1));
 							} finally { Pdfium.FPDF_ClosePage(np); }
 							done++;
-						} finally { Pf14.FPDF_CloseXObject(xo); }
+						} finally { PfXObject.FPDF_CloseXObject(xo); }
 					}
 				} finally { Pdfium.FPDF_CloseDocument(a); Marshal.FreeHGlobal(pb); }
 				ResetCaches(); RefreshSizes(); Touch();
@@ -561,7 +561,7 @@ namespace PdfEditor {
 			lock (Pdfium.Sync) {
 				double[] u = Map(i).UserBox(rf);   // границы экранной рамки в страничных координатах
 				IntPtr pg = PageH(i);
-				try { Pf26.FPDFPage_SetCropBox(pg, (float)u[0], (float)u[1], (float)u[2], (float)u[3]); } finally { Pdfium.FPDF_ClosePage(pg); }
+				try { PfCropBox.FPDFPage_SetCropBox(pg, (float)u[0], (float)u[1], (float)u[2], (float)u[3]); } finally { Pdfium.FPDF_ClosePage(pg); }
 				ResetCaches(); RefreshSizes(); Touch();
 			}
 			return true;

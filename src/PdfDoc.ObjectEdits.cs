@@ -168,7 +168,7 @@ namespace PdfEditor
                 { l = float.NaN; b = float.NaN; r = float.NaN; t = float.NaN; }
                 int ty = Pf.FPDFPageObj_GetType(o);
                 // признак «текст не печатается»: режим отрисовки 3 — невидимый
-                float notInk = ty == Pf.PAGEOBJ_TEXT && Pf30.FPDFTextObj_GetTextRenderMode(o) == 3 ? 1 : 0;
+                float notInk = ty == Pf.PAGEOBJ_TEXT && PfOptional.FPDFTextObj_GetTextRenderMode(o) == 3 ? 1 : 0;
                 uint q, w, e, a2;
                 // Colour is packed as RGB plus alpha × 2^24 into a float. A float keeps only 24
                 // bits of mantissa, so nearby colours can compare equal. The value −1 means there

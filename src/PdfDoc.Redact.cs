@@ -393,7 +393,7 @@ namespace PdfEditor
                     int cnt = Pf.FPDFText_CountChars(tp);
                     for (int k = 0; k < cnt; k++)
                     {
-                        IntPtr th = Pf25.FPDFText_GetTextObject(tp, k);
+                        IntPtr th = PfObjects.FPDFText_GetTextObject(tp, k);
                         int ti;
                         if (th == IntPtr.Zero || !byH.TryGetValue(th, out ti)) continue;
                         Pf.RectF rc7;
@@ -404,14 +404,14 @@ namespace PdfEditor
                         {
                             // Render mode 3 is invisible text, as in the hidden text layer of a
                             // scanned page.
-                            item = new RText { Idx = ti, H = th, Hidden = Pf4.FPDFTextObj_GetTextRenderMode(th) == 3 };
+                            item = new RText { Idx = ti, H = th, Hidden = PfTextRender.FPDFTextObj_GetTextRenderMode(th) == 3 };
                             Pf.Mx tm; Pf.FPDFPageObj_GetMatrix(th, out tm);
                             item.Ax = tm.A; item.Ay = tm.B;
                             float fs; Pf.FPDFTextObj_GetFontSize(th, out fs); item.Fs = fs;
                             texts[ti] = item;
                         }
                         double sx, sy;
-                        Pf25.FPDFText_GetCharOrigin(tp, k, out sx, out sy);
+                        PfObjects.FPDFText_GetCharOrigin(tp, k, out sx, out sy);
                         uint u = Pf.FPDFText_GetUnicode(tp, k);
                         bool cov = false;
                         foreach (RectangleF rr in rects) if (Under(b, rr)) cov = true;

@@ -11,12 +11,12 @@ namespace PdfEditor {
 		bool ClearForm(IntPtr page, IntPtr form, Pf.Mx toPage, PageMap map, List<RectangleF> rects, Dictionary<IntPtr, List<RectangleF>> chars) {
 			// Any failure to enumerate the form counts as uncleanable.
 			int n;
-			try { n = Pf25.FPDFFormObj_CountObjects(form); } catch { return false; }
+			try { n = PfObjects.FPDFFormObj_CountObjects(form); } catch { return false; }
 			if (n < 0) return false;
 			var remove = new List<IntPtr>();
 			bool ok = true;
 			for (int i = 0; i < n; i++) {
-				IntPtr o = Pf25.FPDFFormObj_GetObject(form, i);
+				IntPtr o = PfObjects.FPDFFormObj_GetObject(form, i);
 				if (o == IntPtr.Zero) { ok = false; continue; }
 				int t = Pf.FPDFPageObj_GetType(o);
 				if (t == Pf.PAGEOBJ_FORM) {
@@ -66,7 +66,7 @@ namespace PdfEditor {
 				foreach (var r in rects) if (RectangleF.Inflate(r, 0.5f, 0.5f).Contains(rb)) under = true;
 				if (under) { remove.Add(o); continue; }
 				int segs = 0;
-				try { segs = Pf30.FPDFPath_CountSegments(o); } catch { segs = 0; }
+				try { segs = PfOptional.FPDFPath_CountSegments(o); } catch { segs = 0; }
 				bool tiny = rb.Width < 18 && rb.Height < 18;
 				// A touched path that is not fully covered is still accepted when it is simple;
 				// more than 16 segments, or a small shape with 4 or more, may be a glyph drawn as
@@ -76,7 +76,7 @@ namespace PdfEditor {
 			// Removal runs after the scan so the indexes used during the loop stay valid; a
 			// removed object is destroyed only after the form has let it go.
 			for (int i = remove.Count - 1; i >= 0; i--) {
-				if (Pf25.FPDFFormObj_RemoveObject(form, remove[i]) == 0) ok = false; else Pf.FPDFPageObj_Destroy(remove[i]);
+				if (PfObjects.FPDFFormObj_RemoveObject(form, remove[i]) == 0) ok = false; else Pf.FPDFPageObj_Destroy(remove[i]);
 			}
 			return ok;
 		}
@@ -91,7 +91,7 @@ namespace PdfEditor {
 			// An encrypted file's streams cannot be rewritten as plain or deflated bytes, so it is
 			// refused.
 			if (mp.Trailer["Encrypt"] != null) return false;
-			Cs20.PageContent pc = Cs20.Read(bytes, page);
+			ContentStream.PageContent pc = ContentStream.Read(bytes, page);
 			if (pc == null) return false;
 			var stamps = new List<double[]>();
 			var map = Map(page);
@@ -126,11 +126,11 @@ namespace PdfEditor {
 		bool WalkFormStream(MiniPdf mp, byte[] stream, double[] place, PdfDict xo, List<double[]> stamps, Dictionary<int, byte[]> changed, HashSet<int> seen, int depth, bool formsOnly, int streamNum) {
 			// Nesting deeper than 8 counts as failure; a null stream alone counts as success.
 			if (stream == null || depth > 8) return depth <= 8;
-			var ops = Cs20.Lex(stream);
-			var objs = Cs20.Analyze(stream, ops, (name) => XKind(mp, xo, name));
-			var edits = new List<Cs20.Edit>();
+			var ops = ContentStream.Lex(stream);
+			var objs = ContentStream.Analyze(stream, ops, (name) => XKind(mp, xo, name));
+			var edits = new List<ContentStream.Edit>();
 			foreach (var o in objs) {
-				if (o.Type == Cs20.Obj.FORM) {
+				if (o.Type == ContentStream.Obj.FORM) {
 					string name = DoName(stream, ops[o.OpIndex]);
 					int num = XNum(xo, name);
 					// A form already visited, or one whose name cannot be resolved, is skipped, so
@@ -140,19 +140,19 @@ namespace PdfEditor {
 					byte[] fs;
 					try { fs = mp.StreamOf(num); } catch { return false; }
 					if (fd == null || fs == null) return false;
-					if (!WalkFormStream(mp, fs, Cs20.Mul(o.Ctm, place), FormXo(mp, fd, xo), stamps, changed, seen, depth + 1, false, num)) return false;
+					if (!WalkFormStream(mp, fs, ContentStream.Mul(o.Ctm, place), FormXo(mp, fd, xo), stamps, changed, seen, depth + 1, false, num)) return false;
 					continue;
 				}
 				// The page's own stream is walked only to reach forms; its text and images are
 				// left to the object-removal path.
 				if (formsOnly) continue;
-				if (o.Type == Cs20.Obj.TEXT) {
+				if (o.Type == ContentStream.Obj.TEXT) {
 					if (!TextInside(stream, ops, o, place, stamps)) continue;
-					var dels = Cs20.Delete(stream, ops, o);
+					var dels = ContentStream.Delete(stream, ops, o);
 					if (dels == null) return false;
 					edits.AddRange(dels);
-				} else if (o.Type == Cs20.Obj.IMG) {
-					var m = Cs20.Mul(o.Ctm, place);
+				} else if (o.Type == ContentStream.Obj.IMG) {
+					var m = ContentStream.Mul(o.Ctm, place);
 					if (!UnitHits(m, stamps)) continue;
 					int num = XNum(xo, DoName(stream, ops[o.OpIndex]));
 					if (num != 0 && BlackenImage(mp, num, m, stamps, changed)) continue;
@@ -174,8 +174,8 @@ namespace PdfEditor {
 			PdfDict d = mp.Get(n) as PdfDict;
 			PdfName st = d == null ? null : d["Subtype"] as PdfName;
 			if (st == null) return 0;
-			if (st.N == "Form") return Cs20.Obj.FORM;
-			if (st.N == "Image") return Cs20.Obj.IMG;
+			if (st.N == "Form") return ContentStream.Obj.FORM;
+			if (st.N == "Image") return ContentStream.Obj.IMG;
 			return 0;
 		}
 
@@ -197,7 +197,7 @@ namespace PdfEditor {
 		}
 
 		// The resource name an invoking operator names, as its operand token bytes without the leading slash.
-		static string DoName(byte[] b, Cs20.Op op) {
+		static string DoName(byte[] b, ContentStream.Op op) {
 			if (op.Args.Count == 0) return null;
 			int[] s = op.Args[op.Args.Count - 1];
 			// Only a name operand, one starting with a slash, is accepted.
@@ -206,7 +206,7 @@ namespace PdfEditor {
 		}
 
 		// Whether a text showing operator's estimated box lies inside any stamp in the form's own user space.
-		static bool TextInside(byte[] b, List<Cs20.Op> ops, Cs20.Obj o, double[] place, List<double[]> stamps) {
+		static bool TextInside(byte[] b, List<ContentStream.Op> ops, ContentStream.Obj o, double[] place, List<double[]> stamps) {
 			int n = GlyphCount(b, ops[o.OpIndex]);
 			// A missing font size or horizontal scale falls back to 1 and 100% so the box estimate
 			// still has a size.
@@ -214,7 +214,7 @@ namespace PdfEditor {
 			// The width is an estimate of 0.55 em per glyph. For example, 10 glyphs at 12 pt and
 			// 100% scale give 66 units.
 			double width = n * fs * tz * 0.55;
-			double[] m = Cs20.Mul(Cs20.Mul(o.Tm ?? new double[] { 1, 0, 0, 1, 0, 0 }, o.Ctm), place);
+			double[] m = ContentStream.Mul(ContentStream.Mul(o.Tm ?? new double[] { 1, 0, 0, 1, 0, 0 }, o.Ctm), place);
 			double vl = 1e9, vb = 1e9, vr = -1e9, vt = -1e9;
 			// The estimated box spans from 0.25 em below the baseline to 0.8 em above it, and all
 			// four corners are transformed so a rotated run is bounded correctly.
@@ -231,7 +231,7 @@ namespace PdfEditor {
 
 		// The glyph count of one showing operator, counted from its string operands with escapes read; a hex
 		// string counts two digits to a glyph, and TJ adds up only its strings.
-		static int GlyphCount(byte[] b, Cs20.Op op) {
+		static int GlyphCount(byte[] b, ContentStream.Op op) {
 			if (op.Args.Count == 0) return 1;
 			if (op.Name == "TJ") {
 				int tj = 0;
@@ -347,7 +347,7 @@ namespace PdfEditor {
 			return n;
 		}
 
-		static byte[] ApplyEdits(byte[] b, List<Cs20.Edit> edits) {
+		static byte[] ApplyEdits(byte[] b, List<ContentStream.Edit> edits) {
 			edits.Sort((a, c) => a.Pos.CompareTo(c.Pos));
 			var latin = System.Text.Encoding.GetEncoding(28591);
 			using (var ms = new System.IO.MemoryStream()) {
@@ -374,7 +374,7 @@ namespace PdfEditor {
 			if (d == null || d["DecodeParms"] != null) return false;
 			PdfName f = d["Filter"] as PdfName;
 			if (d["Filter"] != null && (f == null || f.N != "FlateDecode")) return false;
-			byte[] comp = f != null ? Cs20.Deflate(plain) : plain;
+			byte[] comp = f != null ? ContentStream.Deflate(plain) : plain;
 			int objStart = FindObj(file, num);
 			if (objStart < 0) return false;
 			int len = RawInt(mp.Resolve(d["Length"]));
@@ -481,7 +481,7 @@ namespace PdfEditor {
 						}
 						if (type != Pf.PAGEOBJ_PATH || under) continue;
 						int segs = 0;
-						try { segs = Pf30.FPDFPath_CountSegments(o); } catch { segs = 0; }
+						try { segs = PfOptional.FPDFPath_CountSegments(o); } catch { segs = 0; }
 						bool tiny = box.Width < 18 && box.Height < 18 && segs >= 4;
 						if (segs <= 16 && !tiny) continue;
 						n++;
@@ -509,7 +509,7 @@ namespace PdfEditor {
 			try {
 				// Only a BGRA rendering carries an alpha byte to test
 				if (Pf.FPDFBitmap_GetFormat(bmp) != Pf.FPDFBitmap_BGRA) return false;
-				int w = Pf.FPDFBitmap_GetWidth(bmp), h = Pf25.FPDFBitmap_GetHeight(bmp), st = Pf.FPDFBitmap_GetStride(bmp);
+				int w = Pf.FPDFBitmap_GetWidth(bmp), h = PfObjects.FPDFBitmap_GetHeight(bmp), st = Pf.FPDFBitmap_GetStride(bmp);
 				if (w <= 0 || h <= 0 || st < w * 4) return true;
 				IntPtr buf = Pf.FPDFBitmap_GetBuffer(bmp);
 				foreach (var r in rects) {
@@ -591,9 +591,9 @@ namespace PdfEditor {
 		// cannot be followed counts as unsafe.
 		static bool ContentPaintsSecret(MiniPdf mp, PdfDict res, byte[] stream, HashSet<int> seen, int depth) {
 			if (depth > 8) return true;
-			List<Cs20.Op> ops;
-			try { ops = Cs20.Lex(stream); } catch { return true; }
-			foreach (Cs20.Op op in ops) {
+			List<ContentStream.Op> ops;
+			try { ops = ContentStream.Lex(stream); } catch { return true; }
+			foreach (ContentStream.Op op in ops) {
 				if (op.Name == "BT" || op.Name == "Tj" || op.Name == "TJ" || op.Name == "'" || op.Name == "\"" || op.Name == "BI") return true;
 				if (op.Name != "Do") continue;
 				if (res == null || op.Args == null || op.Args.Count == 0) return true;
@@ -619,7 +619,7 @@ namespace PdfEditor {
 
 		static string PixelKey(IntPtr o) {
 			uint w, h;
-			if (Pf25.FPDFImageObj_GetImagePixelSize(o, out w, out h) == 0) return "";
+			if (PfObjects.FPDFImageObj_GetImagePixelSize(o, out w, out h) == 0) return "";
 			return w + "x" + h;
 		}
 	}

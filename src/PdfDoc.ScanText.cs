@@ -15,8 +15,8 @@ namespace PdfEditor
             var res = new HashSet<string>();
             byte[] data;
             try { data = ToBytes(); } catch { return res; }
-            Cs20.PageContent p;
-            try { p = Cs20.Read(data, i); } catch { return res; }
+            ContentStream.PageContent p;
+            try { p = ContentStream.Read(data, i); } catch { return res; }
             if (p == null || p.XObjects == null) return res;
             foreach (KeyValuePair<string, object> kv in p.XObjects)
             {
@@ -88,7 +88,7 @@ namespace PdfEditor
             }
             // All changes go into one appended update. The original bytes are returned when no
             // page had a /Pattern.
-            return changed ? Cs20.Append(mp, objects, new Dictionary<int, byte[]>(), nextNum) : file;
+            return changed ? ContentStream.Append(mp, objects, new Dictionary<int, byte[]>(), nextNum) : file;
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace PdfEditor
             PdfRef afRef = cat["AcroForm"] as PdfRef;
             if (afRef != null) objects[afRef.Num] = MiniPdf.Ser(af2);
             else { PdfDict cat2 = MiniPdf.Clone(cat); cat2["AcroForm"] = af2; objects[root.Num] = MiniPdf.Ser(cat2); }
-            return Cs20.Append(mp, objects, new Dictionary<int, byte[]>(), mp.Size);
+            return ContentStream.Append(mp, objects, new Dictionary<int, byte[]>(), mp.Size);
         }
 
         /// <summary>
@@ -199,7 +199,7 @@ namespace PdfEditor
                         IntPtr po = Pf.FPDFPage_GetObject(p, k);
                         // Type 1 is a text object, and render mode 3 is invisible text, which is
                         // how the OCR layer is stored.
-                        if (Pf.FPDFPageObj_GetType(po) != 1 || Pf4.FPDFTextObj_GetTextRenderMode(po) != 3) continue;
+                        if (Pf.FPDFPageObj_GetType(po) != 1 || PfTextRender.FPDFTextObj_GetTextRenderMode(po) != 3) continue;
                         float pl, pb, pr, pt;
                         if (Pf.FPDFPageObj_GetBounds(po, out pl, out pb, out pr, out pt) == 0) continue;
                         string t = ObjText(po, tp).Trim();

@@ -311,8 +311,8 @@ namespace PdfEditor
                         foreach (KeyValuePair<string, byte[]> f in files)
                         {
                             // Attachment names are passed as NUL-terminated UTF-16LE.
-                            IntPtr a = Pf46.FPDFDoc_AddAttachment(p.doc, Encoding.Unicode.GetBytes(f.Key + "\0"));
-                            if (a == IntPtr.Zero || Pf46.FPDFAttachment_SetFile(a, p.doc, f.Value, (uint)f.Value.Length) == 0)
+                            IntPtr a = PfAttachments.FPDFDoc_AddAttachment(p.doc, Encoding.Unicode.GetBytes(f.Key + "\0"));
+                            if (a == IntPtr.Zero || PfAttachments.FPDFAttachment_SetFile(a, p.doc, f.Value, (uint)f.Value.Length) == 0)
                                 throw new Exception(Lng.T("PDFium не вложил файл «") + f.Key + "»");
                         }
                         return SaveBytes(p.doc, 1);
@@ -325,13 +325,13 @@ namespace PdfEditor
             List<PdfAttach> list = new List<PdfAttach>();
             lock (Pdfium.Sync)
             {
-                int n = Pf46.FPDFDoc_GetAttachmentCount(doc);
+                int n = PfAttachments.FPDFDoc_GetAttachmentCount(doc);
                 for (int i = 0; i < n; i++)
                 {
-                    IntPtr a = Pf46.FPDFDoc_GetAttachment(doc, i);
+                    IntPtr a = PfAttachments.FPDFDoc_GetAttachment(doc, i);
                     if (a == IntPtr.Zero) continue;
                     // A size of 0 is reported when the file bytes cannot be queried.
-                    uint len; long sz = Pf46.FPDFAttachment_GetFile(a, null, 0, out len) != 0 ? len : 0u;
+                    uint len; long sz = PfAttachments.FPDFAttachment_GetFile(a, null, 0, out len) != 0 ? len : 0u;
                     list.Add(new PdfAttach { Name = AttName(a), Index = i, Size = sz });
                 }
             }
@@ -342,7 +342,7 @@ namespace PdfEditor
         {
             lock (Pdfium.Sync)
             {
-                IntPtr a = Pf46.FPDFDoc_GetAttachment(doc, index);
+                IntPtr a = PfAttachments.FPDFDoc_GetAttachment(doc, index);
                 // An attachment missing at this index yields an empty array, not an error.
                 return a == IntPtr.Zero ? new byte[0] : AttBytes(a);
             }
@@ -376,17 +376,17 @@ namespace PdfEditor
         }
         static string AttName(IntPtr a)
         {
-            uint l = Pf46.FPDFAttachment_GetName(a, null, 0);
+            uint l = PfAttachments.FPDFAttachment_GetName(a, null, 0);
             // A length under 2 bytes cannot hold even the UTF-16 terminator plus a character.
             if (l < 2) return Lng.T("вложение");
-            byte[] b = new byte[l]; Pf46.FPDFAttachment_GetName(a, b, l);
+            byte[] b = new byte[l]; PfAttachments.FPDFAttachment_GetName(a, b, l);
             return AttFileName(Encoding.Unicode.GetString(b).TrimEnd('\0').Trim());
         }
         static byte[] AttBytes(IntPtr a)
         {
-            uint l; if (Pf46.FPDFAttachment_GetFile(a, null, 0, out l) == 0 || l == 0) return new byte[0];
+            uint l; if (PfAttachments.FPDFAttachment_GetFile(a, null, 0, out l) == 0 || l == 0) return new byte[0];
             byte[] b = new byte[l]; uint got;
-            if (Pf46.FPDFAttachment_GetFile(a, b, l, out got) == 0) return new byte[0];
+            if (PfAttachments.FPDFAttachment_GetFile(a, b, l, out got) == 0) return new byte[0];
             // If fewer bytes arrive than announced, the array is trimmed to what was actually
             // received.
             if (got > 0 && got < l) { var t = new byte[(int)got]; Array.Copy(b, t, got); return t; }  // недобор отбросим
@@ -487,7 +487,7 @@ namespace PdfEditor
             {
                 IntPtr o = Pf.FPDFPage_GetObject(p, i);
                 // Render mode 3 is invisible text, the form used for the recognised-text layer.
-                if (o == IntPtr.Zero || Pf.FPDFPageObj_GetType(o) != Pf.PAGEOBJ_TEXT || Pf4.FPDFTextObj_GetTextRenderMode(o) != 3) continue;
+                if (o == IntPtr.Zero || Pf.FPDFPageObj_GetType(o) != Pf.PAGEOBJ_TEXT || PfTextRender.FPDFTextObj_GetTextRenderMode(o) != 3) continue;
                 if (Pf.FPDFPage_RemoveObject(p, o) != 0) { Pf.FPDFPageObj_Destroy(o); n++; }
             }
             return n;
@@ -505,7 +505,7 @@ namespace PdfEditor
                     for (int k = 0; k < n; k++)
                     {
                         IntPtr o = Pf.FPDFPage_GetObject(page, k);
-                        if (Pf.FPDFPageObj_GetType(o) == Pf.PAGEOBJ_TEXT && Pf4.FPDFTextObj_GetTextRenderMode(o) == 3) old.Add(k);
+                        if (Pf.FPDFPageObj_GetType(o) == Pf.PAGEOBJ_TEXT && PfTextRender.FPDFTextObj_GetTextRenderMode(o) == 3) old.Add(k);
                     }
                 }
                 finally { Pdfium.FPDF_ClosePage(page); }
@@ -526,7 +526,7 @@ namespace PdfEditor
                     IntPtr o = Pf.FPDFPageObj_CreateTextObj(doc, f, 10f);
                     if (o == IntPtr.Zero) continue;
                     Pf.FPDFText_SetText(o, w.Text);
-                    Pf4.FPDFTextObj_SetTextRenderMode(o, 3);
+                    PfTextRender.FPDFTextObj_SetTextRenderMode(o, 3);
                     // слово растягивается по рамке, найденной распознаванием
                     float l, b, r, t;
                     if (Pf.FPDFPageObj_GetBounds(o, out l, out b, out r, out t) == 0 || r - l <= 0 || t - b <= 0)

@@ -167,8 +167,8 @@ namespace PdfEditor {
       return idx;
     }
 
-    public int SecurityRevision { get { lock (Pdfium.Sync) return Pf19.FPDF_GetSecurityHandlerRevision(doc); } }
-    public uint Permissions { get { lock (Pdfium.Sync) return Pf19.FPDF_GetDocPermissions(doc); } }
+    public int SecurityRevision { get { lock (Pdfium.Sync) return PfSecurity.FPDF_GetSecurityHandlerRevision(doc); } }
+    public uint Permissions { get { lock (Pdfium.Sync) return PfSecurity.FPDF_GetDocPermissions(doc); } }
 
     public long PagesSize(int[] pages) => ExtractBytes(pages).Length;
 
@@ -533,7 +533,7 @@ const int FPDFANNOT_COLORTYPE_Color = 0;
               // the direction is under 5% of the horizontal part.
               if (Pf.FPDFPageObj_GetMatrix(o, out tmx) != 0 && Math.Abs(m.ToDispVec(tmx.A, tmx.B).Y) < Math.Abs(m.ToDispVec(tmx.A, tmx.B).X) * 0.05)
                 ob.Base = (float)m.ToDisp(tmx.E, tmx.F).Y;
-              ob.Hidden = Pf4.FPDFTextObj_GetTextRenderMode(o) == 3;   // Tr 3: невидимый OCR-слой
+              ob.Hidden = PfTextRender.FPDFTextObj_GetTextRenderMode(o) == 3;   // Tr 3: невидимый OCR-слой
             }
             res.Add(ob);
           }

@@ -141,12 +141,12 @@ namespace PdfEditor
                 throw new Exception(Lng.T("копия устарела — скопируйте ещё раз"));
             return WithPage(i, (p, m) =>
             {
-                IntPtr x = Pf14.FPDF_NewXObjectFromPage(doc, c.Vec, 0);
+                IntPtr x = PfXObject.FPDF_NewXObjectFromPage(doc, c.Vec, 0);
                 if (x == IntPtr.Zero) throw new Exception(
                     Lng.T("PDFium не перенёс блок"));
                 IntPtr form;
-                try { form = Pf14.FPDF_NewFormObjectFromXObject(x); }
-                finally { Pf14.FPDF_CloseXObject(x); }
+                try { form = PfXObject.FPDF_NewFormObjectFromXObject(x); }
+                finally { PfXObject.FPDF_CloseXObject(x); }
                 if (form == IntPtr.Zero) throw new Exception(
                     Lng.T("PDFium не создал блок"));
                 // цель в disp → pt страницы, блок переносим линейно

@@ -70,7 +70,7 @@ namespace PdfEditor
                 int rev; uint perms;
                 // A non-negative handler revision means the file is encrypted; it is read here
                 // under the same lock as every other PDFium call.
-                lock (Pdfium.Sync) { rev = Pf19.FPDF_GetSecurityHandlerRevision(doc); perms = Pf19.FPDF_GetDocPermissions(doc); }
+                lock (Pdfium.Sync) { rev = PfSecurity.FPDF_GetSecurityHandlerRevision(doc); perms = PfSecurity.FPDF_GetDocPermissions(doc); }
                 if (rev >= 0)
                 {
                     // Flag 3 saves a copy without the security handler, giving plain bytes that

@@ -184,13 +184,13 @@ namespace PdfEditor
                         : place.Rotate == 2 ? RotateFlipType.Rotate180FlipNone : RotateFlipType.Rotate90FlipNone);
                     byte[] rgb, alpha; bool hasA; Planes(pic, out rgb, out alpha, out hasA);
                     int imgNum = next++, formNum = next++;
-                    byte[] rgbZ = Cs20.Deflate(rgb);
+                    byte[] rgbZ = ContentStream.Deflate(rgb);
                     string sMask = "";
                     // An SMask is written only when some pixel is not fully opaque.
                     if (hasA)
                     {
                         int am = next++;
-                        byte[] alphaZ = Cs20.Deflate(alpha);
+                        byte[] alphaZ = ContentStream.Deflate(alpha);
                         objects[am] = "<< /Type /XObject /Subtype /Image /Width " + pic.Width + " /Height " + pic.Height
                             + " /ColorSpace /DeviceGray /BitsPerComponent 8 /Filter /FlateDecode /Length " + alphaZ.Length + " >>";
                         binary[am] = alphaZ; sMask = " /SMask " + am + " 0 R";

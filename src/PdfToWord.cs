@@ -144,11 +144,11 @@ namespace PdfEditor
                 {
                     // Начертание и кегль — от текстового объекта знака; у вставленных движком
                     // пробелов объекта нет, они берут начертание прошлого знака
-                    IntPtr o = Pf25.FPDFText_GetTextObject(tp, k);
+                    IntPtr o = PfObjects.FPDFText_GetTextObject(tp, k);
                     if (o != IntPtr.Zero && !objs.TryGetValue(o, out cur))
                     {
                         cur = new PObj(); PdfDoc.FillObj(cur, o, tp); objs[o] = cur;
-                        hidden |= Pf30.FPDFTextObj_GetTextRenderMode(o) == 3;
+                        hidden |= PfOptional.FPDFTextObj_GetTextRenderMode(o) == 3;
                     }
                     uint u = Pf.FPDFText_GetUnicode(tp, k);
                     Pf.RectF g;
@@ -165,17 +165,17 @@ namespace PdfEditor
                     {
                         // Прямые отрезки контуров — кандидаты в линии таблиц; кривые не нужны
                         PointF start = PointF.Empty, at = PointF.Empty;
-                        for (int s = 0, sn = Pf30.FPDFPath_CountSegments(o); s < sn; s++)
+                        for (int s = 0, sn = PfOptional.FPDFPath_CountSegments(o); s < sn; s++)
                         {
-                            IntPtr seg = Pf31.FPDFPath_GetPathSegment(o, s);
+                            IntPtr seg = PfPathSegments.FPDFPath_GetPathSegment(o, s);
                             float x, y;
-                            Pf31.FPDFPathSegment_GetPoint(seg, out x, out y);
+                            PfPathSegments.FPDFPathSegment_GetPoint(seg, out x, out y);
                             PD q = m.ToDisp(mx.A * x + mx.C * y + mx.E, mx.B * x + mx.D * y + mx.F);
                             PointF pt = new PointF((float)q.X, (float)q.Y);
-                            int st = Pf31.FPDFPathSegment_GetType(seg);
+                            int st = PfPathSegments.FPDFPathSegment_GetType(seg);
                             if (st == 0) Rule(rules, at, pt);
                             else if (st == 2) start = pt;
-                            if (Pf31.FPDFPathSegment_GetClose(seg) != 0) { Rule(rules, pt, start); pt = start; }
+                            if (PfPathSegments.FPDFPathSegment_GetClose(seg) != 0) { Rule(rules, pt, start); pt = start; }
                             at = pt;
                         }
                     }
@@ -441,7 +441,7 @@ namespace PdfEditor
     }
 
     /// <summary>Отрезки контура (fpdf_edit.h): тип 0 — прямая, 1 — кривая, 2 — начало контура.</summary>
-    static class Pf31
+    static class PfPathSegments
     {
         const string L = "pdfium";
 

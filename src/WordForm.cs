@@ -368,7 +368,7 @@ namespace PdfEditor
     }
 
     /// <summary>XObject import and form objects.</summary>
-    static class Pf14
+    static class PfXObject
     {
         const string L = "pdfium";
 
@@ -377,7 +377,7 @@ namespace PdfEditor
         [DllImport(L)] public static extern IntPtr FPDF_NewFormObjectFromXObject(IntPtr xobj);
     }
 
-    static class Pf17
+    static class PfAnnotAp
     {
         const string L = "pdfium";
 
@@ -385,7 +385,7 @@ namespace PdfEditor
             [MarshalAs(UnmanagedType.LPWStr)] string value);
     }
 
-    static class Pf19
+    static class PfSecurity
     {
         const string L = "pdfium";
 
@@ -394,7 +394,7 @@ namespace PdfEditor
         [DllImport(L)] public static extern uint FPDF_GetDocPermissions(IntPtr doc);
     }
 
-    static class Pf25
+    static class PfObjects
     {
         const string L = "pdfium";
 
@@ -422,7 +422,7 @@ namespace PdfEditor
         [DllImport(L)] public static extern int FPDFFormObj_RemoveObject(IntPtr form, IntPtr obj);
     }
 
-    static class Pf26
+    static class PfCropBox
     {
         [DllImport("pdfium")] public static extern void FPDFPage_SetCropBox(IntPtr page, float l, float b, float r, float t);
     }

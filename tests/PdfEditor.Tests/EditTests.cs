@@ -113,7 +113,7 @@ public class EditTests
     }
 
     // Surgery's false sends the edit to PDFium, which still does it: a show in the middle of a run
-    // can't be moved in the stream, and the last show of a run that Cs20 would restart at the line's
+    // can't be moved in the stream, and the last show of a run that ContentStream would restart at the line's
     // start is caught by the check on where it landed.
     [Fact]
     public void MovesSurgeryRefusesFallBackToPdfium()

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 namespace PdfEditor{
-internal static class Pf4{
+internal static class PfTextRender{
 const string L="pdfium";
 /// <summary>
 /// Render mode 3 draws glyphs neither filled nor stroked, so text stays in the content while not

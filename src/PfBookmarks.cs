@@ -4,7 +4,7 @@ namespace PdfEditor{
 /// <summary>
 /// Bookmark handles are only valid while their document stays open.
 /// </summary>
-internal static class Pf28{
+internal static class PfBookmarks{
 const string L="pdfium";
 /// <summary>
 /// Passing IntPtr.Zero as bm yields the top-level first bookmark; a zero result ends the walk.

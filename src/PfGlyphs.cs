@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 namespace PdfEditor{
-internal static class Pf35{
+internal static class PfGlyphs{
 /// <summary>
 /// Width is written through the out parameter; the int result reports success.
 /// </summary>

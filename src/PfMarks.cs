@@ -5,7 +5,7 @@ using System.Text;
 namespace PdfEditor;
 
 // Raw page-object marks, added to and read from PDFium page objects.
-static class Pf9
+static class PfMarks
 {
     const string L = "pdfium";
 

@@ -6,7 +6,7 @@ namespace PdfEditor {
     /// Form-filling calls take the form handle and, for page events, a loaded page handle; page
     /// coordinates are doubles in PDF page space.
     /// </summary>
-    internal static class Pf27 {
+    internal static class PfFormFill {
         private const string L = "pdfium";
         /// <summary>
         /// Returns a form type code; a document without forms gives a value the caller must treat

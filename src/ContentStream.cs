@@ -9,7 +9,7 @@ using System.Text;
 namespace PdfEditor
 {
     // Shared content-stream analysis and rewriting.
-    internal static class Cs20
+    internal static class ContentStream
     {
         // --- Lexer ---------------------------------------------------------
 

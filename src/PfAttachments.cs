@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 namespace PdfEditor{
-internal static class Pf46{
+internal static class PfAttachments{
 const string L="pdfium";
 /// <summary>
 /// The name is passed as raw bytes, so the caller must encode it as UTF-16 with a terminating null.
@@ -16,7 +16,7 @@ const string L="pdfium";
 /// </summary>
 [DllImport(L)] public static extern int FPDFAttachment_GetFile(IntPtr att,byte[] buf,uint len,out uint outLen);
 }
-internal static class Pf7{
+internal static class PfBlend{
 /// <summary>
 /// The mode string is marshaled with default ANSI conversion.
 /// </summary>

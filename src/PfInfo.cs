@@ -7,7 +7,7 @@ namespace PdfEditor {
     /// Annotation strings, document metadata and page boxes. The string calls follow the PDFium
     /// pattern: a null buffer and zero length return the byte count needed, terminator included.
     /// </summary>
-    internal static class Pf23 {
+    internal static class PfInfo {
         private const string L = "pdfium";
         [DllImport(L)] public static extern uint FPDFAnnot_GetStringValue(IntPtr annot, [MarshalAs(UnmanagedType.LPStr)] string key, byte[] buf, uint len);
         [DllImport(L)] public static extern uint FPDF_GetMetaText(IntPtr doc, [MarshalAs(UnmanagedType.LPStr)] string tag, byte[] buf, uint len);

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 namespace PdfEditor{
-internal static class Pf30{
+internal static class PfOptional{
 const string L="pdfium";
 /// <summary>
 /// Six floats in a, b, c, d, e, f order so the struct matches the native matrix layout field for
