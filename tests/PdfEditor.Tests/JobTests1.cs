@@ -52,7 +52,7 @@ public class JobTests1 : JobTestBase
         return PdfDoc.ImagesPdf(list, false);
     }
 
-    // ---------------------------------------------------------------- §14 Shrink
+    // ---------------------------------------------------------------- Shrink
 
     [Fact]
     public void ShrinkLevelsLeaveAScanAloneOrRecompressOrResampleIt()
@@ -142,7 +142,7 @@ public class JobTests1 : JobTestBase
             Assert.ThrowsAny<Exception>(() => Shrink.Run(Encoding.ASCII.GetBytes("not a pdf"), 1, null)).Message);
     }
 
-    // ---------------------------------------------------------------- §15 Compare
+    // ---------------------------------------------------------------- Compare
 
     // One A4 page with the lines of text.
     static PdfDoc Text(string name, params string[] lines)
@@ -222,7 +222,7 @@ public class JobTests1 : JobTestBase
         }
     }
 
-    // ---------------------------------------------------------------- §13 Merge
+    // ---------------------------------------------------------------- Merge
 
     string Pdf(string name, params (double w, double h)[] pages) { File.WriteAllBytes(Tmp(name), PdfiumTests.NewPdf(pages)); return Tmp(name); }
 
@@ -319,7 +319,7 @@ public class JobTests1 : JobTestBase
         }
     }
 
-    // ---------------------------------------------------------------- §18 Hot folder
+    // ---------------------------------------------------------------- Hot folder
 
     // The hot folder's settings as its window stores them: no OCR (no recogniser here), the rest as given.
     void Hot(string shrink = "-1", bool gray = false, int maxMb = 0, bool numbers = false)
