@@ -172,7 +172,7 @@ namespace PdfEditor
         private void Run()
         {
             // Panes are laid out before marks are added, so Show has page positions to scroll to.
-            left.Layout2(); right.Layout2();
+            left.LayOutPages(); right.LayOutPages();
             Bg.Box<Cmp> box = Bg.Go(this, Lng.T("Сравнение"), Lng.T("Сравниваю…"), delegate(Bg.Run run)
             {
                 return CompareDocs(run);

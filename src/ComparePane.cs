@@ -29,7 +29,7 @@ namespace PdfEditor {
         private int PageW { get { return Math.Max(50, ClientSize.Width - sb.Width - App.S(24)); } }
         private int Head { get { return App.S(26); } }
 
-        public void Layout2() {
+        public void LayOutPages() {
             if (Doc == null) return;
             int w = PageW, gap = App.S(10);
             tops = new float[Doc.Count]; heights = new float[Doc.Count];
@@ -49,7 +49,7 @@ namespace PdfEditor {
             // all.
             if (cacheW != w) { foreach (var b in cache.Values) if (b != null) b.Dispose(); cache.Clear(); cacheW = w; }
         }
-        protected override void OnResize(EventArgs e) { base.OnResize(e); Layout2(); Invalidate(); }
+        protected override void OnResize(EventArgs e) { base.OnResize(e); LayOutPages(); Invalidate(); }
         protected override void OnMouseWheel(MouseEventArgs e) { ScrollBy(-e.Delta * App.S(80) / 120); }
         protected override void OnMouseDown(MouseEventArgs e) { Focus(); base.OnMouseDown(e); }
         public void ScrollBy(int dy) { SetY(sb.Value + dy); if (Scrolled != null) Scrolled(); }
@@ -82,7 +82,7 @@ namespace PdfEditor {
             if (page < 0 || page >= tops.Length) return;
             CurPage = page; CurBox = box;
             // Page coordinates are scaled by the rendered width over the page width, as in
-            // Layout2.
+            // LayOutPages.
             float w = PageW / Doc.Pages[page].Width;
             SetY((int)(tops[page] + box.Y * w - ClientSize.Height / 3f));
         }

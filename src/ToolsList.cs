@@ -62,7 +62,7 @@ namespace PdfEditor
         /// by offsetting with scrollY. Groups keep the order in which their first item appears in
         /// Items.
         /// </summary>
-        void Layout2()
+        void LayOutRows()
         {
             int pad = App.S(8), x = pad, w = Width - pad * 2 - (scroll.Visible ? scroll.Width : 0);
             int rowH = App.S(36), headH = App.S(38), gap = App.S(4);
@@ -98,7 +98,7 @@ namespace PdfEditor
             if (need != scroll.Visible)
             {
                 scroll.Visible = need;
-                Layout2();
+                LayOutRows();
                 return;
             }
             scroll.SetBounds(Width - scroll.Width, 0, scroll.Width, Height);
@@ -136,11 +136,11 @@ namespace PdfEditor
             Cfg.Set("ИнструментыГруппа", Open);
             hover = -1;
             scrollY = 0;
-            Layout2();
+            LayOutRows();
             Invalidate();
         }
 
-        protected override void OnResize(EventArgs e) { base.OnResize(e); Layout2(); Invalidate(); }
+        protected override void OnResize(EventArgs e) { base.OnResize(e); LayOutRows(); Invalidate(); }
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             if (!scroll.Visible) return; // пользователь листает только доступный список, не больше
@@ -161,7 +161,7 @@ namespace PdfEditor
         {
             // Items can be added after the last layout. A length mismatch shows that the rects are
             // stale and must be rebuilt before R(i) indexes them.
-            if (rects.Length != Items.Count) Layout2();
+            if (rects.Length != Items.Count) LayOutRows();
             Graphics g = e.Graphics;
             g.Clear(App.Panel);
             g.SmoothingMode = SmoothingMode.AntiAlias;
