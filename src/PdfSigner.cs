@@ -450,7 +450,7 @@ namespace PdfEditor
                     if (doc == IntPtr.Zero) throw new Exception(Pdfium.ErrorText(Pdfium.FPDF_GetLastError()));
                     try
                     {
-                        int count = Sign5.FPDF_GetSignatureCount(doc);
+                        int count = PfSignatures.FPDF_GetSignatureCount(doc);
                         for (int i = 0; i < count; i++)
                         {
                             IntPtr sig = FPDF_GetSignatureObject(doc, i);
@@ -465,7 +465,7 @@ namespace PdfEditor
                             byte[] sfb = new byte[128];
                             uint sl = FPDFSignatureObj_GetSubFilter(sig, sfb, (uint)sfb.Length);
                             raw.Add(new KeyValuePair<byte[], int[]>(contents, br));
-                            subs.Add(Sign5.Ascii(sfb, (int)sl));
+                            subs.Add(PfSignatures.Ascii(sfb, (int)sl));
                         }
                     }
                     finally { Pdfium.FPDF_CloseDocument(doc); }

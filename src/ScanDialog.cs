@@ -583,7 +583,7 @@ namespace PdfEditor
         public float Score;
     }
 
-    internal static class Sign5
+    internal static class PfSignatures
     {
         [System.Runtime.InteropServices.DllImport("pdfium", EntryPoint = "FPDF_GetSignatureCount")]
         public static extern int FPDF_GetSignatureCount(IntPtr doc);

@@ -12,7 +12,7 @@ namespace PdfEditor
     // =========================================================================
     // ЭЛЕКТРОННАЯ ПОДПИСЬ (ЭП): число подписей документа берётся из pdfium.
     // =========================================================================
-    internal static class Sign5
+    internal static class PfSignatures
     {
         [DllImport("pdfium", EntryPoint = "FPDF_GetSignatureCount")] public static extern int FPDF_GetSignatureCount(IntPtr doc);
 
