@@ -30,8 +30,8 @@ namespace PdfEditor
                         // converted to a display rectangle, which also sets the clip size.
                         Pf.FPDFPageObj_GetBounds(o, out l, out b, out r, out tt);
                         rB = M.DispRect(l, b, r, tt);
-                        cl = new ObjClip { Type = t == 1 ? 1 : 3, Size = rB.Size };
-                        if (t == 1)
+                        cl = new ObjClip { Type = t == Pf.PAGEOBJ_TEXT ? 1 : 3, Size = rB.Size };
+                        if (t == Pf.PAGEOBJ_TEXT)
                         {
                             tp = Pf.FPDFText_LoadPage(P);
                             var po = new PObj(); FillObj(po, o, tp);
@@ -113,7 +113,7 @@ namespace PdfEditor
                 for (int k = 0; k < n; k++)
                 {
                     IntPtr ob = Pf.FPDFPage_GetObject(p, k);
-                    if (Pf.FPDFPageObj_GetType(ob) != 3) continue;
+                    if (Pf.FPDFPageObj_GetType(ob) != Pf.PAGEOBJ_IMAGE) continue;
                     float l, b, rr, tt;
                     // Objects whose bounds can't be read are skipped.
                     if (Pf.FPDFPageObj_GetBounds(ob, out l, out b, out rr, out tt) == 0) continue;

@@ -199,7 +199,7 @@ namespace PdfEditor
                         IntPtr po = Pf.FPDFPage_GetObject(p, k);
                         // Type 1 is a text object, and render mode 3 is invisible text, which is
                         // how the OCR layer is stored.
-                        if (Pf.FPDFPageObj_GetType(po) != 1 || PfTextRender.FPDFTextObj_GetTextRenderMode(po) != 3) continue;
+                        if (Pf.FPDFPageObj_GetType(po) != Pf.PAGEOBJ_TEXT || PfTextRender.FPDFTextObj_GetTextRenderMode(po) != 3) continue;
                         float pl, pb, pr, pt;
                         if (Pf.FPDFPageObj_GetBounds(po, out pl, out pb, out pr, out pt) == 0) continue;
                         string t = ObjText(po, tp).Trim();

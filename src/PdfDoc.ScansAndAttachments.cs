@@ -84,7 +84,7 @@ namespace PdfEditor
             {
                 IntPtr o = Pf.FPDFPage_GetObject(p, i);
                 // Object type 3 is an image; every other type is skipped.
-                if (Pf.FPDFPageObj_GetType(o) != 3) continue;     // только картинки
+                if (Pf.FPDFPageObj_GetType(o) != Pf.PAGEOBJ_IMAGE) continue;     // только картинки
                 float l, b, r, t;
                 if (Pf.FPDFPageObj_GetBounds(o, out l, out b, out r, out t) == 0) continue;
                 RectangleF d = m.DispRect(l, b, r, t); float a = d.Width * d.Height;

@@ -109,7 +109,7 @@ namespace PdfEditor
                             for (int k = 0; k < n; ++k)
                             {
                                 IntPtr o = Pf.FPDFPage_GetObject(page, k);
-                                if (Pf.FPDFPageObj_GetType(o) != 3) continue;
+                                if (Pf.FPDFPageObj_GetType(o) != Pf.PAGEOBJ_IMAGE) continue;
                                 res.Images++;
                                 hadImage = true;
                                 // A failure on one image skips only that image. The rest of the
@@ -122,7 +122,7 @@ namespace PdfEditor
                                 for (int k = 0; k < n; ++k)
                                 {
                                     IntPtr o = Pf.FPDFPage_GetObject(page, k);
-                                    if (Pf.FPDFPageObj_GetType(o) == 3)
+                                    if (Pf.FPDFPageObj_GetType(o) == Pf.PAGEOBJ_IMAGE)
                                         Pf.FPDFPageObj_Transform(o, 1, 0, 0, 1, 0, 0);
                                 }
                                 // Changes are written back into the page content only for pages
