@@ -176,7 +176,7 @@ namespace PdfEditor
                 int pg = Math.Max(0, Math.Min(Math.Max(0, pages - 1), nd.Page));
                 // When the page reference cannot be resolved, the entry is written without a /Dest
                 // rather than failing the whole outline.
-                try { sb.Append(" /Dest [").Append(pref(pg)).Append(" /Fit]"); } catch { }
+                try { sb.Append(" /Dest [" + pref(pg) + " /Fit]"); } catch { }
                 if (nd.Kids.Count > 0)
                 {
                     int inner;
