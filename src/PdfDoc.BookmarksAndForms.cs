@@ -360,8 +360,8 @@ namespace PdfEditor
                     char ch = text[s];
                     nint font = own;
                     // Whitespace keeps the font of the current run, so spaces never start a run of
-                    // their own.
-                    if (char.IsWhiteSpace(ch)) font = cur;
+                    // their own, and the low half of a pair stays with its high half.
+                    if (char.IsWhiteSpace(ch) || char.IsLowSurrogate(ch)) font = cur;
                     else if (miss.IndexOf(ch) >= 0)
                         font = FaceFont(FontPick.For(chain, char.IsHighSurrogate(ch) && s + 1 < text.Length ? char.ConvertToUtf32(ch, text[s + 1]) : ch));
                     if (run.Length > 0 && font != cur)

@@ -238,6 +238,18 @@ public class EditTests
             Assert.Equal(was.X, o.Box.X, 0);
             Assert.DoesNotContain("Hello", d.GetText(0).Text);
         }
+        // A letter outside the basic plane that Courier lacks goes, both its halves in one run, to
+        // the face in the chain that has it, as CommitLineText plans it. (PDFium draws such a letter
+        // as the face's blank box.)
+        using (PdfDoc d = Doc(Shapes))
+        {
+            string text = "A \U0001D538", miss = d.MissingChars(0, 0, text);
+            FontPick.How how;
+            var chain = FontPick.Chain(FontPick.Quiet("Courier", false, false, out how), "Courier", false, false);
+            d.ReplaceTextMixed(0, new[] { 0 }, text, miss, chain);
+            Assert.Contains(d.Objects(0), o => o.Text == "A " && o.Font == "Courier");
+            Assert.DoesNotContain("Hello", d.GetText(0).Text);
+        }
     }
 
     [Fact]
