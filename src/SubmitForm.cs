@@ -191,10 +191,11 @@ namespace PdfEditor
             gray.Checked = t.Gray;
             split.Checked = t.Split && split.Enabled;
             sheets.Checked = t.Sheets; sig.Checked = t.Sig;
-            limit.Checked = t.MaxMB > 0;
             // The spin box always gets a value between 1 and 2000 so it cannot throw; a template
-            // without a limit shows 20 but leaves the limit off.
+            // without a limit shows 20 but leaves the limit off. The box is set first, because
+            // changing it turns the limit on.
             mb.Value = (decimal)Math.Max(1, Math.Min(2000, t.MaxMB > 0 ? t.MaxMB : 20));
+            limit.Checked = t.MaxMB > 0;
             Recheck();
         }
 

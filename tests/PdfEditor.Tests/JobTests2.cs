@@ -290,6 +290,10 @@ public class JobTests2 : JobTestBase
                 // Two parts can be split; with no scans there is nothing to recognise.
                 Assert.True(form.Split && form.Sheets && !form.Ocr && !form.Gray && !form.Sig);
                 Assert.Equal(Path.Combine(dir, "дело — для подачи"), form.Folder);
+                // A template without a limit leaves the output as large as it comes.
+                form.Controls.OfType<ComboBox>().Single().SelectedIndex = 1;
+                typeof(Control).GetMethod("OnClick", Any).Invoke(form.AcceptButton, new object[] { EventArgs.Empty });
+                Assert.Equal(0, form.MaxBytes);
             }
             // A size that is no number means no limit; a block without the key has no sheets in the name.
             SubmitTpl mail = SubmitTpl.Load()[1];
