@@ -209,12 +209,13 @@ namespace PdfEditor
             ClearThumbs();
             if (doc == null) return;
             if (hover >= doc.Count) { hover = -1; hoverBtn = -1; }
-            // Indexes past the new end are dropped. If none remain, the current page becomes the
-            // selection.
+            // Indexes past the new end are dropped, and the current page and the Shift anchor come
+            // back to the last page. If none remain, the current page becomes the selection.
             List<int> keep = new List<int>(sel);
             sel.Clear();
             foreach (int p in keep) if (p < doc.Count) sel.Add(p);
             if (current >= doc.Count) current = Math.Max(0, doc.Count - 1);
+            if (anchor >= doc.Count) anchor = Math.Max(0, doc.Count - 1);
             if (sel.Count == 0 && doc.Count > 0) sel.Add(current);
             Relayout();
         }

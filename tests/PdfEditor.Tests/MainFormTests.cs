@@ -720,19 +720,30 @@ public partial class MainFormTests : IDisposable
         ContextMenuStrip menu = null;
         typeof(ThumbList).GetField("MenuRequested", Any).SetValue(Thumbs, (Action<Point>)(pt => menu = (ContextMenuStrip)Call("PageMenu")));
         Thumbs.SelectSet(new[] { 1, 2 });
-        Action<MouseButtons> click = b =>
+        Action<MouseButtons, int> click = (b, page) =>
         {
-            Rectangle cell = ((Rectangle[])typeof(ThumbList).GetField("cells", Any).GetValue(Thumbs))[2];
+            Rectangle cell = ((Rectangle[])typeof(ThumbList).GetField("cells", Any).GetValue(Thumbs))[page];
             int off = (int)typeof(ThumbList).GetProperty("Off", Any).GetValue(Thumbs);
             var e = new MouseEventArgs(b, 1, cell.X + cell.Width / 2, cell.Y + cell.Height / 2 - off, 0);
             foreach (string h in new[] { "OnMouseDown", "OnMouseUp" }) typeof(ThumbList).GetMethod(h, Any).Invoke(Thumbs, new object[] { e });
         };
-        click(MouseButtons.Right);
+        click(MouseButtons.Right, 2);
         menu.Items.Cast<ToolStripItem>().First(i => i.Text == Lng.T("Дублировать ") + "2 " + Lng.T("страницы")).PerformClick();
         Assert.Equal(24, Doc.Count);
         Thumbs.SelectSet(new[] { 1, 2 });
-        click(MouseButtons.Left);
+        click(MouseButtons.Left, 2);
         Assert.Equal(new[] { 2 }, Thumbs.Selected);
+
+        // Ctrl and Shift held as Mono's X11 keyboard keeps them. The two pages added are undone
+        // while the Shift anchor is on one of them: a Shift-click then ends at the last page.
+        byte[] keys = (byte[])Type.GetType("System.Windows.Forms.X11Keyboard, System.Windows.Forms").GetField("key_state_table", Any)
+            .GetValue(Type.GetType("System.Windows.Forms.XplatUIX11, System.Windows.Forms").GetField("Keyboard", Any).GetValue(null));
+        Action<int, Action> holding = (key, act) => { keys[key] = 0x80; try { act(); } finally { keys[key] = 0; } };
+        Thumbs.SelectSet(new[] { 0, 1, 23 });
+        holding(0x11, () => { click(MouseButtons.Left, 23); click(MouseButtons.Left, 23); });
+        Call("Undo");
+        holding(0x10, () => click(MouseButtons.Left, 2));
+        Assert.Equal(Enumerable.Range(2, 20), Thumbs.Selected);
 
         Thumbs.SelectSet(Enumerable.Range(0, 21).ToArray());
         Lng.En = true;
