@@ -495,8 +495,17 @@ namespace PdfEditor
             {
                 // This works only for the last show of a run. A following show in the same run
                 // starts where this one's advance ends, and moving it would drag that show along.
+                // It works only for the first show of a run too: o.Tm is the run's line start, so
+                // a show after another on the line would be drawn over that one.
                 // Clipping render modes are refused because the clip would end at the inserted ET.
                 if (!o.InText || !o.LastInRun || o.TextClip) return null;
+                if (op.Name == "Tj" || op.Name == "TJ")
+                    for (int j = o.OpIndex - 1; j >= 0; j--)
+                    {
+                        string n = ops[j].Name;
+                        if (n == "BT" || n == "Tm" || n == "Td" || n == "TD" || n == "T*") break;
+                        if (n == "Tj" || n == "TJ" || n == "'" || n == "\"") return null;
+                    }
                 string s;
                 // ' and " are reduced to a plain Tj of their string. Their line move is already in
                 // o.Tm.

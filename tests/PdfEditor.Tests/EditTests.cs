@@ -112,9 +112,8 @@ public class EditTests
         }
     }
 
-    // Surgery's false sends the edit to PDFium, which still does it: a show in the middle of a run
-    // can't be moved in the stream, and the last show of a run that ContentStream would restart at the line's
-    // start is caught by the check on where it landed.
+    // Surgery's false sends the edit to PDFium, which still does it: a show in the middle of a run,
+    // or after another show on its line, can't be moved in the stream.
     [Fact]
     public void MovesSurgeryRefusesFallBackToPdfium()
     {
@@ -125,7 +124,7 @@ public class EditTests
                 int misses = PdfDoc.SurgeryMisses;
                 d.TransformObjs(0, new[] { k }, new double[] { 1, 0, 0, 1, 0, -30 });
                 Assert.Equal(misses + 1, PdfDoc.SurgeryMisses);
-                Assert.Equal(k == 2 ? "edit" : "moved", PdfDoc.SurgeryWhy);
+                Assert.Equal("edit", PdfDoc.SurgeryWhy);
                 RectangleF now = Box(d, k);
                 Assert.Equal(was.X, now.X, 1);
                 Assert.Equal(was.Y - 30, now.Y, 1);
