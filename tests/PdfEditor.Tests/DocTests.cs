@@ -271,16 +271,9 @@ public class DocTests
         }
         // An inner node of the page tree counts no pages, so the page can't be named: the entry
         // (as Merge writes it to the file) goes without a target and still reads back whole.
-        string[] objs = { "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Pages /Parent 2 0 R /Kids [4 0 R] /Count 0 >>", "<< /Type /Page /Parent 3 0 R /MediaBox [0 0 100 100] >>" };
-        var raw = new StringBuilder("%PDF-1.4\n");
-        var offs = new List<int>();
-        for (int k = 0; k < objs.Length; k++) { offs.Add(raw.Length); raw.Append(k + 1).Append(" 0 obj\n").Append(objs[k]).Append("\nendobj\n"); }
-        int xref = raw.Length;
-        raw.Append("xref\n0 5\n0000000000 65535 f \n");
-        foreach (int o in offs) raw.Append(o.ToString("0000000000")).Append(" 00000 n \n");
-        raw.Append("trailer\n<< /Size 5 /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
-        var m = new MiniPdf(PdfDoc.OutlineBytes(Encoding.ASCII.GetBytes(raw.ToString()), new List<BmNode> { new BmNode { Title = "Only", Page = 0 } }));
+        byte[] tree = MainFormTests.Pdf("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Pages /Parent 2 0 R /Kids [4 0 R] /Count 0 >>", "<< /Type /Page /Parent 3 0 R /MediaBox [0 0 100 100] >>");
+        var m = new MiniPdf(PdfDoc.OutlineBytes(tree, new List<BmNode> { new BmNode { Title = "Only", Page = 0 } }));
         var entry = (PdfDict)m.Resolve(((PdfDict)m.Resolve(((PdfDict)m.Resolve(m.Trailer["Root"]))["Outlines"]))["First"]);
         Assert.Equal(new[] { "Title", "Parent" }, entry.Select(e => e.Key));
     }

@@ -109,13 +109,19 @@ public partial class MainFormTests : IDisposable
             "<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<</Font<</F1 4 0 R>>>>/Contents 5 0 R>>",
             "<</Type/Font/Subtype/Type1/BaseFont/Helvetica/Encoding/WinAnsiEncoding>>",
             "<</Length " + cs.Length + ">>stream\n" + cs + "endstream" };
+        return Pdf(objs);
+    }
+
+    // A PDF of the given objects, numbered from 1, the first one the catalog.
+    internal static byte[] Pdf(params string[] objs)
+    {
         var pdf = new StringBuilder("%PDF-1.4\n");
         var at = new List<int>();
         for (int i = 0; i < objs.Length; i++) { at.Add(pdf.Length); pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n"); }
         int xref = pdf.Length;
-        pdf.Append("xref\n0 6\n0000000000 65535 f \n");
+        pdf.Append("xref\n0 ").Append(objs.Length + 1).Append("\n0000000000 65535 f \n");
         foreach (int a in at) pdf.Append(a.ToString("D10")).Append(" 00000 n \n");
-        pdf.Append("trailer<</Size 6/Root 1 0 R>>\nstartxref\n").Append(xref).Append("\n%%EOF");
+        pdf.Append("trailer<</Size ").Append(objs.Length + 1).Append("/Root 1 0 R>>\nstartxref\n").Append(xref).Append("\n%%EOF");
         return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 
